@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Pelveza.Client.Wpf.Views;
+
+public partial class CirculationWorkspaceView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; all behaviour lives in bindings.
+    /// </summary>
+    public CirculationWorkspaceView()
+    {
+        InitializeComponent();
+    }
+}
