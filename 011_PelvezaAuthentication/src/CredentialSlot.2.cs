@@ -6,17 +6,6 @@ public enum CredentialClass
     System = 2,
 }
 
-/// <summary>
-/// Only Usable yields key material; every other kind leads to a refusal.
-/// </summary>
-public enum CredentialReadKind
-{
-    Absent = 0,
-    Usable,
-    NotCurrent,
-    IntegrityFailure,
-}
-
 public enum CredentialSlotLifecycle
 {
     Empty = 0,

@@ -28,9 +28,9 @@ public sealed class DevelopmentAuthenticator(
         // 3. The configured reference must exist and be ordinary. If it does not resolve or
         //    is not ordinary, there is no fallback.
         var resolved = directory.Resolve(configuredPrincipal);
-        // An unresolved principal and a resolved but non-Ordinary one refuse alike, so a
+        // An unresolved principal and a resolved but non-Active one refuse alike, so a
         // configured reference that is suspended or special cannot be the fallback.
-        if (resolved is null || resolved.Recognition != PrincipalRecognition.Ordinary)
+        if (resolved is null || resolved.Recognition != PrincipalRecognition.Active)
             return null;
 
         // The configured id is used, not the resolved record's, so the context names exactly the

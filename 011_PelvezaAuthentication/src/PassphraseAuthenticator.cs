@@ -49,17 +49,17 @@ public sealed class PassphraseAuthenticator(IPrincipalDirectory directory,
             return AuthenticationOutcome.Refused(AuthenticationRefusal.EvidenceNotSatisfied);
         }
 
-        // A null result or a non-Present recognition refuses as IdentityNotRecognised, the same
+        // A null result or a non-Active recognition refuses as IdentityNotRecognised, the same
         // refusal as a missing selector.
         var principal = _directory.Resolve(candidate);
-        if (principal is null || principal.Recognition != PrincipalRecognition.Present)
+        if (principal is null || principal.Recognition != PrincipalRecognition.Active)
         {
             return AuthenticationOutcome.Refused(AuthenticationRefusal.IdentityNotRecognised);
         }
 
-        // A principal that is present but in any category other than Recognized still cannot
+        // A principal that is present but in any category other than Human still cannot
         // establish.
-        if (principal.Category != PrincipalCategory.Recognized)
+        if (principal.Category != PrincipalCategory.Human)
         {
             return AuthenticationOutcome.Refused(AuthenticationRefusal.IdentityNotRecognised);
         }

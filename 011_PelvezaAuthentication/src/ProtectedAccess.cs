@@ -100,9 +100,9 @@ public sealed class ProtectedAccessReevaluation(
         // Full re-resolution: presence that has since gone refuses, and a
         // dormant principal's converted context never continues — the
         // signing conversion holds at the persistent layer too.
-        if (principal.Recognition != PrincipalRecognition.Present)
+        if (principal.Recognition != PrincipalRecognition.Active)
         {
-            // This still refuses when recognition was already something other than Present at
+            // This still refuses when recognition was already something other than Active at
             // establishment and is unchanged now.
             return ReevaluationOutcome.Refused(ReevaluationRefusal.EstablishmentConditionsNoLongerHold);
         }

@@ -138,7 +138,7 @@ public sealed class SystemKeyAuthenticator : IAuthenticator
         var principal = _directory.Resolve(candidate);
         // Unknown, unrecognised and non-system principals all give the same refusal, so the
         // response does not tell them apart.
-        if (principal is null || principal.Recognition != PrincipalRecognition.Recognized)
+        if (principal is null || principal.Recognition != PrincipalRecognition.Active)
             return AuthenticationOutcome.Refused(AuthenticationRefusal.IdentityNotRecognised);
         if (principal.Category != PrincipalCategory.System)
             return AuthenticationOutcome.Refused(AuthenticationRefusal.IdentityNotRecognised);
