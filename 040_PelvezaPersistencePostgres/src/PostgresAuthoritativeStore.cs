@@ -104,10 +104,10 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
                     // established -- a reestablishment, never an overwrite (LA3-INV-1h).
                     return command.Guard == GuardedOperation.Establishment
                         ? AcceptanceResult.GuardFailed(
-                            GuardFailureKind.ConflictingReestablishment,
+                            GuardFailureKind.RelationshipAlreadyEstablished,
                             "The authoritative relationship this operation would establish already exists, so nothing was established. Resolve it against committed state.")
                         : AcceptanceResult.GuardFailed(
-                            GuardFailureKind.ExpectedRelationshipNoLongerPresent,
+                            GuardFailureKind.RelationshipConsumptionConflict,
                             "The authoritative relationship this operation was authorized against was no longer present in the expected eligible state, so it was not consumed. A competing act consumed it first.");
                 }
             }
@@ -137,7 +137,7 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
             // With no establishment among the contributions, the duplicate can only be refused.
             return conflicts.Count > 0
                 ? await ResolveConcurrentEstablishmentAsync(conflicts, ct)
-                : AcceptanceResult.GuardFailed(GuardFailureKind.NotEligible, "A record with the same unique identity already exists.");
+                : AcceptanceResult.GuardFailed(GuardFailureKind.DuplicateIdentity, "A record with the same unique identity already exists.");
         }
     }
 
@@ -156,7 +156,7 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
             // reflection path the staging pre-check uses, so the two can never disagree about what
             // counts as the same establishment. No row under this identity is refused as a duplicate.
             if (await FindByIdentityAsync(db, establishment.Row, ct) is not { } established)
-                return AcceptanceResult.GuardFailed(GuardFailureKind.NotEligible, "A record with the same unique identity already exists.");
+                return AcceptanceResult.GuardFailed(GuardFailureKind.DuplicateIdentity, "A record with the same unique identity already exists.");
 
             // The winner's row type equals the presented row's type, because FindAsync looked it
             // up by that type. So the same PropertyInfo reads both rows.
@@ -228,7 +228,7 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
     /// accessor so the single-context and concurrent-resolution paths cannot drift on this message.
     /// </summary>
     private static AcceptanceResult RefuseIncompatibleReuse(object row) =>
-        AcceptanceResult.GuardFailed(GuardFailureKind.NotEligible,
+        AcceptanceResult.GuardFailed(GuardFailureKind.DuplicateIdentity,
             $"The identity of this {row.GetType().Name} is already established with different establishment values. An established identity is never overwritten or merged.");
 
     /// <summary>
