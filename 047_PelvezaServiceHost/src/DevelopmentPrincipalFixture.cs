@@ -59,9 +59,9 @@ public static class DevelopmentPrincipalFixture
 
         // Principals are written before any assignment, so each assignment row names a principal
         // that already exists.
-        await EnsurePrincipalAsync(db, Librarian, PrincipalCategory.Person,
+        await EnsurePrincipalAsync(db, Librarian, PrincipalCategory.Human,
             "Dana Whitfield", ct);
-        await EnsurePrincipalAsync(db, Clerk, PrincipalCategory.Person,
+        await EnsurePrincipalAsync(db, Clerk, PrincipalCategory.Human,
             "Desk Clerk", ct);
         // The clerk and system principals get no standing assignments here.
         await EnsurePrincipalAsync(db, SystemPrincipal, PrincipalCategory.System,

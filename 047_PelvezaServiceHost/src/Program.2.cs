@@ -606,27 +606,3 @@ public sealed class DeploymentMachineProbe : IMachineProbe
         }
     }
 }
-
-/// <summary>
-/// Asserts the live edge-established actor. The authenticated principal is the actor the
-/// orchestration stamps; there is no trusted-credential fallback. Absence of the established
-/// actor is a refusal.
-/// </summary>
-public static class EdgeAuthentication
-{
-    /// <summary>
-    /// The actor must already be in HttpContext.Items under the agreed key and must have the
-    /// ActuationActor type. A missing entry or one of another type throws
-    /// ContractValidationException, which the exception handler treats as a known exception.
-    /// </summary>
-    public static ActuationActor EstablishedActor(HttpContext http)
-    {
-        if (http.Items.TryGetValue(ActuatedHallContext.ActorItemKey, out var actor)
-            && actor is ActuationActor established)
-        {
-            return established;
-        }
-
-        throw new ContractValidationException("Hall v0 requires an edge-established actor.");
-    }
-}

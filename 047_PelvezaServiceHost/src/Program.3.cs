@@ -90,7 +90,7 @@ if (string.IsNullOrWhiteSpace(connectionString))
     // and it is not allowed to fall through to a quiet request failure either.
     // It ends the service as NOT READY, with the next action an administrator
     // actually has.
-    var resolution = DeploymentResolver.ResolveVerified("pelveza_app", role: null);
+    var resolution = DeploymentResolver.ResolveVerified("pelveza_app", path: null);
     if (resolution.Deployment is null)
     {
         // The resolver's own refusal text is preferred, because it names the administrator's next

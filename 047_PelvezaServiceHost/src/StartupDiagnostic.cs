@@ -8,7 +8,7 @@ namespace Pelveza.ServiceHost;
 // act that failed in production would already have been permitted.
 //
 // What survives the death of the process is the record this writes to the Application event log.
-public static class StartupDiagnostic
+public static partial class StartupDiagnostic
 {
     const string Source = "Pelveza";
 
