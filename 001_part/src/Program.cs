@@ -43,7 +43,7 @@ internal class Program
             var got = ServiceAce.Sc(new[] { "qc", "PelvezaRecovery" });
             // The exit code alone is not enough; the SERVICE_NAME field must also appear in the
             // query output.
-            if (got.Code != 0 || !got.Out.Contains("SERVICE_NAME", StringComparison.Ordinal))
+            if (got.ExitCode != 0 || !got.Output.Contains("SERVICE_NAME", StringComparison.Ordinal))
             {
                 Console.WriteLine($"HOST-RECOVERY-ACE-REFUSED\t" +
                     $"the recovery service '{"PelvezaRecovery"}' is not registered.");
@@ -51,7 +51,7 @@ internal class Program
             }
 
             var read = ServiceAce.Sc(new[] { "sdshow", "PelvezaRecovery" });
-            if (read.Code != 0 || !read.Out.Contains("D:", StringComparison.Ordinal))
+            if (read.ExitCode != 0 || !read.Output.Contains("D:", StringComparison.Ordinal))
             {
                 Console.WriteLine($"HOST-RECOVERY-ACE-FAILED\t" +
                     $"the descriptor for '{"PelvezaRecovery"}' could not be read.");
@@ -60,7 +60,7 @@ internal class Program
 
             // The text must start with the SDDL itself; the guard above only proves "D:" appears
             // somewhere in the output.
-            string current = read.Out.Trim(); // the trimmed 'sc sdshow' output is the SDDL
+            string current = read.Output.Trim(); // the trimmed 'sc sdshow' output is the SDDL
 
             // Already converged -> nothing applied.
             if (ServiceAce.IsConverged(current, sid))
@@ -77,10 +77,10 @@ internal class Program
             // The whole converged descriptor is written back, replacing the current one in a
             // single sdset call.
             var set = ServiceAce.Sc(new[] { "sdset", "PelvezaRecovery", updated });
-            if (set.Code != 0)
+            if (set.ExitCode != 0)
             {
                 Console.WriteLine($"HOST-RECOVERY-ACE-FAILED\t" +
-                    $"the descriptor for '{"PelvezaRecovery"}' could not be set: {set.Out}");
+                    $"the descriptor for '{"PelvezaRecovery"}' could not be set: {set.Output}");
                 return 3;
             }
 
@@ -89,10 +89,10 @@ internal class Program
             var reread = ServiceAce.Sc(new[] { "sdshow", "PelvezaRecovery" });
             // Trim runs before the exit code is checked, so a failed re-read only reaches the
             // convergence check when it reports success.
-            string final = reread.Out.Trim();
+            string final = reread.Output.Trim();
             // Success rests on the re-read descriptor, not on the sdset exit code, so a set that
             // reported success but did not take effect still exits 3.
-            if (reread.Code != 0 || !ServiceAce.IsConverged(final, sid))
+            if (reread.ExitCode != 0 || !ServiceAce.IsConverged(final, sid))
             {
                 Console.WriteLine($"HOST-RECOVERY-ACE-FAILED\t" +
                     $"the descriptor for '{"PelvezaRecovery"}' was set and does not read back as intended.");

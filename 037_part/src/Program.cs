@@ -101,7 +101,7 @@ internal static class Program
         var query = ServiceAce.Sc(new[] { "qc", target });
         // A "qc" that succeeds but lacks SERVICE_NAME is treated as not registered, giving exit
         // code 2 rather than 3.
-        if (query.Code != 0 || !query.Output.Contains("SERVICE_NAME", StringComparison.Ordinal))
+        if (query.ExitCode != 0 || !query.Output.Contains("SERVICE_NAME", StringComparison.Ordinal))
         {
             Console.WriteLine($"OPERATOR-ACE-REFUSED\tthe governed service '{target}' is not registered.");
             return 2;
@@ -110,7 +110,7 @@ internal static class Program
         var before = ServiceAce.Sc(new[] { "sdshow", target });
         // Without a "D:" section the output is not a usable descriptor, and converging onto it
         // could replace the DACL.
-        if (before.Code != 0 || !before.Output.Contains("D:", StringComparison.Ordinal))
+        if (before.ExitCode != 0 || !before.Output.Contains("D:", StringComparison.Ordinal))
         {
             Console.WriteLine($"OPERATOR-ACE-FAILED\tthe descriptor for '{target}' could not be read.");
             return 3;
@@ -128,7 +128,7 @@ internal static class Program
 
         var result = ServiceAce.ConvergeRights(description, brokerSid, rights);
         var applied = ServiceAce.Sc(new[] { "sdset", target, result });
-        if (applied.Code != 0)
+        if (applied.ExitCode != 0)
         {
             Console.WriteLine($"OPERATOR-ACE-FAILED\tthe descriptor for '{target}' could not be set: {applied.Output}");
             return 3;
@@ -138,7 +138,7 @@ internal static class Program
         var converged = after.Output.Trim();
         // The read-back runs even after sdset reports success, so a descriptor the service manager
         // accepted but rewrote still fails with 3 rather than being reported as applied.
-        if (after.Code != 0 || !ServiceAce.IsConvergedRights(converged, brokerSid, rights))
+        if (after.ExitCode != 0 || !ServiceAce.IsConvergedRights(converged, brokerSid, rights))
         {
             Console.WriteLine($"OPERATOR-ACE-FAILED\tthe descriptor for '{target}' was set and does not read back as intended.");
             return 3;
@@ -151,14 +151,14 @@ internal static class Program
     internal static int ApplyOrdinaryStart(string service)
     {
         var query = ServiceAce.Sc(new[] { "qc", service });
-        if (query.Code != 0 || !query.Output.Contains("SERVICE_NAME", StringComparison.Ordinal))
+        if (query.ExitCode != 0 || !query.Output.Contains("SERVICE_NAME", StringComparison.Ordinal))
         {
             Console.WriteLine($"OPERATOR-ACE-REFUSED\tthe broker service '{service}' is not registered.");
             return 2;
         }
 
         var before = ServiceAce.Sc(new[] { "sdshow", service });
-        if (before.Code != 0 || !before.Output.Contains("D:", StringComparison.Ordinal))
+        if (before.ExitCode != 0 || !before.Output.Contains("D:", StringComparison.Ordinal))
         {
             Console.WriteLine($"OPERATOR-ACE-FAILED\tthe descriptor for '{service}' could not be read.");
             return 3;
@@ -176,7 +176,7 @@ internal static class Program
 
         var result = ServiceAce.GrantOrdinaryStart(description);
         var applied = ServiceAce.Sc(new[] { "sdset", service, result });
-        if (applied.Code != 0)
+        if (applied.ExitCode != 0)
         {
             Console.WriteLine($"OPERATOR-ACE-FAILED\tthe descriptor for '{service}' could not be set: {applied.Output}");
             return 3;
@@ -184,7 +184,7 @@ internal static class Program
 
         var after = ServiceAce.Sc(new[] { "sdshow", service });
         var converged = after.Output.Trim();
-        if (after.Code != 0 || !ServiceAce.HasOrdinaryStart(converged))
+        if (after.ExitCode != 0 || !ServiceAce.HasOrdinaryStart(converged))
         {
             Console.WriteLine($"OPERATOR-ACE-FAILED\tthe descriptor for '{service}' was set and does not read back as intended.");
             return 3;
