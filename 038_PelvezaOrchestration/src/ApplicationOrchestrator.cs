@@ -67,7 +67,7 @@ public sealed class ApplicationOrchestrator : IApplicationOrchestrator
         // conflict; both are mapped to their own responses.
         return accepted.Failure.Kind switch
         {
-            GuardFailureKind.DuplicateCode => CreateLocationResponse.DuplicateCode(),
+            GuardFailureKind.DuplicateIdentity => CreateLocationResponse.DuplicateCode(),
             GuardFailureKind.ConcurrencyConflict => CreateLocationResponse.ConcurrencyConflict(),
             _ => CreateLocationResponse.Failed(accepted.Failure.Detail)
         };
@@ -275,7 +275,7 @@ public sealed class ApplicationOrchestrator : IApplicationOrchestrator
 
         // A DuplicateCode refusal on an item means the barcode is already taken; any other refusal
         // is passed through as a generic failure.
-        return accepted.Failure.Kind == GuardFailureKind.DuplicateCode
+        return accepted.Failure.Kind == GuardFailureKind.DuplicateIdentity
             ? ItemOperationResponse.DuplicateBarcode()
             : ItemOperationResponse.Failed(accepted.Failure.Detail);
     }

@@ -33,22 +33,6 @@ public enum ReplacementGround
 }
 
 /// <summary>
-/// Ground for invalidating proven authentication material.
-/// </summary>
-public enum InvalidatingCondition
-{
-    /// <summary>
-    /// PolicyChange is 1 here but 2 in RotationGround, so these enums must not be cast into one
-    /// another by number.
-    /// </summary>
-    PolicyChange = 1,
-    UninterpretableMaterial = 2,
-    InvariantViolation = 3,
-    LatentStructuralDefect = 4,
-    SupersededByLifecycleAct = 5
-}
-
-/// <summary>
 /// Ground for recovery: the restorative grounds and the declared
 /// recovery circumstance.
 /// </summary>

@@ -108,11 +108,11 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
             new StateEffect[] { new EstablishMemberEffect(member) }, new[] { occurrence });
 
         AcceptanceResult result = await _store.AcceptAsync(outcome, ct);
-        // Admission maps EntryRefused to Refused; a duplicate member id is expected to come back
+        // Admission maps DuplicateIdentity to Refused; a duplicate member id is expected to come back
         // this way rather than as a conflict.
         return result.Status == AcceptanceStatus.Accepted
             ? AdmitMemberResponse.Accepted(View(member))
-            : result.Failure.Kind == GuardFailureKind.EntryRefused
+            : result.Failure.Kind == GuardFailureKind.DuplicateIdentity
                 ? AdmitMemberResponse.Refused(result.Failure.Detail)
                 : AdmitMemberResponse.Failed(result.Failure.Detail);
     }
@@ -159,7 +159,7 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
         AcceptanceResult result = await _store.AcceptAsync(outcome, ct);
         return result.Status == AcceptanceStatus.Accepted
             ? UpdateMemberContactResponse.Accepted(View(member))
-            : result.Failure.Kind == GuardFailureKind.StateChanged
+            : result.Failure.Kind == GuardFailureKind.ConcurrencyConflict
                 ? UpdateMemberContactResponse.ConcurrencyConflict()
                 : UpdateMemberContactResponse.Failed(result.Failure.Detail);
     }
@@ -239,7 +239,7 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
         AcceptanceResult result = await _store.AcceptAsync(outcome, ct);
         return result.Status == AcceptanceStatus.Accepted
             ? IssueLoanResponse.Accepted(View(loan))
-            : result.Failure.Kind == GuardFailureKind.EntryRefused
+            : result.Failure.Kind == GuardFailureKind.DuplicateIdentity
                 ? IssueLoanResponse.Refused(result.Failure.Detail)
                 : IssueLoanResponse.Failed(result.Failure.Detail);
     }
@@ -376,7 +376,7 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
         // store, so it assumes an accepted transition bumps the version by exactly one.
         return result.Status == AcceptanceStatus.Accepted
             ? LoanLifecycleResponse.Accepted(loan.Id.Value, loan.Status.ToString(), expected.Next().Value)
-            : result.Failure.Kind == GuardFailureKind.StateChanged
+            : result.Failure.Kind == GuardFailureKind.ConcurrencyConflict
                 ? LoanLifecycleResponse.ConcurrencyConflict()
                 : LoanLifecycleResponse.Failed(result.Failure.Detail);
     }
@@ -457,7 +457,7 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
         // earlier accepted placement, not an error.
         return result.Status == AcceptanceStatus.Accepted
             ? CirculationRelationshipResponse.Accepted()
-            : result.Failure.Kind == GuardFailureKind.RelationshipChanged
+            : result.Failure.Kind == GuardFailureKind.RelationshipAlreadyEstablished
                 ? CirculationRelationshipResponse.Accepted()
                 : Map(result);
     }
@@ -508,7 +508,7 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
 
         return result.Status == AcceptanceStatus.Accepted
             ? CirculationRelationshipResponse.Accepted()
-            : result.Failure.Kind == GuardFailureKind.RelationshipChanged
+            : result.Failure.Kind == GuardFailureKind.RelationshipAlreadyEstablished
                 ? CirculationRelationshipResponse.Refused(
                     "A hold for this member and item already exists; the reservation was not consumed.")
                 : Map(result);
@@ -577,8 +577,8 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
             ? CollectHoldResponse.Accepted(View(loan))
             : result.Failure.Kind switch
             {
-                GuardFailureKind.EntryRefused => CollectHoldResponse.Refused(result.Failure.Detail),
-                GuardFailureKind.RelationshipConflict => CollectHoldResponse.RelationshipConflict(result.Failure.Detail),
+                GuardFailureKind.DuplicateIdentity => CollectHoldResponse.Refused(result.Failure.Detail),
+                GuardFailureKind.RelationshipConsumptionConflict => CollectHoldResponse.RelationshipConflict(result.Failure.Detail),
                 _ => CollectHoldResponse.Failed(result.Failure.Detail),
             };
     }
@@ -681,7 +681,7 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
         {
             return CirculationRelationshipResponse.Accepted();
         }
-        if (result.Failure.Kind != GuardFailureKind.RelationshipChanged)
+        if (result.Failure.Kind != GuardFailureKind.RelationshipAlreadyEstablished)
         {
             return CirculationRelationshipResponse.Failed(result.Failure.Detail);
         }
@@ -758,14 +758,14 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
     }
 
     /// <summary>
-    /// Collapses every non-accepted result other than RelationshipConflict into Failed; callers
-    /// needing RelationshipChanged or StateChanged handled differently check those before calling
+    /// Collapses every non-accepted result other than RelationshipConsumptionConflict into Failed; callers
+    /// needing RelationshipAlreadyEstablished or ConcurrencyConflict handled differently check those before calling
     /// this.
     /// </summary>
     private static CirculationRelationshipResponse Map(AcceptanceResult result) =>
         result.Status == AcceptanceStatus.Accepted
             ? CirculationRelationshipResponse.Accepted()
-            : result.Failure.Kind == GuardFailureKind.RelationshipConflict
+            : result.Failure.Kind == GuardFailureKind.RelationshipConsumptionConflict
                 ? CirculationRelationshipResponse.RelationshipConflict(result.Failure.Detail)
                 : CirculationRelationshipResponse.Failed(result.Failure.Detail);
 

@@ -151,10 +151,10 @@ public sealed class CredentialInvalidation
 
         var subjectPrincipal = _directory.Resolve(subject);
         // Every non-Human class is treated as System. A new CredentialClass value would be checked
-        // against DesignatedSystem until this mapping changes.
+        // against System until this mapping changes.
         var expected = credentialClass == CredentialClass.Human
-            ? PrincipalCategory.HumanIdentity
-            : PrincipalCategory.DesignatedSystem;
+            ? PrincipalCategory.Human
+            : PrincipalCategory.System;
 
         // Unlike issuance, the subject's recognition is not checked here, so a Credential held by
         // a Principal that is no longer Active can still be invalidated.
@@ -207,10 +207,10 @@ public sealed class CredentialInvalidation
         // shares it. The declared basis is embedded verbatim and is not escaped.
         var declaration = Occurrence.Create(
             occurrenceType,
-            occurrenceActor: accountableActor,
+            actor: accountableActor,
             occurredAt: effectiveInstant,
-            correlationId: subject.Value.ToString(),
-            payload: $"The {credentialClass} Credential of Principal {subject.Value} was invalidated under " +
+            subjectRef: subject.Value.ToString(),
+            summary: $"The {credentialClass} Credential of Principal {subject.Value} was invalidated under " +
                      $"{CredentialLifecycleActs.Invalidate.Value}, on the declared basis '{authorizationBasis}', " +
                      $"condition: {condition}. Establishment and continuation are both refused from {cutoff:O}. " +
                      "The authorization basis is as declared by the operator and was not verified by this surface.");
@@ -222,9 +222,9 @@ public sealed class CredentialInvalidation
             credentialClass == CredentialClass.Human
                 ? CredentialSlotClass.Human
                 : CredentialSlotClass.System,
-            lifecycle: "Invalidated",
-            continuationCutoff: cutoff,
-            expected: new VersionToken(slot.Version));
+            SlotState: "Invalidated",
+            ContinuationCutoff: cutoff,
+            ExpectedVersion: new VersionToken(slot.Version));
 
         // The state change and the occurrence are accepted together in one DurableOutcome, so
         // neither one is stored without the other.
@@ -238,7 +238,7 @@ public sealed class CredentialInvalidation
 
         // Only a version conflict is classified as Conflicted. A null Failure, or any other guard
         // failure, becomes Failed with the store's detail or a fallback text.
-        return result.Failure?.Kind == GuardFailureKind.VersionConflict
+        return result.Failure?.Kind == GuardFailureKind.ConcurrencyConflict
             ? CredentialInvalidationOutcome.Refused(
                 CredentialInvalidationOutcomeKind.Conflicted,
                 "Another lifecycle act changed this slot first. This act evaluated a version that no longer " +

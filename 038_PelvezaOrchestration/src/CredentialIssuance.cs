@@ -22,8 +22,8 @@ public enum CredentialIssuanceOutcomeKind
     NoAuthorizationBasis,
 
     /// <summary>The subject is not recognised as the class the Credential class implies. A
-    /// human Credential belongs to a <c>HumanIdentity</c>; a system Credential to a
-    /// <c>DesignatedSystem</c>.</summary>
+    /// human Credential belongs to a <c>Human</c> Principal; a system Credential to a
+    /// <c>System</c> Principal.</summary>
     IneligiblePrincipal,
 
     /// <summary>The supplied material is unusable: a passphrase that is too short, or a public
@@ -228,8 +228,8 @@ public sealed class CredentialIssuance
 
         var subjectPrincipal = _directory.Resolve(subject);
         var expected = credentialClass == CredentialClass.Human
-            ? PrincipalCategory.HumanIdentity
-            : PrincipalCategory.DesignatedSystem;
+            ? PrincipalCategory.Human
+            : PrincipalCategory.System;
 
         if (subjectPrincipal is null || subjectPrincipal.Category != expected)
         {
@@ -254,7 +254,7 @@ public sealed class CredentialIssuance
             ? _verifiers.Slot(subject)
             : _keys.Slot(subject))
         {
-            case { Lifecycle: CredentialSlotLifecycle.Current }:
+            case { Lifecycle: CredentialSlotLifecycle.Active }:
                 return CredentialIssuanceOutcome.Refused(
                     CredentialIssuanceOutcomeKind.SlotOccupied,
                     "This Credential Slot already holds a Current Credential. Changing its material is " +
@@ -282,10 +282,10 @@ public sealed class CredentialIssuance
         // accountable action, and is not established by issuance.
         var declaration = Occurrence.Create(
             occurrenceType,
-            occurrenceActor: accountableActor,
+            actor: accountableActor,
             occurredAt: effectiveInstant,
-            correlationId: subject.Value.ToString(),
-            payload: $"A {credentialClass} Credential was issued to Principal {subject.Value} under " +
+            subjectRef: subject.Value.ToString(),
+            summary: $"A {credentialClass} Credential was issued to Principal {subject.Value} under " +
                      $"{CredentialLifecycleActs.Issue.Value}, on the declared basis '{authorizationBasis}'. " +
                      "The slot was empty and is now Active with no continuation cutoff. " +
                      "The authorization basis is as declared by the operator and was not verified by this surface.");
@@ -300,9 +300,9 @@ public sealed class CredentialIssuance
             return CredentialIssuanceOutcome.Issued(declaration.Id);
         }
 
-        // Only IdentityConflict means another issuance won the race. Everything else, including a
+        // Only DuplicateIdentity means another issuance won the race. Everything else, including a
         // null Failure, is reported as Failed.
-        return result.Failure?.Kind == GuardFailureKind.IdentityConflict
+        return result.Failure?.Kind == GuardFailureKind.DuplicateIdentity
             ? CredentialIssuanceOutcome.Refused(
                 CredentialIssuanceOutcomeKind.LostToConcurrentIssuance,
                 "A Credential for this slot was established first. The identity guard decides between " +

@@ -72,7 +72,7 @@ public sealed class CredentialLifecycleAdministrationOrchestrator
         // string such as "2", while the list check alone would not yield the typed ground.
         // Matching is case-sensitive on both sides.
         if (!Enum.TryParse<RecoveryGround>(request.RecoveryGround, ignoreCase: false, out var ground) ||
-            !RecoveryGrounds(establishedActor).Any(g => g.Ground == request.RecoveryGround))
+            !RecoveryGrounds(establishedActor).Any(g => g.Code == request.RecoveryGround))
         {
             return CredentialLifecycleResponse.Refused(
                 $"'{request.RecoveryGround}' is not a recovery ground this institution recognises.");
@@ -124,13 +124,13 @@ public sealed class CredentialLifecycleAdministrationOrchestrator
         // The credential class is fixed to Human here. Human() has already refused any other
         // subject category, so the class and the subject always agree.
         CredentialRevocationOutcome outcome = await _revocation.RevokeAsync(
-            revokingAuthority: actor.Id,
+            accountableActor: actor.Id,
             subject: subject.Id,
             credentialClass: Pelveza.Authentication.CredentialClass.Human,
             authorizationBasis:
                 $"Standing assignment for {CredentialLifecycleActs.Revoke.Value}, " +
                 $"evaluated against current authoritative policy state at the moment of this act.",
-            note: request.Ground.Trim(),
+            ground: request.Ground.Trim(),
             effectiveInstant: _clock.UtcNow,
             ct: ct);
 

@@ -1,28 +1,5 @@
 namespace Pelveza.Orchestration;
 
-/// <summary>Credential issuance's outcomes, one per ratified refusal.</summary>
-public enum CredentialIssuanceOutcomeKind
-{
-    /// <summary>
-    /// Each kind other than Issued and Failed names a distinct refusal, so a caller can tell them
-    /// apart without parsing text.
-    /// </summary>
-    Issued,
-    SlotOccupied,
-    SlotRevoked,
-    SlotInvalidated,
-    IneligiblePrincipal,
-    IneligibleActor,
-    NoAuthorizationBasis,
-    InvalidMaterial,
-    /// <summary>
-    /// Separate from SlotOccupied: the slot was empty when checked but another issuance was
-    /// accepted first.
-    /// </summary>
-    LostToConcurrentIssuance,
-    Failed,
-}
-
 /// <summary>Credential replacement's outcomes.</summary>
 public enum CredentialReplacementOutcomeKind
 {
@@ -53,37 +30,6 @@ public enum CredentialRevocationOutcomeKind
     IneligiblePrincipal,
     IneligibleActor,
     NoAuthorizationBasis,
-    Conflicted,
-    Failed,
-}
-
-/// <summary>Credential invalidation's outcomes — the staff-driven withdrawal of an active key.</summary>
-public enum CredentialInvalidationOutcomeKind
-{
-    Invalidated,
-    SlotEmpty,
-    AlreadyInvalidated,
-    SlotRevoked,
-    IneligiblePrincipal,
-    IneligibleActor,
-    NoAuthorizationBasis,
-    Conflicted,
-    Failed,
-}
-
-/// <summary>Credential rotation's outcomes.</summary>
-public enum CredentialRotationOutcomeKind
-{
-    Rotated,
-    /// <summary>
-    /// Rotation names one condition, a slot that is not active, and has no separate empty or
-    /// revoked kinds.
-    /// </summary>
-    SlotNotActive,
-    IneligiblePrincipal,
-    IneligibleActor,
-    NoAuthorizationBasis,
-    InvalidMaterial,
     Conflicted,
     Failed,
 }

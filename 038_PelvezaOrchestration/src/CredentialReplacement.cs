@@ -189,10 +189,10 @@ public sealed class CredentialReplacement
 
         Occurrence occurrence = Occurrence.Create(
             type: occurrenceType,
-            recordedBy: accountableActor,
-            occurredAtUtc: effectiveInstant,
-            act: subject.Value.ToString(),
-            meaning: $"The {credentialClass} Credential of Principal {subject.Value} was replaced " +
+            actor: accountableActor,
+            occurredAt: effectiveInstant,
+            subjectRef: subject.Value.ToString(),
+            summary: $"The {credentialClass} Credential of Principal {subject.Value} was replaced " +
                      $"under {CredentialLifecycleActs.Replace.Value}, on the declared basis " +
                      $"'{authorizationBasis}', ground: {ground}. The former material fails " +
                      $"every later authentication, and contexts established before {cutoff:O} " +
@@ -222,7 +222,7 @@ public sealed class CredentialReplacement
         // gives one.
         return result.Status == AcceptanceStatus.Accepted
             ? CredentialReplacementOutcome.Replaced(occurrence.Id)
-            : result.Failure?.Kind == GuardFailureKind.VersionStale
+            : result.Failure?.Kind == GuardFailureKind.ConcurrencyConflict
                 ? CredentialReplacementOutcome.Refused(CredentialReplacementOutcomeKind.Conflicted,
                     "Another lifecycle act changed this slot first. This act evaluated a version " +
                     "that no longer stands, and nothing was written.")

@@ -96,7 +96,7 @@ public sealed class CredentialReset
         // belong to a system component after a human enrolment. It is also
         // checked inside the boundary against the directory the boundary holds.
         return ResetAsync(
-            accountableActor, subject, CredentialClass.PassphraseRecognition, ground, authority, effectiveInstant,
+            accountableActor, subject, CredentialClass.Human, ground, authority, effectiveInstant,
             slot =>
             {
                 // The verifier, with a fresh salt, is derived inside the callback, so an early
@@ -163,7 +163,7 @@ public sealed class CredentialReset
         // ToArray copies the key bytes so the stored effect does not depend on the caller's buffer
         // after this call returns.
         return ResetAsync(
-            accountableActor, subject, CredentialClass.DeviceKeyBasedAuthentication, ground, authority,
+            accountableActor, subject, CredentialClass.System, ground, authority,
             effectiveInstant,
             slot => new SubstituteSystemCredentialEffect(
                 subject.Value, subjectPublicKeyInfo.ToArray(), effectiveInstant, new VersionToken(slot.Version)),
@@ -210,9 +210,9 @@ public sealed class CredentialReset
 
         // Class against category, as far as issuance reaches: a passphrase is a
         // human credential and device material is a system component Principal's.
-        var expected = credentialClass is CredentialClass.PassphraseRecognition
+        var expected = credentialClass is CredentialClass.Human
             ? PrincipalCategory.Human
-            : PrincipalCategory.SystemComponent;
+            : PrincipalCategory.System;
 
         // A missing subject and one of the wrong category share one refusal, so the detail never
         // says whether the Principal exists.
@@ -226,7 +226,7 @@ public sealed class CredentialReset
 
         // The slot is read from the store matching the class, so each class has its own slot and
         // the other class is never read or touched.
-        var current = credentialClass is CredentialClass.PassphraseRecognition
+        var current = credentialClass is CredentialClass.Human
             ? _verifiers.Slot(subject)
             : _keys.Slot(subject);
 
@@ -247,7 +247,7 @@ public sealed class CredentialReset
         // The occurrence is declared whether it is established by a human act or
         // by the automated institutional process; neither actor kind is required
         // and the absence of either is not a reason to decline (DCL 3).
-        var type = credentialClass is CredentialClass.PassphraseRecognition
+        var type = credentialClass is CredentialClass.Human
             ? HumanOccurrenceType
             : SystemOccurrenceType;
 
@@ -257,8 +257,8 @@ public sealed class CredentialReset
             type,
             accountableActor,
             effectiveInstant,
-            action: subject.Value.ToString(),
-            statement:
+            subjectRef: subject.Value.ToString(),
+            summary:
                 $"The {credentialClass} Credential of Principal {subject.Value} was reset under {CredentialLifecycleActs.Reset.Value} " +
                 $"by recovering authority '{authority.RecoveringAuthority}', on the declared basis '{authority.AuthorizationBasis}', " +
                 $"recovery ground: {ground}. The former material was not required and fails every later " +
@@ -276,9 +276,9 @@ public sealed class CredentialReset
                     material(current),
                     new SupersedeCredentialSlotStateEffect(
                         subject.Value,
-                        credentialClass is CredentialClass.PassphraseRecognition
-                            ? CredentialSlotClass.PassphraseRecognition
-                            : CredentialSlotClass.DeviceKeyBasedAuthentication,
+                        credentialClass is CredentialClass.Human
+                            ? CredentialSlotClass.Human
+                            : CredentialSlotClass.System,
                         "Active",
                         cutoff,
                         new VersionToken(current.Version)),
@@ -295,7 +295,7 @@ public sealed class CredentialReset
 
         // A version mismatch is reported as Conflicted so a caller can re-read and retry; any
         // other failure passes through the store's detail, or a generic text when it gives none.
-        return outcome.Failure is { Kind: GuardFailureKind.VersionMismatch }
+        return outcome.Failure is { Kind: GuardFailureKind.ConcurrencyConflict }
             ? CredentialResetOutcome.Refused(
                 CredentialResetOutcomeKind.Conflicted,
                 "Another lifecycle act changed this slot first. This act evaluated a version that no longer stands, and nothing was written.")

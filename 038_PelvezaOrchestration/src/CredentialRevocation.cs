@@ -115,9 +115,9 @@ public sealed class CredentialRevocation
         // and checked again inside the boundary against the directory the
         // boundary holds; a device can come to belong to a system component
         // after a human enrolment and the later state rules.
-        var expectedCategory = credentialClass is CredentialClass.PassphraseRecognition
+        var expectedCategory = credentialClass is CredentialClass.Human
             ? PrincipalCategory.Human
-            : PrincipalCategory.SystemComponent;
+            : PrincipalCategory.System;
 
         // A missing subject and a wrong-category subject share one refusal, so the detail does not
         // reveal whether the Principal exists.
@@ -131,7 +131,7 @@ public sealed class CredentialRevocation
 
         // Only the slot of the requested class is read and superseded; the other class's slot
         // keeps its state.
-        var current = credentialClass is CredentialClass.PassphraseRecognition
+        var current = credentialClass is CredentialClass.Human
             ? _verifiers.Slot(subject)
             : _keys.Slot(subject);
 
@@ -174,7 +174,7 @@ public sealed class CredentialRevocation
         // The occurrence is declared whether its trigger is a human act or an
         // automated institutional process: neither actor kind is required and
         // the absence of either kind is not a reason to decline (DCL 3).
-        var type = credentialClass is CredentialClass.PassphraseRecognition
+        var type = credentialClass is CredentialClass.Human
             ? HumanOccurrenceType
             : SystemOccurrenceType;
 
@@ -184,8 +184,8 @@ public sealed class CredentialRevocation
             type,
             accountableActor,
             effectiveInstant,
-            action: subject.Value.ToString(),
-            statement:
+            subjectRef: subject.Value.ToString(),
+            summary:
                 $"The {credentialClass} Credential of Principal {subject.Value} was revoked under {CredentialLifecycleActs.Revoke.Value}, " +
                 $"on the declared basis '{authorizationBasis}', ground: {ground}. " +
                 $"Establishment and continuation are both refused from {cutoff:O}. " +
@@ -199,9 +199,9 @@ public sealed class CredentialRevocation
                 [
                     new SupersedeCredentialSlotStateEffect(
                         subject.Value,
-                        credentialClass is CredentialClass.PassphraseRecognition
-                            ? CredentialSlotClass.PassphraseRecognition
-                            : CredentialSlotClass.DeviceKeyBasedAuthentication,
+                        credentialClass is CredentialClass.Human
+                            ? CredentialSlotClass.Human
+                            : CredentialSlotClass.System,
                         "Revoked",
                         cutoff,
                         new VersionToken(current.Version)),
@@ -218,7 +218,7 @@ public sealed class CredentialRevocation
 
         // A version mismatch means another act moved the slot after it was read; it is reported as
         // Conflicted and nothing was written, so re-reading before retrying is safe.
-        return outcome.Failure is { Kind: GuardFailureKind.VersionMismatch }
+        return outcome.Failure is { Kind: GuardFailureKind.ConcurrencyConflict }
             ? CredentialRevocationOutcome.Refused(
                 CredentialRevocationOutcomeKind.Conflicted,
                 "Another lifecycle act changed this slot first. This act evaluated a version that no longer stands, and nothing was written.")

@@ -70,7 +70,7 @@ public sealed class CredentialRotation
         }
 
         return RotateAsync(
-            accountableActor, subject, CredentialClass.HumanPassphrase,
+            accountableActor, subject, CredentialClass.Human,
             ground, authorizationBasis, effectiveInstant,
             active =>
             {
@@ -115,7 +115,7 @@ public sealed class CredentialRotation
         }
 
         return RotateAsync(
-            accountableActor, subject, CredentialClass.SystemSignature,
+            accountableActor, subject, CredentialClass.System,
             ground, authorizationBasis, effectiveInstant,
             active => new SubstituteSystemCredentialEffect(
                 subject.Value, subjectPublicKeyInfo.ToArray(),
@@ -169,7 +169,7 @@ public sealed class CredentialRotation
         }
 
         var target = _directory.Resolve(subject);
-        var expectedCategory = credentialClass == CredentialClass.HumanPassphrase
+        var expectedCategory = credentialClass == CredentialClass.Human
             ? PrincipalCategory.Human
             : PrincipalCategory.System;
         // The subject must resolve and match the class: a passphrase only for a Human Principal, a
@@ -183,7 +183,7 @@ public sealed class CredentialRotation
 
         // Each credential class has its own slot store; the class chosen here also picks the
         // occurrence type below.
-        var slot = credentialClass == CredentialClass.HumanPassphrase
+        var slot = credentialClass == CredentialClass.Human
             ? _verifiers.Slot(subject)
             : _keys.Slot(subject);
 
@@ -199,7 +199,7 @@ public sealed class CredentialRotation
                 "the truthful institutional premise.");
         }
 
-        var occurrenceType = credentialClass == CredentialClass.HumanPassphrase
+        var occurrenceType = credentialClass == CredentialClass.Human
             ? HumanOccurrenceType
             : SystemOccurrenceType;
 
@@ -228,9 +228,9 @@ public sealed class CredentialRotation
             return CredentialRotationOutcome.Rotated(declaration.Id);
         }
 
-        // Only a guard failure of kind ConcurrentChange maps to Conflicted; any other refusal, or
+        // Only a guard failure of kind ConcurrencyConflict maps to Conflicted; any other refusal, or
         // a missing failure, is reported as Failed with the store's detail or a generic sentence.
-        return accepted.Failure?.Kind == GuardFailureKind.ConcurrentChange
+        return accepted.Failure?.Kind == GuardFailureKind.ConcurrencyConflict
             ? CredentialRotationOutcome.Refused(
                 CredentialRotationOutcomeKind.Conflicted,
                 "Another lifecycle act changed this slot first. This act evaluated a version that no " +

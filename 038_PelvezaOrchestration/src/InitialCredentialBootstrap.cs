@@ -160,7 +160,7 @@ public sealed class InitialCredentialBootstrap
         // The slot check above is only a read; a concurrent bootstrap can fill the slot in
         // between, and the store's uniqueness guard then refuses, reported as AlreadyEnrolled so
         // both paths give the same answer.
-        if (commit.Failure?.Kind == GuardFailureKind.Guard)
+        if (commit.Failure?.Kind == GuardFailureKind.DuplicateIdentity)
             return InitialCredentialOutcome.Refused(InitialCredentialOutcomeKind.AlreadyEnrolled,
                 "This Principal already holds a passphrase verifier; the establishment was refused by the uniqueness guard.");
         // Failure may be null on a non-accepted commit, hence the fallback text.

@@ -97,20 +97,20 @@ public sealed class InstitutionalConfigurationOrchestrator : IInstitutionalConfi
         if (commit.Status == AcceptanceStatus.Accepted)
             return InstitutionalConfigurationResponse.Accepted(View(value));
 
-        // Both conflict kinds mean another set got in first, so the caller is told to reload and
+        // A concurrency conflict means another set got in first, so the caller is told to reload and
         // retry rather than shown a failure detail.
-        return commit.Failure.Kind is GuardFailureKind.ConcurrencyConflict or GuardFailureKind.StaleVersion
+        return commit.Failure.Kind is GuardFailureKind.ConcurrencyConflict
             ? InstitutionalConfigurationResponse.ConcurrencyConflict()
             : InstitutionalConfigurationResponse.Failed(commit.Failure.Detail);
     }
 
     /// <summary>
-    /// IsDeployment is true only when the source is Deployment, letting clients tell a set
+    /// IsDeployment is true only when the source is Configured, letting clients tell a set
     /// configuration from any other source.
     /// </summary>
     private static InstitutionalConfigurationView View(Pelveza.InstitutionalConfiguration.InstitutionalConfiguration configuration) =>
         new(configuration.InstitutionName, configuration.LoanPeriodDays,
-            configuration.Source == ConfigurationSource.Deployment,
+            configuration.Source == ConfigurationSource.Configured,
             configuration.Version.Value,
             configuration.FinePerDay, configuration.FineGraceDays, configuration.FineMaximumPerLoan);
 

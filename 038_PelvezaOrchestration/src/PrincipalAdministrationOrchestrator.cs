@@ -110,7 +110,7 @@ public sealed class PrincipalAdministrationOrchestrator : IPrincipalAdministrati
         var decision = _authorization.Authorize(actor, PrincipalAdministrationActs.Establish);
         if (!decision.Allowed) return EstablishPrincipalResponse.Unauthorized(decision.Reason);
 
-        // Parsing ignores case, so "humanprincipal" and "HumanPrincipal" name the same category.
+        // Parsing ignores case, so "human" and "Human" name the same category.
         if (!Enum.TryParse<PrincipalCategory>(request.Category, ignoreCase: true, out var category))
         {
             return EstablishPrincipalResponse.Invalid($"'{request.Category}' is not a recognized principal category.");
@@ -144,7 +144,7 @@ public sealed class PrincipalAdministrationOrchestrator : IPrincipalAdministrati
 
         // A duplicate, such as an id already established, is a refusal; any other guard failure is
         // reported as a failure.
-        return accepted.Failure!.Kind == GuardFailureKind.Duplicate
+        return accepted.Failure!.Kind == GuardFailureKind.DuplicateIdentity
             ? EstablishPrincipalResponse.Refused(accepted.Failure.Detail)
             : EstablishPrincipalResponse.Failed(accepted.Failure.Detail);
     }
@@ -212,7 +212,7 @@ public sealed class PrincipalAdministrationOrchestrator : IPrincipalAdministrati
 
         // A version conflict is reported distinctly so the caller can re-read and retry; every
         // other guard failure is a plain failure.
-        return accepted.Failure!.Kind == GuardFailureKind.VersionConflict
+        return accepted.Failure!.Kind == GuardFailureKind.ConcurrencyConflict
             ? PrincipalLifecycleResponse.ConcurrencyConflict()
             : PrincipalLifecycleResponse.Failed(accepted.Failure.Detail);
     }

@@ -73,7 +73,7 @@ public sealed class ReconstitutionAccountabilityOrchestrator : IReconstitutionAc
 
         // A duplicate can come from a concurrent declaration that committed after the lookup
         // above; re-reading lets the same content still resolve as accepted.
-        if (accepted.Failure!.Kind == GuardFailureKind.Duplicate)
+        if (accepted.Failure!.Kind == GuardFailureKind.DuplicateIdentity)
         {
             var already = await _boundaries.GetDeclarationAsync(new OccurrenceId(request.SubjectDeclarationId), ct);
             // If the duplicate's record cannot be read back, the guard's detail is returned

@@ -43,7 +43,7 @@ public sealed class RecoveryOrchestrator : IRecoveryOrchestrator
         // constitutive grant targets a human principal, and a service account must
         // never be able to make recovery structurally unreachable.
         var established = PrincipalEstablishment.Establish(
-            new PrincipalId(request.RecoveredPrincipalId), PrincipalCategory.HumanPrincipal, request.DisplayName, PrincipalRecognition.Active);
+            new PrincipalId(request.RecoveredPrincipalId), PrincipalCategory.Human, request.DisplayName, PrincipalRecognition.Active);
         if (established.IsFailure) return RecoverInstitutionalAdministrationResponse.Invalid(established.Error.Message);
         var human = established.Value;
 
@@ -69,7 +69,7 @@ public sealed class RecoveryOrchestrator : IRecoveryOrchestrator
         }
 
         // A duplicate, such as the recovered id already existing, is refused with nothing written.
-        return accepted.Failure!.Kind == GuardFailureKind.Duplicate
+        return accepted.Failure!.Kind == GuardFailureKind.DuplicateIdentity
             ? RecoverInstitutionalAdministrationResponse.Refused(accepted.Failure.Detail)
             : RecoverInstitutionalAdministrationResponse.Failed(accepted.Failure.Detail);
     }

@@ -105,10 +105,10 @@ public sealed class ReportingOrchestrator : IReportingOrchestrator
     {
         RequireAuthorized(establishedActor, ReportingActs.OutstandingAcquisitions);
 
-        // Only Placed and PartiallyReceived orders are open; every order is listed and filtered in
+        // Only Ordered and PartiallyReceived orders are open; every order is listed and filtered in
         // memory.
         var open = (await _orders.ListAsync(ct: ct))
-            .Where(o => o.Status is AcquisitionOrderStatus.Placed or AcquisitionOrderStatus.PartiallyReceived)
+            .Where(o => o.Status is AcquisitionOrderStatus.Ordered or AcquisitionOrderStatus.PartiallyReceived)
             .ToList();
 
         var views = new List<AcquisitionOrderView>(open.Count);
@@ -158,7 +158,7 @@ public sealed class ReportingOrchestrator : IReportingOrchestrator
         // Strictly before asAt: a loan due exactly now is not yet overdue. Oldest due date comes
         // first.
         var overdue = loans
-            .Where(l => l.Status == LoanStatus.Open && l.DueOn < asAt)
+            .Where(l => l.Status == LoanStatus.Active && l.DueOn < asAt)
             .OrderBy(l => l.DueOn)
             .Select(l =>
             {

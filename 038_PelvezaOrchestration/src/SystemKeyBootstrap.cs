@@ -88,7 +88,7 @@ public sealed class SystemKeyBootstrap
         // whose guard makes the final decision.
         switch (slot.Lifecycle)
         {
-            case CredentialSlotLifecycle.Retained:
+            case CredentialSlotLifecycle.Active:
                 return SystemKeyOutcome.Refused(
                     SystemKeyOutcomeKind.AlreadyEnrolled,
                     "This Principal already holds a verification key. Replacing it is credential lifecycle and no operation for it exists.");
@@ -107,7 +107,7 @@ public sealed class SystemKeyBootstrap
         var occurrence = Occurrence.Create(
             OccurrenceType, bootstrapActor, now, subject.Value.ToString(),
             $"An initial verification key was established for System Principal {subject.Value} " +
-            $"by deployment bootstrap, under {DeploymentBootstrapAuthorisation.Authorisation.Name}. " +
+            $"by deployment bootstrap, under {InitialCredentialBootstrap.DeploymentBootstrapAuthorisation}. " +
             "Public verification material only; the proving key remains in institutional custody.");
         // The effect and its occurrence are accepted together or not at all, so no key exists
         // without its recording occurrence.
@@ -115,11 +115,11 @@ public sealed class SystemKeyBootstrap
             [new EstablishSystemKeyEffect(subject.Value, subjectPublicKeyInfo.ToArray(), now)],
             [occurrence]), ct);
 
-        // A SlotNotEmpty guard failure is a lost race after the pre-check and maps to
+        // A DuplicateIdentity guard failure is a lost race after the pre-check and maps to
         // AlreadyEnrolled; any other failure passes on its detail or a generic message.
         return accepted.Status == AcceptanceStatus.Accepted
             ? SystemKeyOutcome.Established(occurrence.Id)
-            : accepted.Failure is { Kind: GuardFailureKind.SlotNotEmpty }
+            : accepted.Failure is { Kind: GuardFailureKind.DuplicateIdentity }
                 ? SystemKeyOutcome.Refused(
                     SystemKeyOutcomeKind.AlreadyEnrolled,
                     "This Principal already holds a verification key; the establishment was refused by the uniqueness guard.")
