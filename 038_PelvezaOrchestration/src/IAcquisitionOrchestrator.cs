@@ -30,7 +30,7 @@ public interface IAcquisitionOrchestrator
     Task<IReadOnlyList<AcquisitionOrderView>> ListOrdersAsync(
         EstablishedActor establishedActor, string? search = null, CancellationToken ct = default);
 
-    Task<AcquisitionOrderView> GetOrderAsync(
+    Task<AcquisitionOrderView?> GetOrderAsync(
         EstablishedActor establishedActor, Guid orderId, CancellationToken ct = default);
 
     /// <summary>
