@@ -1,4 +1,6 @@
 using Pelveza.Kernel;
+using Pelveza.OperationalHistory.Persistence.Postgres;
+using Pelveza.PrincipalCore.Persistence.Postgres;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Infrastructure;

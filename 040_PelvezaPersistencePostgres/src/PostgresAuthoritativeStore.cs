@@ -3,6 +3,7 @@ using System.Reflection;
 using Pelveza.DomainCore;
 using Pelveza.Kernel;
 using Pelveza.OperationalHistory;
+using Pelveza.OperationalHistory.Persistence.Postgres;
 using Pelveza.Persistence;
 using Pelveza.PrincipalCore;
 using Microsoft.EntityFrameworkCore;
@@ -51,6 +52,13 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
         // as a genuine conflict (AC-LA2-36, I-2/I-X-3), never as silent last-write-wins.
         => _db.Database.CreateExecutionStrategy().ExecuteAsync(() => AttemptAsync(outcome, ct));
 
+    /// <summary>
+    /// The options both of the host's context registrations use: Npgsql over the given connection
+    /// string, with the retrying strategy under which <see cref="AcceptAsync"/> runs each attempt.
+    /// </summary>
+    public static void ConfigureOptions(DbContextOptionsBuilder options, string connectionString) =>
+        options.UseNpgsql(connectionString, npgsql => npgsql.EnableRetryOnFailure());
+
     private async Task<AcceptanceResult> AttemptAsync(DurableOutcome outcome, CancellationToken ct)
     {
         // Each attempt creates a FRESH context: each acceptance is its own unit of work, so the tracker
@@ -67,7 +75,7 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
             {
                 // Post-flush commands are skipped here and run only after the first flush, in the
                 // second loop below.
-                if (contribution.Phase != ContributionPhase.Tracked)
+                if (contribution.Phase != PersistencePhase.Tracked)
                     continue;
 
                 // An identity deliberately reused under an incompatible establishment payload is refused
@@ -290,7 +298,7 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
         {
             switch (outcomeEffect)
             {
-                case SupersedeCredentialSlotStateEffect slotEffect when slotEffect.Class == CredentialSlotClass.HumanSlot:
+                case SupersedeCredentialSlotStateEffect slotEffect when slotEffect.Class == CredentialSlotClass.Human:
                 {
                     // The expected version is fixed by the first effect for this principal and is
                     // kept on later merges. For effects expecting 4 and then 5, the guard checks
@@ -300,9 +308,6 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
                         : (new PassphraseVerifierRow { PrincipalId = slotEffect.PrincipalId }, [], slotEffect.ExpectedVersion.Value);
                     existingSlot.SlotState = slotEffect.SlotState;
                     existingSlot.ContinuationCutoff = slotEffect.ContinuationCutoff;
-                    // This sets the row's current value only. The guarded original is taken from
-                    // the tuple when the contribution is built.
-                    existingSlot.Version = slotEffect.ExpectedVersion.Value;
                     // A principal hit by two effects can list a column twice. Setting IsModified
                     // twice has the same result as setting it once.
                     modifiedSlot.Add(nameof(PassphraseVerifierRow.SlotState));
@@ -321,7 +326,6 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
                         : (new SystemVerificationKeyRow { PrincipalId = slotEffect.PrincipalId }, [], slotEffect.ExpectedVersion.Value);
                     existingSlot.SlotState = slotEffect.SlotState;
                     existingSlot.ContinuationCutoff = slotEffect.ContinuationCutoff;
-                    existingSlot.Version = slotEffect.ExpectedVersion.Value;
                     modifiedSlot.Add(nameof(SystemVerificationKeyRow.SlotState));
                     modifiedSlot.Add(nameof(SystemVerificationKeyRow.ContinuationCutoff));
                     systemKeys[slotEffect.PrincipalId] = (existingSlot, modifiedSlot, expectedSlotVersion);
@@ -343,7 +347,6 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
                     existing.Salt = subEffect.Salt;
                     existing.Verifier = subEffect.Verifier;
                     existing.EstablishedAt = subEffect.EstablishedAt;
-                    existing.Version = subEffect.ExpectedVersion.Value;
                     modified.AddRange([
                         nameof(PassphraseVerifierRow.Algorithm),
                         nameof(PassphraseVerifierRow.MemoryKib),
@@ -364,7 +367,6 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
 
                     existing.SubjectPublicKeyInfo = subEffect.SubjectPublicKeyInfo;
                     existing.EstablishedAt = subEffect.EstablishedAt;
-                    existing.Version = subEffect.ExpectedVersion.Value;
                     modified.AddRange([
                         nameof(SystemVerificationKeyRow.SubjectPublicKeyInfo),
                         nameof(SystemVerificationKeyRow.EstablishedAt)]);
@@ -378,10 +380,18 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
         }
         // Contributions is emitted only after all effects are folded, so the ordering of effects
         // in the outcome cannot split one principal's slot into two updates.
+        // The guard compares the expected version, and the row writes the next one, so a second
+        // writer that read the same version is refused.
         foreach (var (_, (row, properties, expectedVersion)) in passphrases)
+        {
+            row.Version = expectedVersion + 1;
             yield return new CompareAndSupersedeRow(row, properties, nameof(PassphraseVerifierRow.Version), expectedVersion);
+        }
         foreach (var (_, (row, properties, expectedVersion)) in systemKeys)
+        {
+            row.Version = expectedVersion + 1;
             yield return new CompareAndSupersedeRow(row, properties, nameof(SystemVerificationKeyRow.Version), expectedVersion);
+        }
     }
 
     /// <summary>
@@ -439,8 +449,8 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
 
                 case UpdateItemEffect updateItem:
                     contributions.Add(new CompareAndSupersedeRow(
-                        ToRow(updateItem.Item), [nameof(Pelveza.Persistence.ItemRow.ResourceId), nameof(Pelveza.Persistence.ItemRow.LocationId), nameof(Pelveza.Persistence.ItemRow.Status)],
-                        nameof(Pelveza.Persistence.ItemRow.Version), updateItem.ExpectedVersion.Value));
+                        ToRow(updateItem.Item), [nameof(ItemRow.ResourceId), nameof(ItemRow.LocationId), nameof(ItemRow.Status)],
+                        nameof(ItemRow.Version), updateItem.ExpectedVersion.Value));
                     break;
 
                 case EstablishSystemKeyEffect systemKeyEstablishment:
@@ -474,7 +484,9 @@ public sealed class PostgresAuthoritativeStore : IAuthoritativeStore
                     // owned by their capabilities and reach here as registered modules' contributions
                     // (LA3-F-35, LA3-INV-6). A shape nothing claims is a composition defect -- a missing
                     // module registration -- not a domain outcome (LA3-F-49).
-                    var moduleClaim = db.Modules.Select(module => module.TryContribute(effect)).FirstOrDefault(claim => claim is not null);
+                    // A module returns an empty list for an effect it does not own, so the claim is the
+                    // first non-empty one.
+                    var moduleClaim = db.Modules.Select(module => module.TryContribute(effect)).FirstOrDefault(claim => claim is { Count: > 0 });
                     if (moduleClaim is null)
                         throw new NotSupportedException(
                             $"No persistence module accepted the state effect '{effect.GetType().Name}'. Register the owning capability's IPersistenceModule at the composition root.");

@@ -1,4 +1,4 @@
-namespace Pelveza.Persistence.Postgres;
+namespace Pelveza.Authentication.Persistence.Postgres;
 
 /// <summary>
 /// Constant strings for CredentialSlot.State values. Stored directly in PostgreSQL
