@@ -30,3 +30,18 @@ public enum CheckpointAdmissionKind
     /// <summary>Malformed wire or Protected Host channel material. No write.</summary>
     RefusedMalformed,
 }
+
+/// <summary>The result of one admission: its kind, the admitted checkpoint as read back (when one
+/// reconstructs), and an account of what was found.</summary>
+public sealed record CheckpointAdmissionResult(
+    CheckpointAdmissionKind Kind,
+    TransitionCheckpoint? Checkpoint,
+    string Detail);
+
+/// <summary>The file name of a transaction's checkpoint: the hex of its UTF-8 identity and the
+/// checkpoint extension, the encoding Object4CheckpointProbe decodes.</summary>
+public static class CheckpointFileIdentity
+{
+    public static string Encode(string transactionId) =>
+        Convert.ToHexStringLower(System.Text.Encoding.UTF8.GetBytes(transactionId)) + Pelveza.InstallationProbes.Object4CheckpointProbe.Extension;
+}

@@ -6,7 +6,7 @@ namespace Pelveza.InstallationContinuation;
 /// <summary>One candidate for disposal: an observed artifact, the category it
 /// proposes to satisfy, the transition disposition over that category, and its
 /// path when it resolves under the scope. The part of the plan that constitutes
-/// deletion authority is restricted to entries that are Creation-disposed and
+/// deletion authority is restricted to entries the authority permitted and that
 /// carry a path; the rest are context the plan carries for the evidence it
 /// asserts and is produced alongside.</summary>
 public sealed record DisposalPlanEntry(
@@ -23,11 +23,11 @@ public sealed record DisposalPlan(
     bool TransitionInFlight = false)
 {
     /// <summary>The entries that constitute deletion authority: only
-    /// creation-disposed entries with a resolved path under the scope. Others
+    /// permitted entries with a resolved path under the scope. Others
     /// are carried for the plan's evidence but never become an
     /// AuthorizedRemoval.</summary>
     public IReadOnlyList<DisposalPlanEntry> Disposable =>
-        Entries.Where(e => e.Disposition.Kind == TransitionDispositionKind.CreationInvalidOnRewind
+        Entries.Where(e => e.Disposition.Kind == TransitionDispositionKind.Permitted
                         && e.Path is not null).ToList();
 }
 

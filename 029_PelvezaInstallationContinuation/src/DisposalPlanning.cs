@@ -47,7 +47,7 @@ public static class DisposalPlanner
                 artifact,
                 records.FirstOrDefault(),
                 contradiction,
-                stateVersionAdvanced: true,
+                evidencePreserved: true,
                 ceremonyUninstallProtected,
                 anythingJustifiedStillPreserved,
                 rollbackObligationEnded);
@@ -76,10 +76,8 @@ public static class DisposalPlanner
         // R10-025.4: disposability and value share one assessment record, not one category.
         return artifact.Class switch
         {
-            ArtifactClass.ToolRecord or ArtifactClass.GovernanceRecord or ArtifactClass.Policy
-                or ArtifactClass.Restoration => DisposalCategory.InstitutionalPreserved,
-            ArtifactClass.QuarantineRecord or ArtifactClass.QuarantinedBinary =>
-                DisposalCategory.SecurityEvidencePreserved,
+            ArtifactClass.InstitutionalContentVessel => DisposalCategory.InstitutionalPreserved,
+            ArtifactClass.LocalSecurityEvidence => DisposalCategory.SecurityEvidencePreserved,
             ArtifactClass.Replacement => DisposalCategory.TransitionStatePreserved,
             _ => DisposalCategory.PreservedByRefusal,
         };
@@ -200,8 +198,8 @@ public static class DisposalExecutor
             {
                 results.Add(new DisposalResult(entry.Path,
                     entry.Category is DisposalCategory.PreservedByRefusal
-                        ? DisposalResultKind.AmbiguousDispositionPreserved
-                        : DisposalResultKind.PreservedByRefusal,
+                        ? DisposalResultKind.PreservedBecauseUnknownOrRefused
+                        : DisposalResultKind.PreservedByRule,
                     entry.Disposition.Explanation));
                 continue;
             }

@@ -102,7 +102,7 @@ public static class MachineTrustAdmissionOperation
         // leaves a trace.
         locus.AppendAdmissionIntent(
             location, storeName, thumbprint,
-            ProvenanceCategory.ExternalTrustMaterial, RecordedDisposition.ExternallySupplied,
+            ProvenanceCategory.ExternallySupplied, RecordedDisposition.Preserve,
             lineage, actId, "mta-i-" + actId, admissionTransactionId);
         try
         {
@@ -118,7 +118,7 @@ public static class MachineTrustAdmissionOperation
                 string.Equals(candidate.MaterialIdentity, materialIdentity, StringComparison.OrdinalIgnoreCase));
             // The store is observed again rather than trusting the import, and the landed key must
             // have signed as well.
-            if (outcome != ObservationOutcome.Observed || landed is null || !landed.KeyProvedUsableBySigning)
+            if (outcome != ObservationOutcome.Committed || landed is null || !landed.KeyProvedUsableBySigning)
             {
                 return new(TrustAdmissionOutcome.FailedAfterIntent,
                     "The material did not land in the store with a usable key. The intent stands and records no admission.", materialIdentity, actId);

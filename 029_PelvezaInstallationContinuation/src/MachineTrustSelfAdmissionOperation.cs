@@ -40,8 +40,8 @@ public static class MachineTrustSelfAdmissionOperation
         ArgumentNullException.ThrowIfNull(locus);
         ArgumentNullException.ThrowIfNull(lineage);
 
-        if (observed.SelectorOutcome != ObservationOutcome.Established
-            || observed.SelectorForm != TrustSelectorForm.StoreAndThumbprintLookupArgument)
+        if (observed.SelectorOutcome != ObservationOutcome.Committed
+            || observed.SelectorForm != TrustSelectorForm.StoreLookup)
         {
             return new(SelfAdmissionOutcome.RefusedSelectorUnusable,
                 $"The selector is {observed.SelectorOutcome}/{observed.SelectorForm}, not a usable store-lookup selector. Nothing was recorded.");
@@ -96,10 +96,10 @@ public static class MachineTrustSelfAdmissionOperation
                 observed.StoreName,
                 observed.Thumbprint!,
                 ProvenanceCategory.PelvezaCreated,
-                RecordedDisposition.Default,
+                RecordedDisposition.InstallationOwned,
                 lineage,
-                identityOperationToken: admissionTxn,
-                intentRecordId: $"mtsa-i-{admissionTxn}");
+                entryIdentity: admissionTxn,
+                appendId: $"mtsa-i-{admissionTxn}");
         }
         catch (Exception ex) when (ex is ProvenanceStoreException or IOException or UnauthorizedAccessException)
         {
@@ -113,7 +113,7 @@ public static class MachineTrustSelfAdmissionOperation
         {
             // The completion is keyed by the intent's token, so it must follow a successful intent
             // append and never stand alone.
-            locus.AppendAdmissionCompletion(admissionTxn, completionRecordId: $"mtsa-c-{admissionTxn}");
+            locus.AppendAdmissionCompletion(admissionTxn, appendId: $"mtsa-c-{admissionTxn}");
         }
         catch (Exception ex) when (ex is ProvenanceStoreException or IOException or UnauthorizedAccessException)
         {

@@ -38,10 +38,10 @@ public static class MachineTrustSupersessionOperation
                 $"The machine-trust locus could not be read ({ex.GetType().Name}); nothing was recorded.");
         }
 
-        // Matching is by artifact ref derived from the material identity, and only a Current entry
+        // Matching is by artifact ref derived from the material identity, and only a Completed entry
         // qualifies, so an already-superseded admission is refused.
         var current = history.Entries.FirstOrDefault(e =>
-            e.State == DerivedEntryState.Current
+            e.State == DerivedEntryState.Completed
             && string.Equals(e.ArtifactRef, artifactRef, StringComparison.OrdinalIgnoreCase));
         if (current is null)
         {

@@ -194,7 +194,7 @@ public sealed class Object1AuthorityTransitionOperation
         // by provenance alone.
         if (string.Equals(coordinate, checkpoint.TargetValue, StringComparison.Ordinal))
         {
-            return transition is not null && transition.State == DerivedEntryState.Current
+            return transition is not null && transition.State == DerivedEntryState.Completed
                 ? new(Object1TransitionOutcomeKind.Committed,
                     "the carrier holds the admitted target and the transition's provenance is complete.")
                 : new(Object1TransitionOutcomeKind.ResumableContinuationOutstanding,
@@ -252,27 +252,27 @@ public sealed class Object1AuthorityTransitionOperation
         }
 
         var intent = ProvenanceAppend.Intent(
-            recordIdentity: intentIdentity,
-            operationToken: checkpoint.TransactionId,
+            appendId: intentIdentity,
+            entryIdentity: checkpoint.TransactionId,
             artifactRef: Object1AuthorityTransitionOperation.ArtifactRef,
             category: ProvenanceCategory.PelvezaCreated,
-            recordedDisposition: RecordedDisposition.Revalidated,
-            identityScopeToken: checkpoint.TransactionId,
+            disposition: RecordedDisposition.InstallationOwned,
+            admittedTransitionId: checkpoint.TransactionId,
             lineage: LineageAssociation.Binding(_canonicalBindingReference),
-            commitment: EntryCommitment.NonOperative);
+            commitment: EntryCommitment.InterruptedTail);
 
         // Phase 1: record the intent through the resumable attempt protocol.
         var attempt = _store.ResumeAttempt(intent);
-        // Only AtomicComplete needs a fresh append. AlreadyCommitted and RetryPublicationCommit
+        // Only NeverClaimed needs a fresh append. AlreadyCommitted and CommittedByResume
         // mean an earlier run already recorded the intent, which makes re-running after a crash
         // safe.
         switch (attempt.Kind)
         {
-            case AttemptResumptionKind.AtomicComplete:
+            case AttemptResumptionKind.NeverClaimed:
                 CommitAppend(intent);
                 break;
             case AttemptResumptionKind.AlreadyCommitted:
-            case AttemptResumptionKind.RetryPublicationCommit:
+            case AttemptResumptionKind.CommittedByResume:
                 break;
             default:
                 return new(Object1TransitionOutcomeKind.RequiresRecovery,
@@ -289,15 +289,15 @@ public sealed class Object1AuthorityTransitionOperation
 
         // Phase 3: provenance completion; authority is already committed.
         var completionAppend = ProvenanceAppend.Completion(
-            completionIdentity, checkpoint.TransactionId, EntryCommitment.NonOperative);
+            completionIdentity, checkpoint.TransactionId, EntryCommitment.InterruptedTail);
         var completion = _store.ResumeAttempt(completionAppend);
         switch (completion.Kind)
         {
-            case AttemptResumptionKind.AtomicComplete:
+            case AttemptResumptionKind.NeverClaimed:
                 CommitAppend(completionAppend);
                 break;
             case AttemptResumptionKind.AlreadyCommitted:
-            case AttemptResumptionKind.RetryPublicationCommit:
+            case AttemptResumptionKind.CommittedByResume:
                 break;
             default:
                 // A failure after the carrier write is reported as resumable, not recovery,

@@ -37,8 +37,8 @@ public static class PelvezaCreatedMaterialPolicy
         // The set is rebuilt on every call from the identities of both serving postures.
         return
         [
-            MachineTrustGenerationPolicy.IdentityFor(ServingPosture.PublicHost).SubjectDistinguishedName,
-            MachineTrustGenerationPolicy.IdentityFor(ServingPosture.InternalHost).SubjectDistinguishedName,
+            MachineTrustGenerationPolicy.IdentityFor(ServingPosture.Server).SubjectDistinguishedName,
+            MachineTrustGenerationPolicy.IdentityFor(ServingPosture.Standalone).SubjectDistinguishedName,
         ];
     }
 }

@@ -35,14 +35,14 @@ public static class PreservationInventory
             var carrier = Object6BindProbe.Read(object1CarrierPath);
             // Only a declared absence counts as not on disk; any other read outcome, including an
             // uncertain one, is reported present, so doubt leans towards preservation.
-            var onDisk = carrier.Outcome != ObservationOutcome.DeclaredAbsent;
+            var onDisk = carrier.Outcome != ObservationOutcome.Absent;
             findings.Add(Assess(
-                new ObservedArtifact(object1CarrierPath, onDisk, ArtifactClass.Object1InstallationCarrier), prov));
+                new ObservedArtifact(object1CarrierPath, onDisk, ArtifactClass.DatabaseCoordinates), prov));
             // The luminous register and its authoritative database travel as Object 1's meaning
             // (k42 item 6): a present database is preserved (Rule 4) unless provenance names a
             // destruction disposition, which assessment never silently waives.
             findings.Add(Assess(
-                new ObservedArtifact(object1CarrierPath + "#authoritative-database", Present: true, ArtifactClass.Object1LuminousRegister), prov));
+                new ObservedArtifact(object1CarrierPath + "#authoritative-database", Present: true, ArtifactClass.InstitutionalContentVessel), prov));
         }
         // The store is read only when both path and key are given; a path without a key yields no
         // evidence store finding at all.
@@ -50,20 +50,20 @@ public static class PreservationInventory
         {
             var store = Object7EvidenceStoreProbe.Read(evidenceStoreCarrierPath, evidenceStoreCarrierKey);
             findings.Add(Assess(
-                new ObservedArtifact(evidenceStoreCarrierPath, Present: store.CoordinateOutcome != ObservationOutcome.DeclaredAbsent,
-                    ArtifactClass.Object7EvidenceStoreCarrier), prov));
+                new ObservedArtifact(evidenceStoreCarrierPath, Present: store.CoordinateOutcome != ObservationOutcome.Absent,
+                    ArtifactClass.EvidenceStoreCoordinate), prov));
             // The location finding exists only when the probe resolved a coordinate, and it is
             // then always recorded as present.
             if (store.Coordinate is not null)
             {
                 findings.Add(Assess(
-                    new ObservedArtifact(store.Coordinate, Present: true, ArtifactClass.Object7EvidenceStoreLocation), prov));
+                    new ObservedArtifact(store.Coordinate, Present: true, ArtifactClass.LocalSecurityEvidence), prov));
             }
         }
         if (object8Root is not null)
         {
             // The provenance container is recorded as present without probing the path.
-            findings.Add(Assess(new ObservedArtifact(object8Root, Present: true, ArtifactClass.ProvenanceContainer), prov));
+            findings.Add(Assess(new ObservedArtifact(object8Root, Present: true, ArtifactClass.ProvenanceRecord), prov));
         }
         return findings;
     }
@@ -92,5 +92,5 @@ public static class PreservationInventory
 
     /// <summary>Whether any finding is assessed as disposable — without deleting a thing.</summary>
     public static bool AnythingDisposable(IReadOnlyList<PreservationFinding> findings) =>
-        findings.Any(f => f.Disposition.Kind == TransitionDispositionKind.MayDispose);
+        findings.Any(f => f.Disposition.Kind == TransitionDispositionKind.Permitted);
 }

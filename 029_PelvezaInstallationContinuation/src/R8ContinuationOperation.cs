@@ -158,7 +158,7 @@ public sealed class R8ContinuationOperation
         // Rebuild the lifecycle view of the commit to verify through the protocol — the proof
         // is the verified commit, not the raw occurrence.
         var checkpoint = new TransitionCheckpoint(
-            transactionId, "provisioned", "established", new[] { InstallationObjectId.Object8 });
+            transactionId, "provisioned", "established", new[] { InstallationObjectId.ProvenanceRecord });
         var commit = InstitutionalCommitObservation.Committed(
             new BindingEstablishmentOccurrence(reading.Correlation.BindingReference, transactionId));
         var (disposition, proof) = BindingEstablishmentProtocol.Verify(checkpoint, commit);
@@ -220,10 +220,10 @@ public sealed class R8ContinuationOperation
         // and does not write twice.
         switch (resumption.Kind)
         {
-            case AttemptResumptionKind.PriorFocused: // already done
-            case AttemptResumptionKind.Settled: // in-frame witness resumed and terminated
+            case AttemptResumptionKind.AlreadyCommitted: // already done
+            case AttemptResumptionKind.CommittedByResume: // in-frame witness resumed and terminated
                 return null;
-            case AttemptResumptionKind.PriorOccurrencePartial:
+            case AttemptResumptionKind.NeverClaimed:
                 break; // genuinely new durable work below
             // Any other resumption kind refuses rather than guessing, so an ambiguous prior
             // attempt is never overwritten.

@@ -17,7 +17,7 @@ public static class CeremonyRules
         : TransitionDisposition.Permitted("No external custody exists yet; generation is part of the ceremony's own restart semantics.", RuleId.M3_RC_1);
 
     /// <summary>§8.5 custody protection: ordinary uninstall against custodied material is refused.</summary>
-    public static bool UninstallProtected(CeremonyStage stage) => stage >= CeremonyStage.CustodyRelinquished && stage < CeremonyStage.CustodyEstablished;
+    public static bool UninstallProtected(CeremonyStage stage) => stage >= CeremonyStage.CustodyRelinquished && stage < CeremonyStage.InstitutionalEnrollment;
 
     /// <summary>§3.7 O-OB-6: completion is not declared while any institutional commit remains unconfirmed.</summary>
     public static TransitionDisposition MayCompleteFirstRun(CeremonyStage stage) => stage < CeremonyStage.Ratified

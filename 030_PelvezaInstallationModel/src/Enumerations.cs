@@ -35,18 +35,8 @@ public enum ArtifactClass
     CeremonyRecord,
     ProvenanceRecord,
     TransactionCheckpoint,
-}
-
-/// <summary>
-/// Result of checking an entry's binding against the authoritative lineage. NotEstablishable must
-/// never be treated as AncestorOrCurrent; inability to establish lineage confers no destructive
-/// authority.
-/// </summary>
-public enum BindingLineageMembership
-{
-    AncestorOrCurrent,
-    OutsideChain,
-    NotEstablishable,
+    /// <summary>A predecessor kept as rollback material until the rollback obligation ends (PG-S3-RC-10).</summary>
+    Replacement,
 }
 
 /// <summary>

@@ -119,7 +119,7 @@ public static class SnapshotQueries
         // not count.
         return snapshot.Observations.Any(o =>
             o.ObjectId == InstallationObjectId.TrustMaterial &&
-            o.Outcome == ObservationOutcome.Present &&
+            o.Outcome == ObservationOutcome.Committed &&
             o.ValidityEvidence.Contains("signature-produced") &&
             string.Equals(o.Observer.Principal, principal, StringComparison.OrdinalIgnoreCase));
     }

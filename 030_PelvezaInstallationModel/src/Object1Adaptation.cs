@@ -52,7 +52,7 @@ public static class Object1Adapter
     {
         // Categories are checked instead of trusting argument order, so a bypass or residue read
         // passed first is rejected rather than silently treated as the official value.
-        if (constitutional.Category != CoordinateSourceCategory.Constitutional)
+        if (constitutional.Category != CoordinateSourceCategory.ConstitutionalCarrier)
             throw new ArgumentException(
                 "The first read must be the constitutional carrier; categories are kinds, not an ordering.");
         // A null bypass is allowed and yields a null bypass observation.
@@ -96,8 +96,8 @@ public static class Object1Adapter
         var contradictions = new List<ObservationContradiction>();
         // A contradiction needs both reads accepted; a rejected or absent bypass never conflicts.
         // Values are compared ignoring case, so "Host=A" and "host=a" agree.
-        if (constitutional.CarrierOutcome == ObservationOutcome.ValidAccepted
-            && bypass is { CarrierOutcome: ObservationOutcome.ValidAccepted }
+        if (constitutional.CarrierOutcome == ObservationOutcome.Committed
+            && bypass is { CarrierOutcome: ObservationOutcome.Committed }
             && !string.Equals(constitutional.Value, bypass.Value, StringComparison.OrdinalIgnoreCase))
         {
             contradictions.Add(new ObservationContradiction(
@@ -116,7 +116,7 @@ public static class Object1Adapter
     private static IReadOnlyList<string> EvidenceFor(RawCoordinateRead read, CoordinateProbeFacts? probe)
     {
         var evidence = new List<string>();
-        if (read.CarrierOutcome == ObservationOutcome.ValidAccepted) evidence.Add("parse-valid");
+        if (read.CarrierOutcome == ObservationOutcome.Committed) evidence.Add("parse-valid");
         // Without a probe only parse validity can be recorded.
         if (probe is null) return evidence;
 
@@ -161,7 +161,7 @@ public static class Object1Queries
     public static string? CoordinateValue(Object1Adaptation adaptation)
     {
         var c = adaptation.Constitutional;
-        return c is not null && c.Outcome == ObservationOutcome.ValidAccepted ? c.Value : null;
+        return c is not null && c.Outcome == ObservationOutcome.Committed ? c.Value : null;
     }
 
     /// <summary>

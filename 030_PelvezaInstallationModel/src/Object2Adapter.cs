@@ -42,7 +42,7 @@ public static class Object2Adapter
         // Outcome is held locally because a stage that fails to parse demotes an Admitted read to
         // Malformed; the read itself is never changed.
         var outcome = read.Outcome;
-        if (outcome == ObservationOutcome.Admitted)
+        if (outcome == ObservationOutcome.Committed)
         {
             // Fail closed: the stage value must parse to a declared ceremony stage — anything
             // else (unknown token, non-numeric, valid-but-undeclared number) is Malformed.
@@ -124,7 +124,7 @@ public static class Object2Adapter
         return new Object2Adaptation(
             new Observation(
                 InstallationObjectId.CeremonyRecord,
-                ObservedPassIdentity: null,
+                InstanceKey: null,
                 outcome,
                 read.StageValue,
                 read.Reader,

@@ -42,7 +42,7 @@ public static class Object2Queries
     /// if it failed validity. Absent is deliberately not observed (ISM-N3).
     /// </summary>
     public static bool RecordObserved(Object2Adaptation adaptation) =>
-        adaptation.Record.Outcome is ObservationOutcome.Admitted or ObservationOutcome.Malformed;
+        adaptation.Record.Outcome is ObservationOutcome.Committed or ObservationOutcome.Malformed;
 
     /// <summary>True when absence was actually observed at the record locus (ISM-N3).</summary>
     public static bool EstablishesAbsence(Object2Adaptation adaptation) =>

@@ -81,7 +81,7 @@ public static class Object4Adapter
                 && string.Equals(read.DeclaredTransactionId, read.LocusTransactionId, StringComparison.Ordinal);
             // Only Admitted marked reads are demoted to Malformed. Other outcomes such as Absent
             // or AccessDenied keep their status even when the identities disagree.
-            var outcome = read.Outcome == ObservationOutcome.Admitted
+            var outcome = read.Outcome == ObservationOutcome.Committed
                 && read.Category != CheckpointSourceCategory.UnmarkedResidue
                 && !identityAgrees
                 ? ObservationOutcome.Malformed
@@ -107,7 +107,7 @@ public static class Object4Adapter
             // category admits an absent identifier by construction (ledger 4.1.105.5.6), so a
             // read there has nothing to contradict — agreement/disagreement stays in
             // evidence above for audit, but no contradiction is reported.
-            if (!identityAgrees && read.Category != CheckpointSourceCategory.UnmarkedResidue && read.Outcome == ObservationOutcome.Admitted)
+            if (!identityAgrees && read.Category != CheckpointSourceCategory.UnmarkedResidue && read.Outcome == ObservationOutcome.Committed)
             {
                 contradictions.Add(new ObservationContradiction(
                     InstallationObjectId.TransactionCheckpoint,
@@ -118,7 +118,7 @@ public static class Object4Adapter
 
             var observation = new Observation(
                 InstallationObjectId.TransactionCheckpoint,
-                ObservedPassIdentity: identity,
+                InstanceKey: identity,
                 outcome,
                 read.Content?.TargetValue,
                 observer,
@@ -132,7 +132,7 @@ public static class Object4Adapter
                 // identity-confirmed ones enter the context map.
                 case CheckpointSourceCategory.AdmittedActive:
                     admitted.Add(observation);
-                    if (outcome == ObservationOutcome.Admitted && read.Content is not null && identityAgrees)
+                    if (outcome == ObservationOutcome.Committed && read.Content is not null && identityAgrees)
                     {
                         // The map is keyed by the content's own transaction id. If two reads share
                         // an id, the later one replaces the earlier.

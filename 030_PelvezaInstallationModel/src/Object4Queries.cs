@@ -41,5 +41,5 @@ public static class Object4Queries
     /// </summary>
     public static bool ObservationIncomplete(Object4Adaptation adaptation) =>
         adaptation.Admitted.Concat(adaptation.Attempts).Concat(adaptation.UnmarkedResidue)
-            .Any(o => o.Outcome is ObservationOutcome.AccessDenied or ObservationOutcome.NotObservable);
+            .Any(o => o.Outcome is ObservationOutcome.Refused);
 }

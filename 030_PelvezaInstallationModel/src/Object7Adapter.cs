@@ -72,9 +72,9 @@ public static class Object7Adapter
         };
 
         var observation = new Observation(
-            InstallationObjectId.EvidenceStoreCoordinate, instance: null,
-            outcome: read.CoordinateOutcome, detail: read.Coordinate,
-            observer, pass, evidence, sources: []);
+            InstallationObjectId.EvidenceStoreCoordinate, InstanceKey: null,
+            Outcome: read.CoordinateOutcome, Value: read.Coordinate,
+            observer, pass, evidence, IdentityEvidence: []);
         // The lease reading is passed through unchanged, so the residue query can still answer
         // even when the state is Refused or CoordinateAbsent; no contradictions are ever produced
         // here.

@@ -74,7 +74,7 @@ public static class Object8Adapter
 
         // Only a Present container carries namespace evidence; every other outcome gets an empty
         // evidence list.
-        var containerEvidence = reading.ContainerOutcome == ObservationOutcome.Present
+        var containerEvidence = reading.ContainerOutcome == ObservationOutcome.Committed
             ? (IReadOnlyList<string>)[NamespaceEvidence]
             : [];
         var container = new Observation(
@@ -99,7 +99,7 @@ public static class Object8Adapter
         // attempt records are not part of the committed log’s derivation.
         var derived = ProvenanceHistory.Derive(reading.Children
             .Where(c => c is not null && c.Namespace == Object8Namespace.Committed
-                        && c.PhysicalOutcome == ObservationOutcome.Present && c.Record is not null)
+                        && c.PhysicalOutcome == ObservationOutcome.Committed && c.Record is not null)
             .Select(c => c.Record!).ToList());
 
         // Rule violations from the derivation come first in the list, followed by per-artifact
@@ -150,14 +150,14 @@ public static class Object8Adapter
         // non-refused outcome of an attempts record is rewritten to TORN at the namespace
         // boundary, before any caller sees §6 evidence for the wrong namespace. Refused stays
         // Refused in both namespaces; committed outcomes pass through unchanged.
-        var outcome = child.Namespace == Object8Namespace.Attempt
+        var outcome = child.Namespace == Object8Namespace.Attempts
             && child.PhysicalOutcome != ObservationOutcome.Refused
             ? ObservationOutcome.Torn
             : child.PhysicalOutcome;
         // The three evidence labels are added together or not at all; only a committed child that
         // stays Present earns them.
         var evidence = new List<string>();
-        if (child.Namespace == Object8Namespace.Committed && outcome == ObservationOutcome.Present)
+        if (child.Namespace == Object8Namespace.Committed && outcome == ObservationOutcome.Committed)
         {
             evidence.Add(NamespaceEvidence);
             evidence.Add(RepresentationEvidence);
@@ -168,13 +168,13 @@ public static class Object8Adapter
         // coordinate is anchored at the attempts layout, which has NO entry identity — so
         // the attempt namespace's identity is its §4.2.16 CONTENT-DERIVED identity. Only the
         // committed namespace's identity is the recorded artifact reference.
-        var instance = (child.Namespace == Object8Namespace.Attempt ? AttemptPrefix : CommittedPrefix)
+        var instance = (child.Namespace == Object8Namespace.Attempts ? AttemptPrefix : CommittedPrefix)
             + child.PhysicalIdentity;
         // The physical identity is kept unprefixed as the source, while the instance carries the
         // namespace prefix, for example "attempt:abc" with source "abc".
         return new Observation(
             InstallationObjectId.ProvenanceRecord, instance, outcome, child.Detail, observer, pass,
-            evidence, sources: [child.PhysicalIdentity]);
+            evidence, IdentityEvidence: [child.PhysicalIdentity]);
     }
 
     /// <summary>

@@ -171,7 +171,7 @@ public static class ProvenanceLegitimacy
             return legitimacy;
         }
 
-        if (fact.Disposition != PreservationDisposition.DestructiveAuthority)
+        if (fact.Disposition != RecordedDisposition.InstallationOwned)
         {
             return TransitionDisposition.Refused(
                 "A preserve-recorded fact confers no destructive authority; it preserves.",

@@ -8,7 +8,7 @@ namespace Pelveza.InstallationModel;
 /// provenance the end-to-end probe requires <em>independent of the registry's own
 /// restore block</em>: a registry carrying its own identity is not evidence of having
 /// serviced that identity (the trap the probe exists to catch). They are recorded here
-/// as History-root entries of category <see cref="ProvenanceCategory.GeneratedTrust"/>,
+/// as History-root entries of category <see cref="ProvenanceCategory.PelvezaCreated"/>,
 /// artifact reference form <c>servicing-identity:{purpose}:{principal}</c> — the same
 /// Section-6.16 record facts every installer provenance entry uses.
 /// </summary>
@@ -62,7 +62,7 @@ public static class ServicingIdentityProvenance
         return history.Entries
             .Where(entry =>
                 IsServicingIdentity(entry.ArtifactRef)
-                && entry.State != DerivedEntryState.WithdrawnInterrupted)
+                && entry.State != DerivedEntryState.Intended)
             .Select(entry =>
             {
                 // Example: "servicing-identity:bootstrap:svc-a" gives spec "bootstrap:svc-a",

@@ -30,9 +30,9 @@ public static class Object4CheckpointProbe
         // The active namespace is read before attempts, so its entries always come first in the
         // result.
         ReadNamespace(System.IO.Path.Combine(checkpointRoot, ActiveFolder),
-            CheckpointSourceCategory.Active, reads);
+            CheckpointSourceCategory.AdmittedActive, reads);
         ReadNamespace(System.IO.Path.Combine(checkpointRoot, AttemptsFolder),
-            CheckpointSourceCategory.Attempt, reads);
+            CheckpointSourceCategory.AttemptResidue, reads);
         return reads;
     }
 
@@ -57,7 +57,7 @@ public static class Object4CheckpointProbe
         {
             reads.Add(new RawCheckpointRead(
                 category,
-                ObservationOutcome.ProbeFailed,
+                ObservationOutcome.Refused,
                 null,
                 null,
                 null,
@@ -86,8 +86,8 @@ public static class Object4CheckpointProbe
         catch (Exception caught) when (caught is UnauthorizedAccessException or IOException)
         {
             return new RawCheckpointRead(
-                decodable ? category : CheckpointSourceCategory.Residue,
-                ObservationOutcome.ProbeFailed,
+                decodable ? category : CheckpointSourceCategory.UnmarkedResidue,
+                ObservationOutcome.Refused,
                 null,
                 decodable ? id : null,
                 null,
@@ -109,8 +109,8 @@ public static class Object4CheckpointProbe
             // Residue is still parsed so that a well-formed file under a non-conforming name is
             // told apart from garbage, without ever being matched to an id.
             return new RawCheckpointRead(
-                CheckpointSourceCategory.Residue,
-                node is null ? ObservationOutcome.Unparsable : ObservationOutcome.Read,
+                CheckpointSourceCategory.UnmarkedResidue,
+                node is null ? ObservationOutcome.Malformed : ObservationOutcome.Committed,
                 null,
                 null,
                 null,
@@ -119,7 +119,7 @@ public static class Object4CheckpointProbe
         if (node is null)
         {
             return new RawCheckpointRead(
-                category, ObservationOutcome.Unparsable, null, id, null, new[] { "unparsable" });
+                category, ObservationOutcome.Malformed, null, id, null, new[] { "unparsable" });
         }
 
         // GetValue<string> throws if a field is present but not a string; this is not caught here.
@@ -133,7 +133,7 @@ public static class Object4CheckpointProbe
             // is not mistaken for an absent one.
             return new RawCheckpointRead(
                 category,
-                ObservationOutcome.Unparsable,
+                ObservationOutcome.Malformed,
                 transactionId,
                 id,
                 null,
@@ -156,7 +156,7 @@ public static class Object4CheckpointProbe
         }
         return new RawCheckpointRead(
             category,
-            ObservationOutcome.Read,
+            ObservationOutcome.Committed,
             transactionId,
             id,
             new TransitionCheckpoint(transactionId, predecessor, target, affected),

@@ -37,7 +37,7 @@ public static class Object6BindProbe
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {
-            return new RawBindCoordinateRead(ObservationOutcome.UnobservableRefused, null, [$"read-refused:{ex.GetType().Name}"]);
+            return new RawBindCoordinateRead(ObservationOutcome.Refused, null, [$"read-refused:{ex.GetType().Name}"]);
         }
 
         JsonObject? root;
@@ -49,18 +49,18 @@ public static class Object6BindProbe
         }
         catch (JsonException)
         {
-            return new RawBindCoordinateRead(ObservationOutcome.Unobservable, null, ["unparsable-carrier"]);
+            return new RawBindCoordinateRead(ObservationOutcome.Malformed, null, ["unparsable-carrier"]);
         }
 
         if (root is null)
-            return new RawBindCoordinateRead(ObservationOutcome.Unobservable, null, ["carrier-not-an-object"]);
+            return new RawBindCoordinateRead(ObservationOutcome.Malformed, null, ["carrier-not-an-object"]);
 
         // A string Urls wins even when a Kestrel Endpoints section is also declared; only without
         // it does Endpoints make the read unobservable.
         if (root[UrlsKey] is JsonValue urls && urls.TryGetValue<string>(out var urlList)
             && !string.IsNullOrWhiteSpace(urlList))
         {
-            return new RawBindCoordinateRead(ObservationOutcome.Present, urlList, ["carrier-read"]);
+            return new RawBindCoordinateRead(ObservationOutcome.Committed, urlList, ["carrier-read"]);
         }
 
         // Checked before the non-string Urls test, so a file with both an unusable Urls and
@@ -68,7 +68,7 @@ public static class Object6BindProbe
         if (root[KestrelKey]?["Endpoints"] is not null)
         {
             return new RawBindCoordinateRead(
-                ObservationOutcome.Unobservable,
+                ObservationOutcome.Malformed,
                 null,
                 ["unsupported-carrier-form:Kestrel:Endpoints"]);
         }
@@ -76,7 +76,7 @@ public static class Object6BindProbe
         // Urls exists here but is a number, object, array, blank or whitespace string, none of
         // which can be read as a coordinate.
         if (root[UrlsKey] is not null)
-            return new RawBindCoordinateRead(ObservationOutcome.Unobservable, null, ["urls-not-a-string"]);
+            return new RawBindCoordinateRead(ObservationOutcome.Malformed, null, ["urls-not-a-string"]);
 
         return new RawBindCoordinateRead(ObservationOutcome.Absent, null, ["urls-absent"]);
     }

@@ -41,7 +41,7 @@ public static class Object7EvidenceStoreProbe
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {
             return new RawEvidenceStoreRead(
-                ObservationOutcome.UnobservableRefused, null, null, null, [$"read-refused:{ex.GetType().Name}"]);
+                ObservationOutcome.Refused, null, null, null, [$"read-refused:{ex.GetType().Name}"]);
         }
 
         JsonObject? root;
@@ -51,7 +51,7 @@ public static class Object7EvidenceStoreProbe
         }
         catch (JsonException)
         {
-            return new RawEvidenceStoreRead(ObservationOutcome.Unobservable, null, null, null, ["unparsable-carrier"]);
+            return new RawEvidenceStoreRead(ObservationOutcome.Malformed, null, null, null, ["unparsable-carrier"]);
         }
 
         // The null-conditional lets a non-object root fall through to this branch, where the
@@ -63,7 +63,7 @@ public static class Object7EvidenceStoreProbe
             // absent, so both failures share this test but keep distinct outcomes.
             return root is null
                 ? new RawEvidenceStoreRead(
-                    ObservationOutcome.Unobservable, null, null, null, ["carrier-not-an-object"])
+                    ObservationOutcome.Malformed, null, null, null, ["carrier-not-an-object"])
                 : new RawEvidenceStoreRead(ObservationOutcome.Absent, null, null, null, ["coordinate-absent"]);
         }
 
@@ -84,13 +84,13 @@ public static class Object7EvidenceStoreProbe
             if (!Directory.Exists(coordinate))
             {
                 return new RawEvidenceStoreRead(
-                    ObservationOutcome.Present, coordinate, false, null, ["locus-absent"]);
+                    ObservationOutcome.Committed, coordinate, false, null, ["locus-absent"]);
             }
 
             // The lease is observed only for an existing directory, so the lease field is null
             // whenever the directory flag is false or null.
             return new RawEvidenceStoreRead(
-                ObservationOutcome.Present,
+                ObservationOutcome.Committed,
                 coordinate,
                 true,
                 ObserveLease(Path.Combine(coordinate, LeaseFileName)),
@@ -101,7 +101,7 @@ public static class Object7EvidenceStoreProbe
             // Refusal while probing the locus leaves the directory flag null, meaning unknown,
             // rather than false.
             return new RawEvidenceStoreRead(
-                ObservationOutcome.Present, coordinate, null, null, [$"locus-refused:{ex.GetType().Name}"]);
+                ObservationOutcome.Committed, coordinate, null, null, [$"locus-refused:{ex.GetType().Name}"]);
         }
     }
 

@@ -39,7 +39,7 @@ public static class Object9ReachabilityProbe
         {
             return new RawReachabilityRead(
                 relyingComponent,
-                ObservationOutcome.UnobservableRefused,
+                ObservationOutcome.Refused,
                 null,
                 null,
                 [$"read-refused:{ex.GetType().Name}", $"scope:{scope}"]);
@@ -51,9 +51,9 @@ public static class Object9ReachabilityProbe
         {
             return new RawReachabilityRead(
                 relyingComponent,
-                ObservationOutcome.Present,
+                ObservationOutcome.Committed,
                 value,
-                ReachabilityCarrierKind.PrecedenceVariable,
+                ReachabilityCarrierKind.ProvisionedValue,
                 ["variable-read", $"scope:{scope}"]);
         }
 
@@ -68,9 +68,9 @@ public static class Object9ReachabilityProbe
                 ["variable-unset", $"scope:{scope}"])
             : new RawReachabilityRead(
                 relyingComponent,
-                ObservationOutcome.Present,
+                ObservationOutcome.Committed,
                 shippedDefault,
-                ReachabilityCarrierKind.FallbackCarrier,
+                ReachabilityCarrierKind.ShippedDefault,
                 ["variable-unset", $"scope:{scope}"]);
     }
 
@@ -97,8 +97,8 @@ public static class Object9ReachabilityProbe
                 ? new RawReachabilityRead(
                     relyingComponent, ObservationOutcome.Absent, null, null, evidence)
                 : new RawReachabilityRead(
-                    relyingComponent, ObservationOutcome.Present, shippedDefault,
-                    ReachabilityCarrierKind.FallbackCarrier, evidence);
+                    relyingComponent, ObservationOutcome.Committed, shippedDefault,
+                    ReachabilityCarrierKind.ShippedDefault, evidence);
 
         string text;
         try
@@ -113,7 +113,7 @@ public static class Object9ReachabilityProbe
             // A refused read never falls back to the default, because the declared value may exist
             // but cannot be seen.
             return new RawReachabilityRead(
-                relyingComponent, ObservationOutcome.UnobservableRefused, null, null,
+                relyingComponent, ObservationOutcome.Refused, null, null,
                 [$"read-refused:{ex.GetType().Name}"]);
         }
 
@@ -127,14 +127,14 @@ public static class Object9ReachabilityProbe
             // A carrier that does not parse as JSON: the declared value is
             // unobservable, never a presence claim.
             return new RawReachabilityRead(
-                relyingComponent, ObservationOutcome.Unobservable, null, null,
+                relyingComponent, ObservationOutcome.Malformed, null, null,
                 ["unparsable-carrier"]);
         }
 
         if (root is null)
         {
             return new RawReachabilityRead(
-                relyingComponent, ObservationOutcome.Unobservable, null, null,
+                relyingComponent, ObservationOutcome.Malformed, null, null,
                 ["carrier-not-an-object"]);
         }
 
@@ -149,14 +149,14 @@ public static class Object9ReachabilityProbe
             || string.IsNullOrWhiteSpace(declared))
         {
             return new RawReachabilityRead(
-                relyingComponent, ObservationOutcome.Unobservable, null, null,
+                relyingComponent, ObservationOutcome.Malformed, null, null,
                 ["value-not-a-non-empty-string"]);
         }
 
         // A value declared in the carrier file is classed as a precedence variable, the same form
         // as an environment variable, rather than as the fallback.
         return new RawReachabilityRead(
-            relyingComponent, ObservationOutcome.Present, declared,
-            ReachabilityCarrierKind.PrecedenceVariable, ["carrier-read"]);
+            relyingComponent, ObservationOutcome.Committed, declared,
+            ReachabilityCarrierKind.ProvisionedValue, ["carrier-read"]);
     }
 }

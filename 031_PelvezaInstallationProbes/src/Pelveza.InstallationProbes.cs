@@ -24,7 +24,7 @@ public static class CarrierProbe
 
     /// <summary>Observes <c>appsettings.json</c> at <paramref name="path"/>.</summary>
     public static RawCoordinateRead ReadConstitutional(string path)
-        => Read(path, CoordinateSourceCategory.Constitutional);
+        => Read(path, CoordinateSourceCategory.ConstitutionalCarrier);
 
     /// <summary>
     /// Observes persistent carrier residue: every
@@ -46,7 +46,7 @@ public static class CarrierProbe
 
         return Directory.EnumerateFiles(directory, pattern)
             .OrderBy(p => p, StringComparer.Ordinal)
-            .Select(p => Read(p, CoordinateSourceCategory.Residue))
+            .Select(p => Read(p, CoordinateSourceCategory.LegacyResidue))
             .ToList();
     }
 
@@ -59,7 +59,7 @@ public static class CarrierProbe
             // as Unavailable.
             if (!File.Exists(path))
             {
-                return new RawCoordinateRead(category, ObservationOutcome.Unavailable, null);
+                return new RawCoordinateRead(category, ObservationOutcome.Absent, null);
             }
 
             text = File.ReadAllText(path);
@@ -68,11 +68,11 @@ public static class CarrierProbe
         {
             // A file deleted between the Exists check and the read throws FileNotFoundException,
             // an IOException, and so lands here rather than as Unavailable.
-            return new RawCoordinateRead(category, ObservationOutcome.InsufficientAuthority, null);
+            return new RawCoordinateRead(category, ObservationOutcome.Refused, null);
         }
         catch (UnauthorizedAccessException)
         {
-            return new RawCoordinateRead(category, ObservationOutcome.InsufficientAuthority, null);
+            return new RawCoordinateRead(category, ObservationOutcome.Refused, null);
         }
 
         return CoordinateText.Parse(text, category);
@@ -96,10 +96,10 @@ public static class BypassProbe
         // A whitespace-only value counts as unset.
         if (string.IsNullOrWhiteSpace(raw))
         {
-            return new RawCoordinateRead(CoordinateSourceCategory.Bypass, ObservationOutcome.Unavailable, null);
+            return new RawCoordinateRead(CoordinateSourceCategory.BypassEnvironment, ObservationOutcome.Absent, null);
         }
 
-        return CoordinateText.ParseConnectionString(raw, CoordinateSourceCategory.Bypass);
+        return CoordinateText.ParseConnectionString(raw, CoordinateSourceCategory.BypassEnvironment);
     }
 }
 
@@ -158,7 +158,7 @@ public static class CoordinateText
 
             return new RawCoordinateRead(
                 category,
-                ObservationOutcome.Structured,
+                ObservationOutcome.Committed,
                 Canonical(builder.Host, builder.Port, builder.Database));
         }
         catch (Exception exception) when (exception is ArgumentException or FormatException)
@@ -317,20 +317,20 @@ public static class PostgresProbe
             // twice toward missing.
             var missing = expectedMigrationIds.Count(id => !applied.Contains(id));
             var unexpected = applied.Count(id => !expectedMigrationIds.Contains(id, StringComparer.Ordinal));
-            return new SchemaProbeResult(ObservationOutcome.Structured, missing, unexpected);
+            return new SchemaProbeResult(ObservationOutcome.Committed, missing, unexpected);
         }
         catch (PostgresException exception) when (exception.SqlState == "42P01")
         {
             // Undefined relation: authoritative absence of the ledger, which
             // applies no migration and mutates nothing (C-5).
-            return new SchemaProbeResult(ObservationOutcome.Unavailable, expectedMigrationIds.Count, 0);
+            return new SchemaProbeResult(ObservationOutcome.Absent, expectedMigrationIds.Count, 0);
         }
         catch (Exception exception)
             when (exception is PostgresException or NpgsqlException or FileNotFoundException)
         {
             // Zero counts here carry no meaning, because a non-Structured outcome yields no
             // relationship.
-            return new SchemaProbeResult(ObservationOutcome.InsufficientAuthority, 0, 0);
+            return new SchemaProbeResult(ObservationOutcome.Refused, 0, 0);
         }
     }
 }
@@ -349,13 +349,13 @@ public sealed record SchemaProbeResult(
     /// </summary>
     public SchemaRelationship? Relationship => Outcome switch
     {
-        not ObservationOutcome.Structured => null,
+        not ObservationOutcome.Committed => null,
         _ => (MissingExpected, UnexpectedExtra) switch
         {
             (> 0, 0) => SchemaRelationship.Behind,
-            (0, 0) => SchemaRelationship.Current,
+            (0, 0) => SchemaRelationship.Match,
             (0, > 0) => SchemaRelationship.Ahead,
-            _ => SchemaRelationship.Conflict,
+            _ => SchemaRelationship.Divergent,
         },
     };
 }

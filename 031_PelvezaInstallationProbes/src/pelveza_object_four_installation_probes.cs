@@ -140,7 +140,7 @@ public static class Object2CeremonyProbe
                 raw is not string stage)
             {
                 return new Pelveza.InstallationModel.RawCeremonyRecordRead(
-                    Pelveza.InstallationModel.ObservationOutcome.Unparsable,
+                    Pelveza.InstallationModel.ObservationOutcome.Malformed,
                     null,
                     null,
                     reader,
@@ -156,7 +156,7 @@ public static class Object2CeremonyProbe
             }
 
             return new Pelveza.InstallationModel.RawCeremonyRecordRead(
-                Pelveza.InstallationModel.ObservationOutcome.Read,
+                Pelveza.InstallationModel.ObservationOutcome.Committed,
                 stage,
                 attribution,
                 reader,
@@ -168,7 +168,7 @@ public static class Object2CeremonyProbe
             // A refused read keeps the exception type name in evidence so it is not mistaken for
             // an absent record.
             return new Pelveza.InstallationModel.RawCeremonyRecordRead(
-                Pelveza.InstallationModel.ObservationOutcome.ProbeFailed,
+                Pelveza.InstallationModel.ObservationOutcome.Refused,
                 null,
                 null,
                 reader,
@@ -177,7 +177,7 @@ public static class Object2CeremonyProbe
         catch (System.IO.IOException caught)
         {
             return new Pelveza.InstallationModel.RawCeremonyRecordRead(
-                Pelveza.InstallationModel.ObservationOutcome.ProbeFailed,
+                Pelveza.InstallationModel.ObservationOutcome.Refused,
                 null,
                 null,
                 reader,

@@ -48,7 +48,7 @@ public static class MachineTrustProbe
         {
             // Dispose also runs when the constructor succeeded but Open threw.
             store?.Dispose();
-            return (ObservationOutcome.ProbeFailed, Array.Empty<Pelveza.InstallationModel.ObservedTrustMaterial>());
+            return (ObservationOutcome.Refused, Array.Empty<Pelveza.InstallationModel.ObservedTrustMaterial>());
         }
 
         try
@@ -63,7 +63,7 @@ public static class MachineTrustProbe
             }
             // An empty store reports Absent, while a store with certificates reports Read even if
             // none of the keys can sign.
-            return (materials.Count == 0 ? ObservationOutcome.Absent : ObservationOutcome.Read, materials);
+            return (materials.Count == 0 ? ObservationOutcome.Absent : ObservationOutcome.Committed, materials);
         }
         finally
         {
@@ -139,7 +139,7 @@ public static class TrustSelectorProbe
         catch (Exception caught) when (caught is UnauthorizedAccessException or IOException)
         {
             return new ObservedTrustSelector(
-                ObservationOutcome.ProbeFailed, TrustSelectorForm.None, null, 0, observer);
+                ObservationOutcome.Refused, TrustSelectorForm.None, null, 0, observer);
         }
 
         JsonElement root;
@@ -155,7 +155,7 @@ public static class TrustSelectorProbe
             // Text that exists but is not JSON is reported as partially constituted, unlike a
             // missing file, which is None.
             return new ObservedTrustSelector(
-                ObservationOutcome.Unparsable, TrustSelectorForm.PartiallyConstituted, null, 0, observer);
+                ObservationOutcome.Malformed, TrustSelectorForm.Unrecognized, null, 0, observer);
         }
 
         // A missing section, or any non-object on the way down, counts as no selector rather than
@@ -179,8 +179,8 @@ public static class TrustSelectorProbe
         if (!string.IsNullOrWhiteSpace(path))
         {
             return new ObservedTrustSelector(
-                ObservationOutcome.Read,
-                string.IsNullOrWhiteSpace(password) ? TrustSelectorForm.PartiallyConstituted : TrustSelectorForm.FilePathWithPassword,
+                ObservationOutcome.Committed,
+                string.IsNullOrWhiteSpace(password) ? TrustSelectorForm.Unrecognized : TrustSelectorForm.FilePathWithPassword,
                 path,
                 0,
                 observer);
@@ -189,10 +189,10 @@ public static class TrustSelectorProbe
         if (string.IsNullOrWhiteSpace(subject) || string.IsNullOrWhiteSpace(store))
         {
             return new ObservedTrustSelector(
-                ObservationOutcome.Read,
+                ObservationOutcome.Committed,
                 string.IsNullOrWhiteSpace(subject) && string.IsNullOrWhiteSpace(store)
                     ? TrustSelectorForm.None
-                    : TrustSelectorForm.PartiallyConstituted,
+                    : TrustSelectorForm.Unrecognized,
                 null,
                 0,
                 observer);
@@ -203,23 +203,23 @@ public static class TrustSelectorProbe
             ? parsed
             : defaultLocation;
         var (outcome, matches) = Resolve(location, store, subject);
-        return outcome == ObservationOutcome.ProbeFailed
+        return outcome == ObservationOutcome.Refused
             ? new ObservedTrustSelector(
-                ObservationOutcome.ProbeFailed,
-                TrustSelectorForm.SubjectStoreLookup,
+                ObservationOutcome.Refused,
+                TrustSelectorForm.StoreLookup,
                 null,
                 0,
                 observer)
             : matches.Count == 0
             ? new ObservedTrustSelector(
-                ObservationOutcome.Read,
-                TrustSelectorForm.SubjectStoreLookup,
+                ObservationOutcome.Committed,
+                TrustSelectorForm.StoreLookup,
                 $"{location}/{store}/subject:{subject}",
                 0,
                 observer)
             : new ObservedTrustSelector(
-                ObservationOutcome.Read,
-                TrustSelectorForm.SubjectStoreLookup,
+                ObservationOutcome.Committed,
+                TrustSelectorForm.StoreLookup,
                 matches[0],
                 matches.Count,
                 observer);
@@ -237,7 +237,7 @@ public static class TrustSelectorProbe
             caught is CryptographicException or UnauthorizedAccessException or PlatformNotSupportedException)
         {
             store?.Dispose();
-            return (ObservationOutcome.ProbeFailed, Array.Empty<string>());
+            return (ObservationOutcome.Refused, Array.Empty<string>());
         }
 
         try
@@ -247,7 +247,7 @@ public static class TrustSelectorProbe
                 .Select(certificate => MachineTrustProbe.MaterialIdentity(location, storeName, certificate.Thumbprint))
                 .OrderBy(identity => identity, StringComparer.Ordinal)
                 .ToList();
-            return (ObservationOutcome.Read, matches);
+            return (ObservationOutcome.Committed, matches);
         }
         finally
         {

@@ -74,11 +74,11 @@ public sealed class MachineTrustAdmissionLocus
         var observation = _store.Observe();
         // An unverified container yields no foreign entries rather than an error, matching the
         // empty results of unreadable stores.
-        if (observation.ContainerOutcome != ObservationOutcome.VerifiedCommitted) return Array.Empty<string>();
+        if (observation.ContainerOutcome != ObservationOutcome.Committed) return Array.Empty<string>();
         // Children with no append or no artifact reference are skipped, as are children not
         // verified as committed.
         return observation.CommittedChildren
-            .Where(child => child.Outcome == ObservationOutcome.VerifiedCommitted && child.Append?.ArtifactRef is { } artifactRef && !MachineTrustProvenance.IsTrustMaterial(artifactRef))
+            .Where(child => child.Outcome == ObservationOutcome.Committed && child.Append?.ArtifactRef is { } artifactRef && !MachineTrustProvenance.IsTrustMaterial(artifactRef))
             .Select(child => child.Append!.ArtifactRef!)
             .ToList();
     }

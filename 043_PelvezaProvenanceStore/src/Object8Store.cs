@@ -146,37 +146,10 @@ public sealed class Object8Store
 
     private static void ProtectDirectory(
         string dir, IReadOnlyList<string> writers,
-        FileSystemRights writerRights, IReadOnlyList<string> readers)
-    {
-        var info = new DirectoryInfo(dir);
-        DirectorySecurity acl = info.GetAccessControl();
-        // Turning inheritance off without preserving it drops inherited rules, so only the rules
-        // added below apply.
-        acl.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        // Explicit rules are removed too, so running this twice does not pile up grants.
-        foreach (FileSystemAccessRule rule in
-                 acl.GetAccessRules(true, false, typeof(SecurityIdentifier)))
-            acl.RemoveAccessRuleSpecific(rule);
-        // Both flags make every rule reach files and subdirectories created later, such as newly
-        // claimed attempts.
-        const InheritanceFlags both = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-        acl.AddAccessRule(new FileSystemAccessRule(
-            new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
-            FileSystemRights.FullControl, both, PropagationFlags.None, AccessControlType.Allow));
-        acl.AddAccessRule(new FileSystemAccessRule(
-            new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
-            FileSystemRights.FullControl, both, PropagationFlags.None, AccessControlType.Allow));
-        // Each writer name is resolved through NTAccount, so an unknown account name fails only
-        // when the rules are applied.
-        foreach (string w in writers)
-            acl.AddAccessRule(new FileSystemAccessRule(new NTAccount(w),
-                writerRights, both, PropagationFlags.None, AccessControlType.Allow));
-        foreach (string r in readers)
-            acl.AddAccessRule(new FileSystemAccessRule(new NTAccount(r),
-                FileSystemRights.ReadAndExecute, both, PropagationFlags.None,
-                AccessControlType.Allow));
-        info.SetAccessControl(acl);
-    }
+        FileSystemRights writerRights, IReadOnlyList<string> readers) =>
+        ProtectedNtfsDirectory.Protect(dir,
+            writers.Select(w => new DirectoryGrant(w, writerRights))
+                .Concat(readers.Select(r => new DirectoryGrant(r, FileSystemRights.ReadAndExecute))));
 
     /// <summary>
     /// Sets a directory-level deny of child deletion on the committed
@@ -265,7 +238,7 @@ public sealed class Object8Store
             StoreRecordObservation child = ClassifyCommitted(committed);
             // A committed record that cannot be read or parsed is reported but never repaired or
             // replaced.
-            if (child.Outcome != ObservationOutcome.Present)
+            if (child.Outcome != ObservationOutcome.Committed)
                 return new AttemptResumption(AttemptResumptionKind.MalformedIdentity,
                     $"the committed record for '{append.AppendId}' is {child.Outcome}; " +
                     "resumption repairs nothing.", true, false);
@@ -387,16 +360,16 @@ public sealed class Object8Store
             foreach (string file in SafeEnumerate(CommittedDirectory))
                 committed.Add(ClassifyCommitted(file));
             foreach (string file in SafeEnumerate(AttemptsDirectory))
-                attempts.Add(new StoreRecordObservation(file, ObservationOutcome.Interrupted, null,
+                attempts.Add(new StoreRecordObservation(file, ObservationOutcome.Torn, null,
                     "recognized interrupted attempt — outside the committed namespace, no provenance effect"));
         }
         catch (UnauthorizedAccessException)
         {
-            return new StoreObservation(ObservationOutcome.Unobservable,
+            return new StoreObservation(ObservationOutcome.Refused,
                 Array.Empty<StoreRecordObservation>(), Array.Empty<StoreRecordObservation>(),
                 Array.Empty<string>());
         }
-        return new StoreObservation(ObservationOutcome.Present, committed, attempts, unrecognized);
+        return new StoreObservation(ObservationOutcome.Committed, committed, attempts, unrecognized);
     }
 
     /// <summary>
@@ -414,7 +387,7 @@ public sealed class Object8Store
         try { bytes = File.ReadAllBytes(path); }
         catch (Exception e) when (e is UnauthorizedAccessException or IOException)
         {
-            return new StoreRecordObservation(path, ObservationOutcome.Unobservable, null,
+            return new StoreRecordObservation(path, ObservationOutcome.Refused, null,
                 "the child could not be read; inability to read is not absence");
         }
         // The name without the extension is handed to the parser as the expected identity, so a
@@ -422,8 +395,8 @@ public sealed class Object8Store
         string fileName = Path.GetFileNameWithoutExtension(path);
         var (append, failure) = RecordGrammar.Parse(bytes, fileName);
         return append is not null
-            ? new StoreRecordObservation(path, ObservationOutcome.Present, append, null)
-            : new StoreRecordObservation(path, ObservationOutcome.MalformedStructure, null, failure);
+            ? new StoreRecordObservation(path, ObservationOutcome.Committed, append, null)
+            : new StoreRecordObservation(path, ObservationOutcome.Malformed, null, failure);
     }
 
     /// <summary>
@@ -433,13 +406,13 @@ public sealed class Object8Store
     public HistoryParseResult ReadCommittedHistory()
     {
         StoreObservation observation = Observe();
-        if (observation.ContainerOutcome != ObservationOutcome.Present)
+        if (observation.ContainerOutcome != ObservationOutcome.Committed)
             throw new ProvenanceStoreException(
                 $"the container is {observation.ContainerOutcome}; no history is readable.");
         // Only Present records feed the history; malformed and unreadable committed files are left
         // out silently.
         return ProvenanceHistory.Derive(observation.CommittedChildren
-            .Where(c => c.Outcome == ObservationOutcome.Present)
+            .Where(c => c.Outcome == ObservationOutcome.Committed)
             .Select(c => c.Append!)
             .ToList());
     }

@@ -16,7 +16,7 @@ public static class Object8StoreReading
     {
         StoreObservation o = store.Observe();
         if (o.ContainerOutcome == ObservationOutcome.Absent ||
-            o.ContainerOutcome == ObservationOutcome.Unobservable)
+            o.ContainerOutcome == ObservationOutcome.Refused)
             return new Object8ContainerReading(o.ContainerOutcome,
                 Array.Empty<Object8ChildReading>(), Array.Empty<string>());
         var children = new List<Object8ChildReading>();
