@@ -35,9 +35,9 @@ static int Run(string[] args)
         // recorded as the installation library's own classification of that tree.
         List<ObservedArtifact> artifacts =
         [
-            new(Path.Combine(machineState, "provenance"), present: true, ArtifactClass.AuthorityProvenance),
-            new(Path.Combine(machineState, "evidence"), present: true, ArtifactClass.AuthorityEvidence),
-            new(Path.Combine(machineState, "checkpoints"), present: true, ArtifactClass.AuthorityContinuation)
+            new(Path.Combine(machineState, "provenance"), Present: true, ArtifactClass.ProvenanceRecord),
+            new(Path.Combine(machineState, "evidence"), Present: true, ArtifactClass.LocalSecurityEvidence),
+            new(Path.Combine(machineState, "checkpoints"), Present: true, ArtifactClass.TransactionCheckpoint)
         ];
 
         // Entries beneath the scope are scope-owned content of that installation.
@@ -47,7 +47,7 @@ static int Run(string[] args)
             // across runs whatever order the file system returns.
             foreach (string child in Directory.GetFileSystemEntries(scope).Order(StringComparer.Ordinal))
             {
-                artifacts.Add(new ObservedArtifact(child, present: true, ArtifactClass.ScopeOwned));
+                artifacts.Add(new ObservedArtifact(child, Present: true, ArtifactClass.Ordinary));
             }
         }
 
@@ -57,9 +57,9 @@ static int Run(string[] args)
             artifacts,
             provenance,
             HasLiveCheckpoint(machineState),
-            startScope: false,
-            cleanSlate: false,
-            abandonPass: true);
+            rollbackObligationEnded: false,
+            ceremonyUninstallProtected: false,
+            anythingJustifiedStillPreserved: true);
 
         DisposalAuthorization authorization = DisposalPlanner.Authorize(plan);
         IReadOnlyList<DisposalResult> results = DisposalExecutor.Execute(plan, authorization);
@@ -67,7 +67,7 @@ static int Run(string[] args)
 
         // A refusal without a path is read as the authority refusing the whole plan rather than
         // one item, so it stops the uninstall with exit 2.
-        if (results.Any(r => r.Kind == DisposalResultKind.Refused && r.Path is null))
+        if (results.Any(r => r.Kind == DisposalResultKind.RefusedBeforeMutation && r.Path is null))
         {
             Console.Error.WriteLine(
                 "Disposal refused by the installation disposal authority; uninstall stops here.");
@@ -77,7 +77,7 @@ static int Run(string[] args)
         // A removal the authority authorized and this process could not carry out is recorded,
         // not hidden. It is never a reason to step outside the authority: the result stands,
         // nothing else is removed for it, and the uninstall stops (exit 2).
-        int failed = results.Count(r => r.Kind == DisposalResultKind.Failed);
+        int failed = results.Count(r => r.Kind == DisposalResultKind.FailedToRemove);
         if (failed > 0)
         {
             Console.Error.WriteLine($"{failed} authorized removal(s) failed; uninstall stops rather than continuing past them.");
@@ -163,13 +163,13 @@ internal partial class Program
             {
                 continue;
             }
-            // Every manifest entry is recorded as present with a retain disposition; whether it is
-            // removed is left to the planner.
+            // Every manifest entry is recorded as a completed entry of an installation-owned
+            // artifact; whether it is removed is left to the planner, which reads its category.
             entries.Add(new ProvenanceEntry(
                 recorded,
                 category,
-                ProvenanceEntryState.Present,
-                RecordedDisposition.Retain));
+                ProvenanceEntryState.Completed,
+                RecordedDisposition.InstallationOwned));
         }
         return entries;
     }
