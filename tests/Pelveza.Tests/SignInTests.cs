@@ -195,7 +195,7 @@ public sealed class SignInHost : IAsyncLifetime
 
     private static (HttpStatusCode, string?) Read(HttpResponseMessage response)
     {
-        var prefix = AuthenticationExchange.ContextCookie + "=";
+        var prefix = EdgeAuthentication.ContextCookie + "=";
         var cookie = response.Headers.TryGetValues("Set-Cookie", out var values)
             ? values.Where(v => v.StartsWith(prefix, StringComparison.Ordinal))
                 .Select(v => v[prefix.Length..].Split(';')[0]).FirstOrDefault()
@@ -239,7 +239,7 @@ public sealed class SignInTests(SignInHost host) : IClassFixture<SignInHost>
         var (_, relinquished) = await host.SignInAsync(person, Passphrase);
 
         var request = new HttpRequestMessage(HttpMethod.Post, AuthenticationExchange.RelinquishRoute);
-        request.Headers.Add("Cookie", $"{AuthenticationExchange.ContextCookie}={relinquished}");
+        request.Headers.Add("Cookie", $"{EdgeAuthentication.ContextCookie}={relinquished}");
         Assert.Equal(HttpStatusCode.NoContent, (await host.Client.SendAsync(request)).StatusCode);
         Assert.Equal(ReevaluationRefusal.ContextTerminated, host.Evaluate(relinquished).Refusal);
 

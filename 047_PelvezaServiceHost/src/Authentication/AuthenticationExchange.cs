@@ -14,16 +14,13 @@ namespace Pelveza.ServiceHost;
 /// The sign-in exchange outside Development: evidence in, an authentication context out. A person
 /// presents a passphrase; a custodian (a System Principal) answers the two-step system-key
 /// challenge. An established context leaves as a signed envelope (<see cref="ContextEnvelopeProtector"/>)
-/// in the <see cref="ContextCookie"/> cookie, which every later request presents and
-/// <see cref="ProtectedAccessReevaluation"/> re-checks in full. Relinquishing ends the principal's
+/// in the <see cref="EdgeAuthentication.ContextCookie"/> cookie, which every later request presents and the edge
+/// (<see cref="ProtectedAccessReevaluation"/>) re-checks in full. Relinquishing ends the principal's
 /// contexts through the credential slot's continuation cutoff — the same record that revocation and
 /// retirement are read from. Each route answers 404 where its authenticator is not registered.
 /// </summary>
 public static class AuthenticationExchange
 {
-    /// <summary>The cookie that carries the protected context envelope.</summary>
-    public const string ContextCookie = "Pelveza.Context";
-
     public const string PassphraseRoute = "/authentication/passphrase";
     public const string SystemChallengeRoute = "/authentication/system-challenge";
     public const string SystemProofRoute = "/authentication/system-challenge/proof";
@@ -116,8 +113,8 @@ public static class AuthenticationExchange
 
                 var services = http.RequestServices;
                 var now = services.GetRequiredService<IClock>().UtcNow;
-                var actor = reevaluation.Evaluate(http.Request.Cookies[ContextCookie], now).Actor;
-                http.Response.Cookies.Delete(ContextCookie, ContextCookieOptions());
+                var actor = reevaluation.Evaluate(http.Request.Cookies[EdgeAuthentication.ContextCookie], now).Actor;
+                http.Response.Cookies.Delete(EdgeAuthentication.ContextCookie, ContextCookieOptions());
                 // A context that no longer re-evaluates has nothing left to relinquish.
                 if (actor is null || services.GetRequiredService<IPrincipalDirectory>().Resolve(actor.Principal) is not { } principal)
                 {
@@ -178,7 +175,7 @@ public static class AuthenticationExchange
         var options = ContextCookieOptions();
         options.Expires = context.Validity.NotAfter;
         http.Response.Cookies.Append(
-            ContextCookie, http.RequestServices.GetRequiredService<ContextEnvelopeProtector>().Protect(envelope), options);
+            EdgeAuthentication.ContextCookie, http.RequestServices.GetRequiredService<ContextEnvelopeProtector>().Protect(envelope), options);
         return Results.Ok(new SignedIn(context.Principal.Value, context.Validity.NotAfter));
     }
 
