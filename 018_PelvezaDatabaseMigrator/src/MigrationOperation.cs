@@ -1,4 +1,5 @@
 using Pelveza.Deployment;
+using Pelveza.DatabaseBackup;
 using Npgsql;
 using Npgsql.EntityFrameworkCore.PostgreSQL;
 using Pelveza.ExecutionEvidence;
@@ -369,37 +370,9 @@ namespace Pelveza.DatabaseMigrator
         // granted table's privileges are REVOKEd for the role before the exact set is granted:
         // the deployment role is reusable, so a privilege this migration does not assert must
         // not be the privilege that stands.
+        // The matrix is the one the restore check verifies against; every table name is quoted here.
         private static readonly IReadOnlyList<(string Table, string[] Privileges)> RuntimeMatrix =
-            new (string Table, string[] Privileges)[]
-            {
-                ("\"__EFMigrationsHistory\"", new[] { "SELECT" }),
-                ("locations",               new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("resources",               new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("items",                   new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("occurrences",             new[] { "SELECT", "INSERT" }),
-                ("acquisition_orders",      new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("members",                 new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("loans",                   new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("reservations",            new[] { "SELECT", "INSERT", "DELETE" }),
-                ("holds",                   new[] { "SELECT", "INSERT", "DELETE" }),
-                ("charges",                 new[] { "SELECT", "INSERT", "DELETE" }),
-                ("principals",              new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("standing_assignments",    new[] { "SELECT", "INSERT", "DELETE" }),
-                ("institutional_configuration", new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("reconstitution_boundary", new[] { "SELECT", "INSERT", "UPDATE" }),
-                ("passphrase_verifiers",    new[] { "SELECT", "UPDATE" }),
-                ("system_verification_keys", new[] { "SELECT", "UPDATE" }),
-                ("recovery_verifiers",       Array.Empty<string>()),
-                // No runtime grant on binding-authority-owned tables: a serving application
-                // neither reads nor writes the institution out of which the founding member
-                // is made.
-                ("binding_establishment_detail", Array.Empty<string>()),
-                // The Enterprise mark: the compiled constants of a deliberately built release carry
-                // no edition datum, so the mark is the only non-forgeable basis on which the health
-                // endpoint may answer Enterprise. It is written once, by the migrator.
-                ("edition_marks", Array.Empty<string>()),
-                ("desks", new[] { "SELECT", "INSERT", "UPDATE" })
-            };
+            RuntimeAuthorityExpectation.Grants.Select(g => ("\"" + g.Key + "\"", g.Value)).ToArray();
 
         private static void GrantRuntimeRole(System.Data.Common.DbConnection connection)
         {
