@@ -37,6 +37,66 @@ internal class Program
         public string SetupIdentity;
     }
 
+    /// <summary>
+    /// <c>install</c> (the default) initializes, registers and provisions a cluster of this installation's own;
+    /// <c>repair</c> re-adopts the cluster this installation created (re-registering it if it was unregistered)
+    /// and provisions it again; <c>unregister</c> removes the service and keeps the data. The runtime folder,
+    /// port and data directory are the default topology's unless <c>--install-folder</c>, <c>--port</c> or
+    /// <c>--data-directory</c> name others. Exit 0 done, 1 usage, 2 refused (nothing changed), 3 failed.
+    /// </summary>
+    private static int Main(string[] args)
+    {
+        var adapterState = new RunState { args = args };
+        string verb = args.Length > 0 && !args[0].StartsWith("--", StringComparison.Ordinal) ? args[0] : "install";
+        adapterState.installFolder = NormalizePath(Arg("--install-folder", ref adapterState) ?? AppContext.BaseDirectory);
+        adapterState.SetupIdentity = OperatingSystem.IsWindows()
+            ? System.Security.Principal.WindowsIdentity.GetCurrent().Name : Environment.UserName;
+        var topology = PostgresTopology.Default(adapterState.installFolder);
+        if (Arg("--port", ref adapterState) is { } port) { topology = topology with { Port = int.Parse(port) }; }
+        if (Arg("--data-directory", ref adapterState) is { } data) { topology = topology with { DataDirectory = NormalizePath(data) }; }
+        adapterState.topology = topology;
+
+        if (verb == "unregister") { return UnregisterService(ref adapterState); }
+        if (verb is not ("install" or "repair"))
+        {
+            Console.Error.WriteLine("usage: install | repair | unregister  [--install-folder <dir>] [--port <n>] [--data-directory <dir>]");
+            return 1;
+        }
+
+        if (verb == "install")
+        {
+            var conflicts = TopologyConflicts.Detect(topology, ServiceExists, TopologyConflicts.PortListening);
+            foreach (var conflict in conflicts) { Console.Error.WriteLine($"CONFLICT\t{conflict.Kind}\t{conflict.Coordinate}\t{conflict.Detail}"); }
+            if (conflicts.Count > 0) { return 2; }
+        }
+        else if (ClusterMarker.Read(topology.DataDirectory) is not { } marker || !marker.Describes(topology))
+        {
+            Console.Error.WriteLine($"Refusing to repair '{topology.DataDirectory}': no marker of this installation describes "
+                + $"{topology.ServiceName} on port {topology.Port} there, and a cluster this installation did not create is never adopted.");
+            return 2;
+        }
+
+        int runtime = EnsureVcRuntime(ref adapterState);
+        if (runtime != 0) { return runtime; }
+
+        try
+        {
+            if (verb == "install") { BootstrapCluster(ref adapterState); FirstRegistration(ref adapterState); }
+            else if (ServiceExists(topology.ServiceName)) { CompleteRegistration(ref adapterState); }
+            else { WriteSetupState(ref adapterState); FirstRegistration(ref adapterState); }
+
+            ProvisionRoles(ref adapterState);
+            Console.WriteLine($"PROVISIONED\t{topology.ServiceName}\tport {topology.Port}\t{topology.DataDirectory}");
+            return 0;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+        {
+            Console.Error.WriteLine(ex.Message);
+            UnwindPartial(ref adapterState);
+            return 3;
+        }
+    }
+
     private static string Arg(string name, ref RunState adapterState) 
     {
         // Returns null when the flag is absent or is the last argument with no value after it.
