@@ -52,16 +52,16 @@ internal class Program
         adapterState.SetupIdentity = OperatingSystem.IsWindows()
             ? System.Security.Principal.WindowsIdentity.GetCurrent().Name : Environment.UserName;
         var topology = PostgresTopology.Default(adapterState.installFolder);
-        if (Arg("--port", ref adapterState) is { } port) { topology = topology with { Port = int.Parse(port) }; }
+        string port = Arg("--port", ref adapterState) ?? topology.Port.ToString();
         if (Arg("--data-directory", ref adapterState) is { } data) { topology = topology with { DataDirectory = NormalizePath(data) }; }
-        adapterState.topology = topology;
-
-        if (verb == "unregister") { return UnregisterService(ref adapterState); }
-        if (verb is not ("install" or "repair"))
+        if (verb is not ("install" or "repair" or "unregister") || !int.TryParse(port, out int portNumber))
         {
             Console.Error.WriteLine("usage: install | repair | unregister  [--install-folder <dir>] [--port <n>] [--data-directory <dir>]");
             return 1;
         }
+
+        adapterState.topology = topology = topology with { Port = portNumber };
+        if (verb == "unregister") { return UnregisterService(ref adapterState); }
 
         if (verb == "install")
         {
