@@ -1,0 +1,156 @@
+using Npgsql;
+using Pelveza.DatabaseBackup;
+using Xunit;
+
+namespace Pelveza.Tests;
+
+[Collection(ProvisionedDatabase.Collection)]
+public class BackupTests
+{
+    [Fact]
+    public void A_backup_restores_into_an_empty_database_with_the_deployments_privileges()
+    {
+        using var source = ProvisionedDatabase.Migrated("backup");
+        using var target = new ProvisionedDatabase("backup", provision: false);
+        var artifact = Path.Combine(Path.GetTempPath(), source.Name + ".dump");
+        try
+        {
+            var backup = BackupOperation.Run(source.Host, source.Port, source.Name, artifact);
+            Assert.True(backup.Passed, backup.Detail);
+            Assert.False(source.Scalar<bool>("pelveza_backup", "select pg_has_role('pelveza_backup_authority', 'MEMBER')"));
+
+            source.Execute(source.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
+            ArtifactCheck restore;
+            try { restore = RestoreOperation.Run(target.Host, target.Port, target.Name, artifact); }
+            finally { source.Execute(source.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
+            Assert.True(restore.Passed, restore.Detail);
+            Assert.Equal(1L, target.Scalar<long>("pelveza_app", "select count(*) from public.\"__EFMigrationsHistory\""));
+        }
+        finally
+        {
+            File.Delete(artifact);
+        }
+    }
+
+    [Fact]
+    public void A_restore_into_a_database_that_is_not_empty_is_refused_before_anything_is_restored()
+    {
+        using var target = new ProvisionedDatabase("backup", provision: false);
+        target.Execute(target.Name, "CREATE TABLE public.left_behind (id int)");
+
+        var refused = RestoreOperation.Run(target.Host, target.Port, target.Name, "/nonexistent/never-read.dump");
+
+        Assert.False(refused.Passed);
+        Assert.Contains("is not empty (1 tables)", refused.Detail);
+    }
+}
+
+/// <summary>
+/// A database on the test server (PELVEZA_TEST_POSTGRES), provisioned as 041 provisions <c>pelveza</c>: the
+/// same roles and the same in-database statements, for this database's name. Dropped on dispose.
+/// </summary>
+internal sealed class ProvisionedDatabase : IDisposable
+{
+    public const string Collection = "the installation's roles";
+
+    private static readonly (string Role, bool Login)[] Roles =
+    [
+        ("pelveza_app", true), ("pelveza_backup", true), ("pelveza_migrator", true), ("pelveza_recovery", true),
+        ("pelveza_schema_owner", false), ("pelveza_establishment_observer", true), ("pelveza_migration_authority", false),
+        ("pelveza_migration_activation", true), ("pelveza_binding_authority", false), ("pelveza_binding_grantor", false),
+        ("pelveza_binding_establishment", true), ("pelveza_binding_activation", true), ("pelveza_system_key_authority", false),
+        ("pelveza_system_key_grantor", false), ("pelveza_system_key_enrolment", true), ("pelveza_system_key_activation", true),
+        ("pelveza_credential_authority", false), ("pelveza_credential_grantor", false), ("pelveza_credential_enrolment", true),
+        ("pelveza_credential_activation", true), ("pelveza_credential_issuance", true), ("pelveza_backup_authority", false),
+        ("pelveza_backup_grantor", false), ("pelveza_backup_activation", true),
+    ];
+
+    private readonly NpgsqlConnectionStringBuilder _server;
+
+    public ProvisionedDatabase(string area, bool provision = true)
+    {
+        _server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PELVEZA_TEST_POSTGRES")
+            ?? throw new InvalidOperationException("PELVEZA_TEST_POSTGRES is not set; it names the PostgreSQL server the database tests use."));
+        Name = $"{area}_{Guid.NewGuid():N}";
+        foreach (var (role, login) in Roles)
+        {
+            try { Execute("postgres", $"DO $$ BEGIN IF NOT EXISTS (SELECT 1 FROM pg_roles WHERE rolname = '{role}') THEN CREATE ROLE {role} {(login ? "LOGIN" : "NOLOGIN")}; END IF; END $$;"); }
+            catch (PostgresException e) when (e.SqlState is "42710" or "23505") { } // made at the same moment by another test
+        }
+        Execute("postgres", "ALTER ROLE pelveza_recovery CREATEDB");
+        // An unprovisioned database is an empty restore target, made as the restore makes it: by pelveza_recovery.
+        Execute("postgres", $"CREATE DATABASE {Name}", provision ? null : "pelveza_recovery");
+        if (!provision) { return; }
+
+        foreach (var sql in new[]
+        {
+            "ALTER SCHEMA public OWNER TO pelveza_schema_owner",
+            "GRANT CONNECT ON DATABASE {0} TO pelveza_app, pelveza_migrator, pelveza_migration_activation",
+            "GRANT USAGE ON SCHEMA public TO pelveza_app",
+            "GRANT pelveza_schema_owner TO pelveza_migration_authority WITH ADMIN OPTION",
+            "CREATE OR REPLACE FUNCTION pelveza_activate_migration() RETURNS void LANGUAGE plpgsql SECURITY DEFINER SET search_path = pg_catalog AS 'BEGIN GRANT pelveza_schema_owner TO pelveza_migrator; END;'",
+            "CREATE OR REPLACE FUNCTION pelveza_relinquish_migration() RETURNS void LANGUAGE plpgsql SECURITY DEFINER SET search_path = pg_catalog AS 'BEGIN REVOKE pelveza_schema_owner FROM pelveza_migrator; END;'",
+            "GRANT CONNECT ON DATABASE {0} TO pelveza_establishment_observer",
+            "GRANT USAGE ON SCHEMA public TO pelveza_establishment_observer",
+            "GRANT CONNECT ON DATABASE {0} TO pelveza_backup, pelveza_backup_activation",
+            "GRANT pelveza_backup_authority TO pelveza_backup_grantor WITH ADMIN OPTION",
+            "CREATE OR REPLACE FUNCTION pelveza_activate_backup() RETURNS void LANGUAGE plpgsql SECURITY DEFINER SET search_path = pg_catalog AS 'BEGIN GRANT pelveza_backup_authority TO pelveza_backup; END;'",
+            "CREATE OR REPLACE FUNCTION pelveza_relinquish_backup() RETURNS void LANGUAGE plpgsql SECURITY DEFINER SET search_path = pg_catalog AS 'BEGIN REVOKE pelveza_backup_authority FROM pelveza_backup; END;'",
+        })
+        {
+            Execute(Name, string.Format(sql, Name));
+        }
+
+        foreach (var (function, owner, grantee) in new[]
+        {
+            ("pelveza_activate_migration", "pelveza_migration_authority", "pelveza_migration_activation"),
+            ("pelveza_relinquish_migration", "pelveza_migration_authority", "pelveza_migration_activation"),
+            ("pelveza_activate_backup", "pelveza_backup_grantor", "pelveza_backup_activation"),
+            ("pelveza_relinquish_backup", "pelveza_backup_grantor", "pelveza_backup_activation"),
+        })
+        {
+            Execute(Name, $"ALTER FUNCTION {function}() OWNER TO {owner}");
+            Execute(Name, $"REVOKE ALL ON FUNCTION {function}() FROM PUBLIC");
+            Execute(Name, $"GRANT EXECUTE ON FUNCTION {function}() TO {grantee}");
+        }
+    }
+
+    public string Name { get; }
+
+    public string Host => _server.Host!;
+
+    public int Port => _server.Port;
+
+    /// <summary>A database with the schema applied by the migrator, activated and relinquished as 041 allows.</summary>
+    public static ProvisionedDatabase Migrated(string area)
+    {
+        var database = new ProvisionedDatabase(area);
+        database.Execute(database.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
+        try { DatabaseMigrator.MigrationOperation.Apply(database.ConnectionString("pelveza_migrator"), "pelveza_schema_owner"); }
+        finally { database.Execute(database.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
+        return database;
+    }
+
+    public string ConnectionString(string role, string? database = null) =>
+        new NpgsqlConnectionStringBuilder(_server.ConnectionString) { Database = database ?? Name, Username = role, Pooling = false }.ConnectionString;
+
+    public void Execute(string database, string sql, string? role = null)
+    {
+        using var connection = new NpgsqlConnection(role is null
+            ? new NpgsqlConnectionStringBuilder(_server.ConnectionString) { Database = database, Pooling = false }.ConnectionString
+            : ConnectionString(role, database));
+        connection.Open();
+        using var command = new NpgsqlCommand(sql, connection);
+        command.ExecuteNonQuery();
+    }
+
+    public T Scalar<T>(string role, string sql)
+    {
+        using var connection = new NpgsqlConnection(ConnectionString(role));
+        connection.Open();
+        using var command = new NpgsqlCommand(sql, connection);
+        return (T)command.ExecuteScalar()!;
+    }
+
+    public void Dispose() => Execute("postgres", $"DROP DATABASE IF EXISTS {Name} WITH (FORCE)");
+}
