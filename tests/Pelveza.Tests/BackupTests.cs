@@ -125,10 +125,18 @@ internal sealed class ProvisionedDatabase : IDisposable
     public static ProvisionedDatabase Migrated(string area)
     {
         var database = new ProvisionedDatabase(area);
-        database.Execute(database.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
-        try { DatabaseMigrator.MigrationOperation.Apply(database.ConnectionString("pelveza_migrator"), "pelveza_schema_owner"); }
-        finally { database.Execute(database.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
-        return database;
+        try
+        {
+            database.Execute(database.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
+            try { DatabaseMigrator.MigrationOperation.Apply(database.ConnectionString("pelveza_migrator"), "pelveza_schema_owner"); }
+            finally { database.Execute(database.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
+            return database;
+        }
+        catch
+        {
+            database.Dispose();
+            throw;
+        }
     }
 
     public string ConnectionString(string role, string? database = null) =>
