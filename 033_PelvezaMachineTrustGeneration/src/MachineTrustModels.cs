@@ -56,7 +56,7 @@ public interface IMachineCertStore
 {
     /// <summary>Returns every candidate under the caller-named subject.</summary>
     /// <param name="subjectDistinguishedName">The subject distinguished name to enumerate candidates under.</param>
-    IEnumerable<MachineTrustCandidate> FindBySubject(string subjectDistinguishedName);
+    IReadOnlyList<MachineTrustCandidate> FindBySubject(string subjectDistinguishedName);
 
     /// <summary>
     /// Creates a fresh self-signed, non-exportable local-machine certificate for
