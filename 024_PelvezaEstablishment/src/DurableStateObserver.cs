@@ -91,7 +91,7 @@ public sealed class DurableStateObserver : IEstablishmentObservationSource
         if (transition == TransitionInFlightFinding.InFlight)
             return new EstablishmentObservation(
                 InstitutionalStoreReadiness.Present,
-                new FirstRunObservation(true, false, false, TransitionInFlightFinding: true), trust, identity,
+                new FirstRunObservation(true, false, false, TransitionInFlight: true, DurableStateContradictory: false), trust, identity,
                 "A coordinated transition is in flight.");
 
         var bindingEstablishmentObservation = _bindingEstablishment.Observe();
@@ -102,7 +102,7 @@ public sealed class DurableStateObserver : IEstablishmentObservationSource
         if (bindingEstablishmentObservation.Finding == BindingEstablishmentFinding.NoneCommitted)
             return new EstablishmentObservation(
                 InstitutionalStoreReadiness.Present,
-                new FirstRunObservation(true, false, false, false), trust, identity,
+                new FirstRunObservation(true, false, false, false, false), trust, identity,
                 bindingEstablishmentObservation.Detail);
 
         var verified = _provenance.Observe();
@@ -114,8 +114,9 @@ public sealed class DurableStateObserver : IEstablishmentObservationSource
             case AdoptionSetFinding.Derived:
                 return new EstablishmentObservation(InstitutionalStoreReadiness.Present,
                     new FirstRunObservation(
-                        true, AdoptionSetEstablished: true,
-                        AdoptionIsComplete: derivation.Set!.IsComplete, TransitionInFlightFinding: false),
+                        true, EstablishmentCommitted: true,
+                        ContinuationComplete: derivation.Set!.IsComplete, TransitionInFlight: false,
+                        DurableStateContradictory: false),
                     trust, identity, bindingEstablishmentObservation.Detail + " " + derivation.Detail);
             case AdoptionSetFinding.Divergent:
             // Divergent and Uncovered share one result: adoption is reported established but
@@ -125,8 +126,8 @@ public sealed class DurableStateObserver : IEstablishmentObservationSource
                 // a verified attestation the binding establishment does not cover is not health
                 return new EstablishmentObservation(
                     InstitutionalStoreReadiness.Present,
-                    new FirstRunObservation(true, AdoptionSetEstablished: true,
-                        AdoptionIsComplete: false, TransitionInFlightFinding: false, AdoptionIsDivergent: true),
+                    new FirstRunObservation(true, EstablishmentCommitted: true,
+                        ContinuationComplete: false, TransitionInFlight: false, DurableStateContradictory: true),
                     trust, identity, derivation.Detail);
             // Any other derivation finding, including one added later, falls to Unobservable
             // rather than to an adoption state, so an unknown result is never read as health.
@@ -139,7 +140,7 @@ public sealed class DurableStateObserver : IEstablishmentObservationSource
     /// A fresh all-false first-run value is built on each access, used wherever adoption is
     /// reported as not known.
     /// </summary>
-    private static FirstRunObservation Nothing => new(false, false, false, false);
+    private static FirstRunObservation Nothing => new(false, false, false, false, false);
 
     /// <summary>
     /// Every unreadable outcome goes through here, so it always reports Unobservable with no

@@ -209,11 +209,11 @@ public sealed class EstablishmentCoordinator
         var machineTrustAct = FirstRunCeremony.MachineTrustNextAct(
             machineTrustAdmission.State,
             ServingLivenessOf(observation.Serving));
-        // Every case except ProceedToCeremony returns, so the ceremony switch below runs only once
+        // Every case except ServingComplete returns, so the ceremony switch below runs only once
         // machine trust is settled and the host is judged serving.
         switch (machineTrustAct)
         {
-            case MachineTrustCeremonyAct.AdmitMachineTrust:
+            case MachineTrustCeremonyAct.Admit:
                 // Admission grants key use to the serving identity, so that identity must exist first.
                 if (observation.ServingIdentity is not ServingIdentityPresence.Present)
                 {
@@ -237,13 +237,13 @@ public sealed class EstablishmentCoordinator
                     "Admission is recorded and the Pelveza host is not serving; the host may be started "
                     + "so it can prove serving itself.",
                     observation);
-            case MachineTrustCeremonyAct.AwaitHostServing:
+            case MachineTrustCeremonyAct.AwaitServing:
                 return new AuthorizedAct(
                     EstablishmentAct.AwaitHostServing,
                     "Admission is recorded and the Pelveza host is starting; re-observe shortly rather "
                     + "than starting it again.",
                     observation);
-            case MachineTrustCeremonyAct.HostRefused:
+            case MachineTrustCeremonyAct.RefuseServing:
                 return new AuthorizedAct(
                     EstablishmentAct.ReportRecoveryDisposition,
                     "Admission is recorded but the Pelveza host refused to serve: "
@@ -259,33 +259,33 @@ public sealed class EstablishmentCoordinator
                     + "never performed here.",
                     observation);
             // The only way out of the switch that reaches the ceremony.
-            case MachineTrustCeremonyAct.ProceedToCeremony:
+            case MachineTrustCeremonyAct.ServingComplete:
                 break;
         }
 
         switch (FirstRunCeremony.NextAct(observation.Constitutional))
         {
-            case FirstRunAct.Observe:
+            case FirstRunAct.ObserveInstallationState:
                 return new AuthorizedAct(
                     EstablishmentAct.ObserveDurableState,
                     "The ceremony requires an observation before any act.",
                     observation);
-            case FirstRunAct.ReportImpediment:
+            case FirstRunAct.RequiresRecovery:
                 return new AuthorizedAct(
                     EstablishmentAct.ReportRecoveryDisposition,
                     "Durable state contradicts itself. Recovery is a governed act and is not performed "
                     + "as a first-run step.",
                     observation);
-            case FirstRunAct.ContinueAttempt:
+            case FirstRunAct.CompleteTransitionInFlight:
                 return new AuthorizedAct(
                     EstablishmentAct.CompleteTransitionInFlight,
                     "A coordinated transition is in flight and completes before anything else proceeds.",
                     observation);
-            case FirstRunAct.EstablishAttempt:
-                // Even an authorized attempt is re-judged, and anything but Forward becomes a
+            case FirstRunAct.EstablishBinding:
+                // Even an authorized attempt is re-judged, and anything but Permitted becomes a
                 // report carrying its explanation.
                 var disposition = FirstRunCeremony.MayEstablishBinding(observation.Constitutional);
-                if (disposition.Kind is not TransitionDispositionKind.Forward)
+                if (disposition.Kind is not TransitionDispositionKind.Permitted)
                 {
                     return new AuthorizedAct(
                         EstablishmentAct.ReportRecoveryDisposition,
@@ -303,8 +303,8 @@ public sealed class EstablishmentCoordinator
                     + "belongs to this boundary.",
                     observation);
 
-            // Recover maps to continuing adoption, not to a recovery act.
-            case FirstRunAct.Recover:
+            // ContinueR8Adoption maps to continuing adoption, not to a recovery act.
+            case FirstRunAct.ContinueR8Adoption:
                 return new AuthorizedAct(
                     EstablishmentAct.ContinueAdoption,
                     "An establishment is committed and its Object 8 continuation is outstanding.",
@@ -319,7 +319,7 @@ public sealed class EstablishmentCoordinator
     }
 
     /// <summary>
-    /// Null serving or an unknown finding becomes NotObserved, so missing liveness is never read as
+    /// Null serving or an unknown finding becomes NotServing, so missing liveness is never read as
     /// Serving.
     /// </summary>
     private static HostServingLiveness ServingLivenessOf(ServingObservation? serving) => serving?.Finding switch
@@ -327,7 +327,7 @@ public sealed class EstablishmentCoordinator
         ServingObservationFinding.Serving => HostServingLiveness.Serving,
         ServingObservationFinding.Starting => HostServingLiveness.Starting,
         ServingObservationFinding.Refused => HostServingLiveness.Refused,
-        _ => HostServingLiveness.NotObserved,
+        _ => HostServingLiveness.NotServing,
     };
 
     /// <summary>

@@ -82,7 +82,7 @@ public sealed class EstablishmentEndpoint : IEstablishmentChannel
                 // performing nothing is the only honest answer; performing the request against
                 // the new world would be acting on what the operator was never shown.
                 return new EstablishmentReply(
-                    EstablishmentRequestOutcome.StaleWorld,
+                    EstablishmentRequestOutcome.Stale,
                     "The world moved after this was displayed. Nothing was performed; the current "
                     + "disposition is below.",
                     disposition);
@@ -119,12 +119,12 @@ public sealed class EstablishmentEndpoint : IEstablishmentChannel
         detail,
         new EstablishmentDisposition(
             WorldFingerprint: string.Empty,
-            Act: "Unknown",
-            Why: "No observation was made for a request that could not be understood."));
+            ActLabel: "Unknown",
+            Detail: "No observation was made for a request that could not be understood."));
 
     private static bool IsCompatible(EstablishmentIntent intent, EstablishmentAct act) => intent switch
     {
-        EstablishmentIntent.Proceed =>
+        EstablishmentIntent.ProceedWithNoAdditionalMaterial =>
             act is EstablishmentAct.ObserveDurableState
                 or EstablishmentAct.PrepareInstitutionalStore
                 or EstablishmentAct.EnrolRecoveryKey

@@ -24,11 +24,11 @@ public sealed record EstablishmentObservation(
     public static EstablishmentObservation Nothing(string detail) =>
         new(InstitutionalStoreReadiness.NotObserved,
             new FirstRunObservation(
-                MachineTrustMaterialPresent: false,
-                ControlSurfaceSecured: false,
-                InvariantAnchorCommitted: false,
-                MachineTrustAdmitted: false,
-                OperatorRecipientCounted: false),
+                ObservationPerformed: false,
+                EstablishmentCommitted: false,
+                ContinuationComplete: false,
+                TransitionInFlight: false,
+                DurableStateContradictory: false),
             null, ServingIdentityPresence.NotObserved, detail,
             null, null);
 }

@@ -207,13 +207,13 @@ public sealed class EstablishmentPipeServer
     }
 
     /// <summary>
-    /// Every refusal reports RefusedOutOfTurn with an empty, Unknown disposition, so a client
+    /// Every refusal reports Refused with an empty, Unknown disposition, so a client
     /// cannot tell a parse failure from an out-of-order step by outcome alone, only by detail.
     /// </summary>
     private static string Refusal(string detail) =>
         JsonSerializer.Serialize(
             new EstablishmentReply(
-                EstablishmentRequestOutcome.RefusedOutOfTurn,
+                EstablishmentRequestOutcome.Refused,
                 detail,
                 new EstablishmentDisposition(string.Empty, "Unknown", "No observation was made for a request that could not be understood.")),
             EstablishmentPipe.Json);

@@ -1,18 +1,6 @@
 using Pelveza.InstallationContinuation;
 using Pelveza.InstallationModel;
 namespace Pelveza.Establishment;
-/// <summary>Whether institutional state itself could be read. An unobservable store is not an absent one.</summary>
-public enum InstitutionalStoreReadiness
-{
-    /// <summary>The store is reachable and was read.</summary>
-    Present,
-    /// <summary>
-    /// The store itself could not be observed. This is reported as the observation failing,
-    /// never as institutional state being absent — inability to observe is not agreement that
-    /// there is nothing there.
-    /// </summary>
-    Unobservable
-}
 /// <summary>The finding on institutional store readiness.</summary>
 public sealed record InstitutionalStoreObservation(InstitutionalStoreReadiness Readiness, string Detail);
 /// <summary>The finding on binding establishment's materialized evidence.</summary>

@@ -35,13 +35,13 @@ public sealed class CheckpointTransitionView : ITransitionInFlightView
             observation, Observer, Pass);
 
         // A transition in flight wins over an incomplete observation, so a partial read that still
-        // shows a half-done step reports Present rather than Inconclusive.
+        // shows a half-done step reports InFlight rather than Unobservable.
         if (Pelveza.InstallationModel.Object4Queries.AnyTransitionInFlight(adapted))
-            return TransitionInFlightFinding.Present;
+            return TransitionInFlightFinding.InFlight;
         // Only when no transition is seen does incompleteness matter; Absent is returned only for
         // a complete read with nothing in flight.
         if (Pelveza.InstallationModel.Object4Queries.ObservationIncomplete(adapted))
-            return TransitionInFlightFinding.Inconclusive;
-        return TransitionInFlightFinding.Absent;
+            return TransitionInFlightFinding.Unobservable;
+        return TransitionInFlightFinding.None;
     }
 }

@@ -40,30 +40,30 @@ public sealed class MachineTrustAdmissionView : IMachineTrustAdmissionView
                 _selectorCarrierPath, _location);
 
         // Admission is judged only for an affirmatively observed TrustSpecificIssuer selector; any
-        // other outcome or selector form yields Inconclusive with no material identity.
+        // other outcome or selector form yields DivergentOrUnobservable with no material identity.
         if (selector.Outcome != Pelveza.InstallationModel.ObservationOutcome.AffirmativelyObserved
             || selector.Form != Pelveza.InstallationModel.TrustSelectorForm.S11TrustSpecificIssuer)
         {
             return new MachineTrustAdmissionObservation(
-                Pelveza.InstallationContinuation.MachineTrustAdmissionState.Inconclusive,
+                Pelveza.InstallationContinuation.MachineTrustAdmissionState.DivergentOrUnobservable,
                 $"The trust selector is {selector.Outcome}/{selector.Form}; the " +
                 "admission state cannot be determined.",
-                MaterialIdentityDescription: null);
+                MaterialIdentity: null);
         }
 
         // More than one matching candidate means the material cannot be pinned to a single
         // certificate, so no presence or ledger check is attempted.
         if (selector.MatchedCandidateCount > 1)
             return new MachineTrustAdmissionObservation(
-                Pelveza.InstallationContinuation.MachineTrustAdmissionState.Inconclusive,
+                Pelveza.InstallationContinuation.MachineTrustAdmissionState.DivergentOrUnobservable,
                 $"The selector resolves to {selector.MatchedCandidateCount} " +
                 "representations; the admission state is ambiguous.",
-                MaterialIdentityDescription: null);
+                MaterialIdentity: null);
 
         // The certificate thumbprint is the last segment of the material identity; case varies.
         var materialIdentity = selector.SelectedMaterialIdentity;
         // A null identity leaves tokens and thumbprint null, which makes both present and admitted
-        // false and lands in NotAdmitted.
+        // false and lands in Absent.
         var tokens = materialIdentity?.Split('/');
         var thumbprint = tokens?.LastOrDefault();
         var present = thumbprint is not null && this.CertificatePresent(thumbprint);
@@ -75,28 +75,28 @@ public sealed class MachineTrustAdmissionView : IMachineTrustAdmissionView
                     a.MaterialIdentity, materialIdentity,
                     System.StringComparison.OrdinalIgnoreCase));
 
-        // Present without a record is Unrecorded, recorded without presence is divergent and
-        // reported as Inconclusive, and neither is NotAdmitted.
+        // Present without a record is PresentButUnadmitted, recorded without presence is divergent and
+        // reported as DivergentOrUnobservable, and neither is Absent.
         return present switch
         {
             true when admitted => new MachineTrustAdmissionObservation(
-                Pelveza.InstallationContinuation.MachineTrustAdmissionState.Admitted,
+                Pelveza.InstallationContinuation.MachineTrustAdmissionState.AdmissionRecorded,
                 "The selected material is present and a completed admission records it.",
                 materialIdentity),
             true when !admitted => new MachineTrustAdmissionObservation(
-                Pelveza.InstallationContinuation.MachineTrustAdmissionState.Unrecorded,
+                Pelveza.InstallationContinuation.MachineTrustAdmissionState.PresentButUnadmitted,
                 "The selected material is present in the store and no admission records it.",
                 materialIdentity),
             false when admitted => new MachineTrustAdmissionObservation(
-                Pelveza.InstallationContinuation.MachineTrustAdmissionState.Inconclusive,
+                Pelveza.InstallationContinuation.MachineTrustAdmissionState.DivergentOrUnobservable,
                 "An admission records material that is not present in the store; the "
                 + "admission state is divergent.",
                 materialIdentity),
             _ => new MachineTrustAdmissionObservation(
-                Pelveza.InstallationContinuation.MachineTrustAdmissionState.NotAdmitted,
+                Pelveza.InstallationContinuation.MachineTrustAdmissionState.Absent,
                 "No trust material is present and no admission records any. After a "
                 + "successful install this is a damaged state.",
-                MaterialIdentityDescription: null),
+                MaterialIdentity: null),
         };
     }
 
@@ -137,7 +137,7 @@ public sealed class MachineTrustAdmissionView : IMachineTrustAdmissionView
         catch (Pelveza.ProvenanceStore.ProvenanceStoreException)
         {
             // A failed ledger read returns an empty list, so a present certificate is then
-            // reported as Unrecorded rather than an error.
+            // reported as PresentButUnadmitted rather than an error.
             return System.Array.Empty<Pelveza.InstallationModel.AdmittedTrustMaterial>();
         }
         catch (System.IO.IOException)

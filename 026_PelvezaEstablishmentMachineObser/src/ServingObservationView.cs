@@ -33,11 +33,11 @@ public sealed class ServingObservationView : IServingObservationView
         var report = await _client.ReadAsync(_timeout, ct);
         if (report is null)
             return new ServingObservation(
-                ServingObservationFinding.NotObserved, null,
+                ServingObservationFinding.Unobservable, null,
                 "The Pelveza host could not be observed; it is not serving.");
 
-        // Only Refused carries a reason; Starting is NotServing, and any state not listed here is
-        // NotObserved rather than assumed serving.
+        // Only Refused carries a reason; Starting is Starting, and any state not listed here is
+        // Unobservable rather than assumed serving.
         return report.State switch
         {
             Pelveza.MachineTrustGate.HostServingState.Ready =>
@@ -46,14 +46,14 @@ public sealed class ServingObservationView : IServingObservationView
                     "The Pelveza host reports it passed its own serving gate and is serving."),
             Pelveza.MachineTrustGate.HostServingState.Starting =>
                 new ServingObservation(
-                    ServingObservationFinding.NotServing, null,
+                    ServingObservationFinding.Starting, null,
                     "The Pelveza host is starting and has not yet passed its serving gate."),
             Pelveza.MachineTrustGate.HostServingState.Refused =>
                 new ServingObservation(
                     ServingObservationFinding.Refused, Bound(report.Reason),
                     "The Pelveza host reached a serving gate it did not pass."),
             _ => new ServingObservation(
-                ServingObservationFinding.NotObserved, null,
+                ServingObservationFinding.Unobservable, null,
                 "The Pelveza host reported an unrecognized serving state."),
         };
     }

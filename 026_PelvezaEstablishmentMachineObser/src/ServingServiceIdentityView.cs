@@ -30,7 +30,7 @@ public sealed class ServingServiceIdentityView : IServingIdentityView
     public ServingIdentityPresence Observe()
     {
         // Any registration result other than Absent or Present, such as a failed query, maps to
-        // Inconclusive rather than Absent, so an unreadable service database is not reported as
+        // Unobservable rather than Absent, so an unreadable service database is not reported as
         // missing.
         return Pelveza.WindowsObservation.WindowsServiceObservation
             .ObserveRegistration(_serviceName) switch
@@ -38,8 +38,8 @@ public sealed class ServingServiceIdentityView : IServingIdentityView
             Pelveza.WindowsObservation.ServiceRegistration.Absent =>
                 ServingIdentityPresence.Absent,
             Pelveza.WindowsObservation.ServiceRegistration.Present =>
-                ServingIdentityPresence.Registered,
-            _ => ServingIdentityPresence.Inconclusive
+                ServingIdentityPresence.Present,
+            _ => ServingIdentityPresence.Unobservable
         };
     }
 }
