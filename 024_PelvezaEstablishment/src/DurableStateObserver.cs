@@ -118,11 +118,10 @@ public sealed class DurableStateObserver : IEstablishmentObservationSource
                         ContinuationComplete: derivation.Set!.IsComplete, TransitionInFlight: false,
                         DurableStateContradictory: false),
                     trust, identity, bindingEstablishmentObservation.Detail + " " + derivation.Detail);
-            case AdoptionSetFinding.Divergent:
-            // Divergent and Uncovered share one result: adoption is reported established but
+            // Entries adopted into another binding: adoption is reported established but
             // incomplete and divergent, and only the derivation detail is kept, not the binding
             // detail.
-            case AdoptionSetFinding.Uncovered:
+            case AdoptionSetFinding.AdoptedIntoAnotherBinding:
                 // a verified attestation the binding establishment does not cover is not health
                 return new EstablishmentObservation(
                     InstitutionalStoreReadiness.Present,

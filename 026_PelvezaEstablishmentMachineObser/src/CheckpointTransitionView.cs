@@ -38,7 +38,7 @@ public sealed class CheckpointTransitionView : ITransitionInFlightView
         // shows a half-done step reports InFlight rather than Unobservable.
         if (Pelveza.InstallationModel.Object4Queries.AnyTransitionInFlight(adapted))
             return TransitionInFlightFinding.InFlight;
-        // Only when no transition is seen does incompleteness matter; Absent is returned only for
+        // Only when no transition is seen does incompleteness matter; None is returned only for
         // a complete read with nothing in flight.
         if (Pelveza.InstallationModel.Object4Queries.ObservationIncomplete(adapted))
             return TransitionInFlightFinding.Unobservable;

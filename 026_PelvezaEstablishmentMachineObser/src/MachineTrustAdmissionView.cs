@@ -39,10 +39,10 @@ public sealed class MachineTrustAdmissionView : IMachineTrustAdmissionView
             Pelveza.InstallationProbes.TrustSelectorProbe.Observe(
                 _selectorCarrierPath, _location);
 
-        // Admission is judged only for an affirmatively observed TrustSpecificIssuer selector; any
+        // Admission is judged only for a committed store-lookup selector; any
         // other outcome or selector form yields DivergentOrUnobservable with no material identity.
-        if (selector.Outcome != Pelveza.InstallationModel.ObservationOutcome.AffirmativelyObserved
-            || selector.Form != Pelveza.InstallationModel.TrustSelectorForm.S11TrustSpecificIssuer)
+        if (selector.Outcome != Pelveza.InstallationModel.ObservationOutcome.Committed
+            || selector.Form != Pelveza.InstallationModel.TrustSelectorForm.StoreLookup)
         {
             return new MachineTrustAdmissionObservation(
                 Pelveza.InstallationContinuation.MachineTrustAdmissionState.DivergentOrUnobservable,
