@@ -33,6 +33,8 @@ public sealed class Object8Store
         FileSystemRights.WriteExtendedAttributes | FileSystemRights.WriteAttributes |
         FileSystemRights.Delete;
     readonly IReadOnlyList<string> _sealPrincipals;
+
+    static readonly UnixFileMode UnixWriteBits = UnixFileMode.UserWrite | UnixFileMode.GroupWrite | UnixFileMode.OtherWrite;
     /// <summary>
     /// Inaccessible entries throw during enumeration, so Observe reports Unobservable instead of
     /// silently returning a shorter listing.
@@ -313,6 +315,9 @@ public sealed class Object8Store
 
     private bool IsSealed(string path)
     {
+        // Where there are no access lists, the seal is the file's write bits, all cleared.
+        if (!OperatingSystem.IsWindows())
+            return (File.GetUnixFileMode(path) & UnixWriteBits) == 0;
         FileSecurity acl = new FileInfo(path).GetAccessControl();
         // Looks only at explicit rules, since a seal is always an explicit deny added by Seal.
         foreach (FileSystemAccessRule rule in acl.GetAccessRules(true, false, typeof(NTAccount)))
@@ -328,6 +333,13 @@ public sealed class Object8Store
     /// </summary>
     internal void Seal(string path)
     {
+        // Where there are no access lists (Unix), sealing clears the file's write bits for owner,
+        // group and others: the same write, append and attribute-write denial, by the file mode.
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(path, File.GetUnixFileMode(path) & ~UnixWriteBits);
+            return;
+        }
         var info = new FileInfo(path);
         FileSecurity acl = info.GetAccessControl();
         // Deny rules take precedence over allow rules, so these principals lose write and delete
