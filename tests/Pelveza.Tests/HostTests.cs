@@ -45,7 +45,7 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
         await host.Act("/operations/deactivate-location", new { locationId = id, expectedVersion = 1 });
 
         var listed = (await host.Get("/locations"))!.AsArray().Single(l => Id(l!["id"]) == id)!;
-        Assert.Equal("Main Library", listed["name"]!.ToString());
+        Assert.Equal(("Main Library", "Retired"), (listed["name"]!.ToString(), listed["status"]!.ToString()));
         Assert.Equal(2, (int)(await host.Get($"/locations/{id}"))!["version"]!);
         await host.Get($"/locations/{Guid.NewGuid()}", HttpStatusCode.NotFound);
         Assert.Equal(3, (await host.Get($"/locations/{id}/history"))!["occurrences"]!.AsArray().Count);
@@ -60,7 +60,7 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
         await host.Act("/operations/retire-resource", new { resourceId = id, expectedVersion = 1 });
 
         var listed = (await host.Get($"/resources?search={Uri.EscapeDataString(title)}"))!.AsArray().Single()!;
-        Assert.Equal("B. Writer", listed["author"]!.ToString());
+        Assert.Equal(("B. Writer", "Retired"), (listed["author"]!.ToString(), listed["status"]!.ToString()));
         Assert.Equal(2, (int)(await host.Get($"/resources/{id}"))!["version"]!);
         Assert.Equal(3, (await host.Get($"/resources/{id}/history"))!["occurrences"]!.AsArray().Count);
     }
