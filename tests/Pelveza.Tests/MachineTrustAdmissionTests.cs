@@ -1,7 +1,10 @@
 using System.Security.Cryptography.X509Certificates;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
+using Pelveza.InstallationContinuation;
 using Pelveza.InstallationModel;
 using Pelveza.MachineTrustGate;
+using Pelveza.MachineTrustGeneration;
 using Pelveza.ProvenanceStore;
 using Xunit;
 
@@ -12,8 +15,11 @@ public sealed class MachineTrustAdmissionTests
     [Fact]
     public void Admission_is_required_of_the_selected_material_as_the_ceremony_records_it()
     {
-        var subject = "CN=pelveza-admission-" + Guid.NewGuid().ToString("N")[..8];
+        // 029 admits Pelveza-created material: self-signed under a governed subject. The Server
+        // posture's (CN=<host name>), so a ceremony's CN=localhost in this store is not met.
+        var subject = MachineTrustGenerationPolicy.IdentityFor(ServingPosture.Server).SubjectDistinguishedName;
         var root = Path.Combine(Path.GetTempPath(), "mt-locus-" + Guid.NewGuid().ToString("N"));
+        var carrier = root + "-appsettings.Local.json";
         Directory.CreateDirectory(Path.Combine(root, "attempts"));
         Directory.CreateDirectory(Path.Combine(root, "committed"));
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -22,7 +28,9 @@ public sealed class MachineTrustAdmissionTests
         store.Add(certificate);
         try
         {
-            var configuration = MachineTrustTests.Selector(subject);
+            // The selector as 033's carrier writes it, read as the host reads appsettings.Local.json.
+            new FileSelectorCarrier(carrier).Write(subject, "My", nameof(StoreLocation.CurrentUser));
+            var configuration = new ConfigurationBuilder().AddJsonFile(carrier).Build();
             // Required in Development too.
             var environment = new MachineTrustTests.TestEnvironment { EnvironmentName = Environments.Development };
             void Require() => MachineTrustAdmission.RequireAdmitted(configuration, environment, root);
@@ -30,19 +38,20 @@ public sealed class MachineTrustAdmissionTests
             Assert.StartsWith(MachineTrustAdmission.NotAdmitted, Assert.Throws<InvalidOperationException>(Require).Message);
 
             var locus = MachineTrustAdmissionLocus.OpenForAppend(root, Array.Empty<string>());
-            locus.AppendAdmissionIntent(StoreLocation.CurrentUser, "My", certificate.Thumbprint,
-                ProvenanceCategory.PelvezaCreated, RecordedDisposition.InstallationOwned,
-                LineageAssociation.None(), "admission-1", "mtsa-i-1");
-            locus.AppendAdmissionCompletion("admission-1", "mtsa-c-1");
+            var admission = MachineTrustSelfAdmissionOperation.Admit(
+                MachineTrustSelfAdmissionOperation.Observe(StoreLocation.CurrentUser, "My", carrier),
+                locus, "unused", LineageAssociation.None());
+            Assert.Equal(SelfAdmissionOutcome.Admitted, admission.Outcome);
             Require();
 
-            locus.AppendSupersession("admission-1", "transition-1", "mts-1");
+            locus.AppendSupersession(admission.EntryIdentity!, "transition-1", "mts-1");
             Assert.Throws<InvalidOperationException>(Require);
         }
         finally
         {
             store.Remove(certificate);
             Directory.Delete(root, recursive: true);
+            File.Delete(carrier);
         }
     }
 }
