@@ -13,9 +13,8 @@ public sealed class InstallationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    // Establish and the seal are NTFS and Windows ACL work. Elsewhere the store is opened for
-    // append over the two namespaces Establish would create, and a finalized attempt is committed
-    // by the same rename Commit performs, without the seal the ACL API cannot set here.
+    // Establish is NTFS work. Elsewhere the store is opened for append over the two namespaces
+    // Establish would create.
     private Object8Store Ledger()
     {
         try { return Object8Store.Establish(_root, []); }
@@ -31,8 +30,8 @@ public sealed class InstallationTests : IDisposable
     {
         var attempt = store.BeginAppend(append);
         attempt.WriteAndFinalize();
-        if (OperatingSystem.IsWindows()) { attempt.Seal(); attempt.Commit(); }
-        else File.Move(attempt.AttemptPath, attempt.CommittedPath);
+        attempt.Seal();
+        attempt.Commit();
     }
 
     private static ProvenanceAppend Intent(string appendId, string entry) => ProvenanceAppend.Intent(
