@@ -69,8 +69,7 @@ internal sealed class ProvisionedDatabase : IDisposable
 
     public ProvisionedDatabase(string area, bool provision = true)
     {
-        _server = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PELVEZA_TEST_POSTGRES")
-            ?? throw new InvalidOperationException("PELVEZA_TEST_POSTGRES is not set; it names the PostgreSQL server the database tests use."));
+        _server = new NpgsqlConnectionStringBuilder(TestDatabase.Server);
         Name = $"{area}_{Guid.NewGuid():N}";
         foreach (var (role, login) in Roles)
         {

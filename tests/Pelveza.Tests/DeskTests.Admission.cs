@@ -25,33 +25,26 @@ namespace Pelveza.Tests;
 
 public sealed partial class DeskTests : IAsyncLifetime
 {
-    readonly string _database = "desks_" + Guid.NewGuid().ToString("N");
-    string? _server;
+    // Made only where the server is named, so the class's tests without a database still run.
+    TestDatabase? _database;
 
-    string ConnectionString => new NpgsqlConnectionStringBuilder(_server) { Database = _database }.ConnectionString;
+    string ConnectionString => _database!.ConnectionString;
 
     public async Task InitializeAsync()
     {
-        _server = Environment.GetEnvironmentVariable("PELVEZA_TEST_POSTGRES");
-        if (string.IsNullOrWhiteSpace(_server)) return;
-        await using var connection = new NpgsqlConnection(_server);
-        await connection.OpenAsync();
-        await new NpgsqlCommand($"CREATE DATABASE \"{_database}\"", connection).ExecuteNonQueryAsync();
+        if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("PELVEZA_TEST_POSTGRES")))
+            _database = await TestDatabase.CreateAsync("desks");
     }
 
     public async Task DisposeAsync()
     {
-        if (string.IsNullOrWhiteSpace(_server)) return;
-        NpgsqlConnection.ClearAllPools();
-        await using var connection = new NpgsqlConnection(_server);
-        await connection.OpenAsync();
-        await new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{_database}\" WITH (FORCE)", connection).ExecuteNonQueryAsync();
+        if (_database is not null) await _database.DisposeAsync();
     }
 
     // The desk parts as Program.3.cs registers and joins them, in Development, every request from loopback.
     async Task<WebApplication> HostAsync(bool enterprise)
     {
-        Assert.False(string.IsNullOrWhiteSpace(_server), "PELVEZA_TEST_POSTGRES is not set; the desk tests need a PostgreSQL server.");
+        Assert.False(_database is null, "PELVEZA_TEST_POSTGRES is not set; the desk tests need a PostgreSQL server.");
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = Environments.Development });
         builder.WebHost.UseTestServer();
         builder.Services.AddSingleton<IClock, SystemClock>();

@@ -61,36 +61,25 @@ public sealed class EstablishmentTests : IDisposable
     [Fact]
     public async Task With_the_store_present_an_unreadable_recovery_key_is_reported_and_proceeding_is_refused()
     {
-        var server = Environment.GetEnvironmentVariable("PELVEZA_TEST_POSTGRES");
-        Assert.False(string.IsNullOrWhiteSpace(server), "PELVEZA_TEST_POSTGRES is not set; the establishment store test needs a PostgreSQL server.");
-        var builder = new NpgsqlConnectionStringBuilder(server);
-        var database = "establishment_" + Guid.NewGuid().ToString("N");
-        await Execute(server!, "postgres", $"CREATE DATABASE \"{database}\"");
-        try
-        {
-            var options = new DbContextOptionsBuilder<PelvezaDbContext>();
-            PostgresAuthoritativeStore.ConfigureOptions(options, new NpgsqlConnectionStringBuilder(server) { Database = database }.ConnectionString);
-            await using (var db = new PelvezaDbContext(options.Options, PersistenceComposition.Modules()))
-                await db.Database.MigrateAsync();
-            var cluster = await Execute(server!, database, "select system_identifier::text from pg_control_system()");
-            DeploymentDescriptor.WriteAtomic(new DeploymentDescriptor(builder.Host!, builder.Port, database, (string)cluster!),
-                Path.Combine(_directory.FullName, "deployment.json"));
+        var builder = new NpgsqlConnectionStringBuilder(TestDatabase.Server);
+        await using var database = await TestDatabase.CreateAsync("establishment");
+        var options = new DbContextOptionsBuilder<PelvezaDbContext>();
+        PostgresAuthoritativeStore.ConfigureOptions(options, database.ConnectionString);
+        await using (var db = new PelvezaDbContext(options.Options, PersistenceComposition.Modules()))
+            await db.Database.MigrateAsync();
+        var cluster = await database.ScalarAsync("select system_identifier::text from pg_control_system()");
+        DeploymentDescriptor.WriteAtomic(new DeploymentDescriptor(builder.Host!, builder.Port, database.Name, (string)cluster!),
+            Path.Combine(_directory.FullName, "deployment.json"));
 
-            var endpoint = Endpoint(connectAs: builder.Username!);
-            var observed = await endpoint.ObserveAsync(new ObserveRequest());
-            // The store answered and its binding establishment was read; the recovery key is a CNG
-            // key, which this platform cannot read, and that is not read as absent.
-            Assert.Equal(nameof(EstablishmentAct.ReportRecoveryDisposition), observed.ActLabel);
-            Assert.StartsWith("The recovery-enrolment state could not be observed", observed.Detail);
+        var endpoint = Endpoint(connectAs: builder.Username!);
+        var observed = await endpoint.ObserveAsync(new ObserveRequest());
+        // The store answered and its binding establishment was read; the recovery key is a CNG
+        // key, which this platform cannot read, and that is not read as absent.
+        Assert.Equal(nameof(EstablishmentAct.ReportRecoveryDisposition), observed.ActLabel);
+        Assert.StartsWith("The recovery-enrolment state could not be observed", observed.Detail);
 
-            var reply = await endpoint.ProceedAsync(new ProceedRequest(observed.WorldFingerprint, EstablishmentIntent.ProceedWithNoAdditionalMaterial));
-            Assert.Equal(EstablishmentRequestOutcome.Refused, reply.Outcome);
-        }
-        finally
-        {
-            NpgsqlConnection.ClearAllPools();
-            await Execute(server!, "postgres", $"DROP DATABASE IF EXISTS \"{database}\" WITH (FORCE)");
-        }
+        var reply = await endpoint.ProceedAsync(new ProceedRequest(observed.WorldFingerprint, EstablishmentIntent.ProceedWithNoAdditionalMaterial));
+        Assert.Equal(EstablishmentRequestOutcome.Refused, reply.Outcome);
     }
 
     [Fact]
@@ -98,13 +87,5 @@ public sealed class EstablishmentTests : IDisposable
     {
         var start = Assembly.Load("Pelveza.Establishment").EntryPoint!;
         Assert.Equal(3, (int)start.Invoke(null, [new[] { "--descriptor", Path.Combine(_directory.FullName, "none.json") }])!);
-    }
-
-    private static async Task<object?> Execute(string server, string database, string sql)
-    {
-        await using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(server) { Database = database }.ConnectionString);
-        await connection.OpenAsync();
-        await using var command = new NpgsqlCommand(sql, connection);
-        return await command.ExecuteScalarAsync();
     }
 }

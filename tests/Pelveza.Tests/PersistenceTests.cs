@@ -30,19 +30,14 @@ namespace Pelveza.Tests;
 /// </summary>
 public sealed class PersistenceDatabase : IAsyncLifetime
 {
-    private readonly string _name = "persistence_" + Guid.NewGuid().ToString("N");
-    private string _server = string.Empty;
+    private TestDatabase _database = null!;
 
     public ServiceProvider Services { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
-        _server = Environment.GetEnvironmentVariable("PELVEZA_TEST_POSTGRES")
-            ?? throw new InvalidOperationException(
-                "PELVEZA_TEST_POSTGRES is not set: the persistence tests need a PostgreSQL server, e.g. "
-                + "\"Host=127.0.0.1;Port=55432;Username=postgres\" (README, Build and test).");
-        await Execute($"CREATE DATABASE \"{_name}\"");
-        var connectionString = new NpgsqlConnectionStringBuilder(_server) { Database = _name }.ConnectionString;
+        _database = await TestDatabase.CreateAsync("persistence");
+        var connectionString = _database.ConnectionString;
 
         var services = new ServiceCollection();
         services.AddDbContext<PelvezaDbContext>(o => PostgresAuthoritativeStore.ConfigureOptions(o, connectionString));
@@ -72,16 +67,7 @@ public sealed class PersistenceDatabase : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await Services.DisposeAsync();
-        NpgsqlConnection.ClearAllPools();
-        await Execute($"DROP DATABASE IF EXISTS \"{_name}\" WITH (FORCE)");
-    }
-
-    private async Task Execute(string sql)
-    {
-        await using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(_server) { Database = "postgres" }.ConnectionString);
-        await connection.OpenAsync();
-        await using var command = new NpgsqlCommand(sql, connection);
-        await command.ExecuteNonQueryAsync();
+        await _database.DisposeAsync();
     }
 }
 

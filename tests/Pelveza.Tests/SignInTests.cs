@@ -39,8 +39,7 @@ namespace Pelveza.Tests;
 /// </summary>
 public sealed class SignInHost : IAsyncLifetime
 {
-    private readonly string _name = "signin_" + Guid.NewGuid().ToString("N");
-    private string _server = string.Empty;
+    private TestDatabase _database = null!;
     private WebApplication _app = null!;
 
     public HttpClient Client { get; private set; } = null!;
@@ -51,12 +50,8 @@ public sealed class SignInHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _server = Environment.GetEnvironmentVariable("PELVEZA_TEST_POSTGRES")
-            ?? throw new InvalidOperationException(
-                "PELVEZA_TEST_POSTGRES is not set: the sign-in tests need a PostgreSQL server, e.g. "
-                + "\"Host=127.0.0.1;Port=55432;Username=postgres\" (README, Build and test).");
-        await Execute(_server, $"CREATE DATABASE \"{_name}\"");
-        var connectionString = new NpgsqlConnectionStringBuilder(_server) { Database = _name }.ConnectionString;
+        _database = await TestDatabase.CreateAsync("signin");
+        var connectionString = _database.ConnectionString;
 
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Production" });
         builder.WebHost.UseTestServer();
@@ -134,8 +129,7 @@ public sealed class SignInHost : IAsyncLifetime
     {
         await _app.DisposeAsync();
         CustodianKey.Dispose();
-        NpgsqlConnection.ClearAllPools();
-        await Execute(_server, $"DROP DATABASE IF EXISTS \"{_name}\" WITH (FORCE)");
+        await _database.DisposeAsync();
     }
 
     /// <summary>
@@ -201,14 +195,6 @@ public sealed class SignInHost : IAsyncLifetime
                 .Select(v => v[prefix.Length..].Split(';')[0]).FirstOrDefault()
             : null;
         return (response.StatusCode, cookie);
-    }
-
-    private static async Task Execute(string server, string sql)
-    {
-        await using var connection = new NpgsqlConnection(server);
-        await connection.OpenAsync();
-        await using var command = new NpgsqlCommand(sql, connection);
-        await command.ExecuteNonQueryAsync();
     }
 }
 
