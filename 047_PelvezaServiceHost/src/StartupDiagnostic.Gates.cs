@@ -37,8 +37,9 @@ public static partial class StartupDiagnostic
     }
 
     /// <summary>
-    /// Warms what every authorization reads: the protected-act catalog, the principals and their
-    /// standing assignments, so the first request does not pay for building them.
+    /// Warms what every authorization reads: the protected-act catalog, and the model and queries
+    /// that resolve a principal and its standing assignments, so the first request does not pay for
+    /// building them. Nothing is cached per principal, so one pass through each query is the warming.
     /// </summary>
     public static async Task WarmAuthoritativeStateAsync(WebApplication app)
     {
@@ -47,10 +48,9 @@ public static partial class StartupDiagnostic
         var db = scope.ServiceProvider.GetRequiredService<PelvezaDbContext>();
         var directory = scope.ServiceProvider.GetRequiredService<Pelveza.PrincipalCore.IPrincipalDirectory>();
         var standing = scope.ServiceProvider.GetRequiredService<IStandingAuthoritySource>();
-        foreach (var id in await db.Principals.AsNoTracking().Select(p => p.Id).ToListAsync())
-        {
-            _ = directory.Resolve(new Pelveza.PrincipalCore.PrincipalId(id));
-            _ = standing.For(new Pelveza.PrincipalCore.PrincipalId(id));
-        }
+        var principal = new Pelveza.PrincipalCore.PrincipalId(
+            await db.Principals.AsNoTracking().Select(p => p.Id).FirstOrDefaultAsync());
+        _ = directory.Resolve(principal);
+        _ = standing.For(principal);
     }
 }
