@@ -35,6 +35,13 @@ public static class EdgeAuthentication
     }
 
     /// <summary>
+    /// Whether the request comes from this machine's loopback. A request with no known client
+    /// address (an in-process server) is not loopback. Every gate that treats loopback apart reads it here.
+    /// </summary>
+    public static bool FromLoopback(HttpContext http) =>
+        http.Connection.RemoteIpAddress is { } address && IPAddress.IsLoopback(address);
+
+    /// <summary>
     /// Establishes the request's actor. In Development the registered tolerance establishes the
     /// configured principal for a loopback request that names nobody; elsewhere the signed-in
     /// context is re-evaluated from its cookie on every request. A route that requires an act
@@ -46,8 +53,7 @@ public static class EdgeAuthentication
         EstablishedActor? actor = null;
         if (http.RequestServices.GetService<IDevelopmentTolerance>() is { } tolerance)
         {
-            var isLoopback = http.Connection.RemoteIpAddress is { } address && IPAddress.IsLoopback(address);
-            actor = tolerance.Establish(AuthenticationAttempt.WithoutEvidence(isLoopback, clientSuppliedIdentity: false, now))?.Actor;
+            actor = tolerance.Establish(AuthenticationAttempt.WithoutEvidence(FromLoopback(http), clientSuppliedIdentity: false, now))?.Actor;
         }
         else if (http.RequestServices.GetService<ProtectedAccessReevaluation>() is { } reevaluation)
         {

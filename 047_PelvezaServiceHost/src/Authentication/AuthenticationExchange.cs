@@ -1,4 +1,3 @@
-using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -154,7 +153,7 @@ public static class AuthenticationExchange
     private static AuthenticationAttempt Attempt(HttpContext http, Guid candidate, PresentedEvidence evidence) =>
         new(
             new AttemptConditions(
-                http.Connection.RemoteIpAddress is { } address && IPAddress.IsLoopback(address),
+                EdgeAuthentication.FromLoopback(http),
                 http.RequestServices.GetRequiredService<IClock>().UtcNow),
             new IdentitySelector(new PrincipalId(candidate)),
             [evidence]);

@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace Pelveza.ServiceHost.Desks;
 
 /// <summary>
@@ -15,5 +13,5 @@ public sealed class DeskAdmissionPolicy(bool requireDeskAdmission, bool gateLoop
 
     public bool Applies(HttpContext http) =>
         RequireDeskAdmission
-        && (GateLoopback || http.Connection.RemoteIpAddress is not { } address || !IPAddress.IsLoopback(address));
+        && (GateLoopback || !EdgeAuthentication.FromLoopback(http));
 }

@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace Pelveza.ServiceHost.Licensing;
 
 /// <summary>
@@ -19,7 +17,7 @@ public static class LicensingWriteGate
         var metadata = http.GetEndpoint()?.Metadata;
         var write = !(HttpMethods.IsGet(method) || HttpMethods.IsHead(method) || HttpMethods.IsOptions(method) || HttpMethods.IsTrace(method))
             && (metadata?.GetMetadata<RequiresAct>() is not null || metadata?.GetMetadata<FirstRunConstitutionalSurface>() is not null);
-        var loopback = http.Connection.RemoteIpAddress is { } address && IPAddress.IsLoopback(address);
+        var loopback = EdgeAuthentication.FromLoopback(http);
         if (write && (fenceLoopback || !loopback))
         {
             var state = http.RequestServices.GetRequiredService<LicenseService>().State;
