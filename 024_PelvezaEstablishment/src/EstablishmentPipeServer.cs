@@ -58,7 +58,7 @@ public sealed class EstablishmentPipeServer
     /// upper-cased UTF-16 service name split into five 32-bit subauthorities.
     /// This is how <c>NT SERVICE\&lt;name&gt;</c> principals are identified.
     /// </summary>
-    private static SecurityIdentifier VirtualServiceAccountSid(string serviceName)
+    public static SecurityIdentifier VirtualServiceAccountSid(string serviceName)
     {
         // Upper-casing before hashing makes the SID independent of how the service name is cased;
         // UTF-16 matches the encoding the name is hashed in.

@@ -1,9 +1,8 @@
 using System.IO.Pipes;
 using System.Security.AccessControl;
-using System.Security.Cryptography;
 using System.Security.Principal;
-using System.Text;
 using System.Text.Json;
+using Pelveza.Establishment;
 using Pelveza.MachineTrustGate;
 
 namespace Pelveza.ServiceHost;
@@ -117,19 +116,8 @@ public sealed class ServicingControlSurface
             new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
             PipeAccessRights.FullControl, AccessControlType.Allow));
         foreach (var service in new[] { "PelvezaEstablishment", "PelvezaOperator" })
-            security.AddAccessRule(new PipeAccessRule(VirtualServiceAccountSid(service),
+            security.AddAccessRule(new PipeAccessRule(EstablishmentPipeServer.VirtualServiceAccountSid(service),
                 PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize, AccessControlType.Allow));
         return security;
-    }
-
-    /// <summary>
-    /// NT SERVICE\&lt;name&gt;: S-1-5-80 plus the SHA-1 of the upper-cased UTF-16 service name
-    /// as five 32-bit subauthorities (as 024's EstablishmentPipeServer computes it).
-    /// </summary>
-    private static SecurityIdentifier VirtualServiceAccountSid(string serviceName)
-    {
-        var hash = SHA1.HashData(Encoding.Unicode.GetBytes(serviceName.ToUpperInvariant()));
-        var parts = Enumerable.Range(0, 5).Select(i => BitConverter.ToUInt32(hash, i * 4));
-        return new SecurityIdentifier("S-1-5-80-" + string.Join('-', parts));
     }
 }
