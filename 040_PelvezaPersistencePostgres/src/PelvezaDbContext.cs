@@ -104,6 +104,12 @@ public sealed class PelvezaDbContext : DbContext
             e.Property(x => x.Version).IsConcurrencyToken();
             // At most one constitutive recovery per instance.
             e.HasIndex(x => x.IsConstitutiveRecovery).IsUnique().HasFilter("\"IsConstitutiveRecovery\"").HasDatabaseName("ux_principals_one_constitutive_recovery");
+            // The installation's two System Principals, recorded with the schema before anything else runs: the
+            // bootstrap System Principal the first-run acts are recorded under (the Development fixture's System id),
+            // and the constitutive Recovery System Principal.
+            e.HasData(
+                new PrincipalRow { Id = Guid.Parse("33333333-3333-3333-3333-333333333333"), Category = "System", DisplayName = "Bootstrap System Principal", Recognition = "Active" },
+                new PrincipalRow { Id = Guid.Parse("44444444-4444-4444-4444-444444444444"), Category = "System", DisplayName = "Recovery System Principal", Recognition = "Active", IsConstitutiveRecovery = true });
         });
 
         b.Entity<DeskRow>(e =>

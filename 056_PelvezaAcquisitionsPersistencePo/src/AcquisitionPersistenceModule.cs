@@ -18,6 +18,8 @@ public sealed class AcquisitionPersistenceModule : IPersistenceModule
                 t.HasCheckConstraint("ck_acquisition_orders_status", "\"Status\" IN ('Ordered', 'PartiallyReceived', 'Received', 'Cancelled')"));
             e.HasKey(x => x.Id);
             e.Property(x => x.Reference).IsRequired();
+            // The reference is the order's business key (a repeat answers DuplicateReference).
+            e.HasIndex(x => x.Reference).IsUnique();
             e.Property(x => x.Supplier).IsRequired();
             e.Property(x => x.Status).IsRequired();
             e.Property(x => x.Version).IsConcurrencyToken();

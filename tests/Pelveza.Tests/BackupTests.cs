@@ -24,7 +24,7 @@ public class BackupTests
             try { restore = RestoreOperation.Run(target.Host, target.Port, target.Name, artifact); }
             finally { source.Execute(source.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
             Assert.True(restore.Passed, restore.Detail);
-            Assert.Equal(1L, target.Scalar<long>("pelveza_app", "select count(*) from public.\"__EFMigrationsHistory\""));
+            Assert.Equal(3L, target.Scalar<long>("pelveza_app", "select count(*) from public.\"__EFMigrationsHistory\""));
         }
         finally
         {
@@ -100,19 +100,40 @@ internal sealed class ProvisionedDatabase : IDisposable
             Execute(Name, string.Format(sql, Name));
         }
 
-        foreach (var (function, owner, grantee) in new[]
+        // The binding, system-key and credential switches, each granting its authority to one actor, as 041 makes them.
+        foreach (var (route, authority, actor, activation) in new[]
         {
-            ("pelveza_activate_migration", "pelveza_migration_authority", "pelveza_migration_activation"),
-            ("pelveza_relinquish_migration", "pelveza_migration_authority", "pelveza_migration_activation"),
-            ("pelveza_activate_backup", "pelveza_backup_grantor", "pelveza_backup_activation"),
-            ("pelveza_relinquish_backup", "pelveza_backup_grantor", "pelveza_backup_activation"),
+            ("binding", "pelveza_binding_authority", "pelveza_binding_establishment", "pelveza_binding_activation"),
+            ("system_key_enrolment", "pelveza_system_key_authority", "pelveza_system_key_enrolment", "pelveza_system_key_activation"),
+            ("credential_establishment", "pelveza_credential_authority", "pelveza_credential_enrolment", "pelveza_credential_activation"),
+            ("credential_issuance", "pelveza_credential_authority", "pelveza_credential_issuance", "pelveza_credential_activation"),
         })
+        {
+            var grantor = authority.Replace("_authority", "_grantor");
+            Execute(Name, $"GRANT CONNECT ON DATABASE {Name} TO {actor}, {activation}");
+            Execute(Name, $"GRANT {authority} TO {grantor} WITH ADMIN OPTION");
+            foreach (var (verb, statement) in new[] { ("activate", $"GRANT {authority} TO {actor}"), ("relinquish", $"REVOKE {authority} FROM {actor}") })
+            {
+                Execute(Name, $"CREATE OR REPLACE FUNCTION pelveza_{verb}_{route}() RETURNS void LANGUAGE plpgsql SECURITY DEFINER SET search_path = pg_catalog AS 'BEGIN {statement}; END;'");
+                Switches.Add(($"pelveza_{verb}_{route}", grantor, activation));
+            }
+        }
+
+        foreach (var (function, owner, grantee) in Switches)
         {
             Execute(Name, $"ALTER FUNCTION {function}() OWNER TO {owner}");
             Execute(Name, $"REVOKE ALL ON FUNCTION {function}() FROM PUBLIC");
             Execute(Name, $"GRANT EXECUTE ON FUNCTION {function}() TO {grantee}");
         }
     }
+
+    private List<(string Function, string Owner, string Grantee)> Switches { get; } =
+    [
+        ("pelveza_activate_migration", "pelveza_migration_authority", "pelveza_migration_activation"),
+        ("pelveza_relinquish_migration", "pelveza_migration_authority", "pelveza_migration_activation"),
+        ("pelveza_activate_backup", "pelveza_backup_grantor", "pelveza_backup_activation"),
+        ("pelveza_relinquish_backup", "pelveza_backup_grantor", "pelveza_backup_activation"),
+    ];
 
     public string Name { get; }
 

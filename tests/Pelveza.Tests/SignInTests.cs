@@ -44,8 +44,9 @@ public sealed class SignInHost : IAsyncLifetime
 
     public HttpClient Client { get; private set; } = null!;
     public IServiceProvider Services => _app.Services;
-    public PrincipalId Bootstrap { get; } = PrincipalId.New();
-    public PrincipalId Custodian { get; } = PrincipalId.New();
+    // The two System Principals that the schema records.
+    public PrincipalId Bootstrap { get; } = new(Guid.Parse("33333333-3333-3333-3333-333333333333"));
+    public PrincipalId Custodian { get; } = new(Guid.Parse("44444444-4444-4444-4444-444444444444"));
     public ECDsa CustodianKey { get; } = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
     public async Task InitializeAsync()
@@ -109,13 +110,6 @@ public sealed class SignInHost : IAsyncLifetime
         using var scope = Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<PelvezaDbContext>();
         await db.Database.MigrateAsync();
-        foreach (var (id, name, recovery) in new[] { (Bootstrap, "Pelveza Bootstrap", false), (Custodian, "Pelveza Recovery", true) })
-        {
-            await db.Database.ExecuteSqlAsync($"""
-                INSERT INTO principals ("Id", "Category", "DisplayName", "Recognition", "IsConstitutiveRecovery", "Version")
-                VALUES ({id.Value}, 'System', {name}, 'Active', {recovery}, 0)
-                """);
-        }
 
         var enrolled = await new SystemKeyBootstrap(
                 scope.ServiceProvider.GetRequiredService<IPrincipalDirectory>(),

@@ -17,7 +17,7 @@ namespace Pelveza.Persistence.Postgres.Migrations
         {
 #pragma warning disable 612, 618
             modelBuilder
-                .HasAnnotation("ProductVersion", "10.0.15")
+                .HasAnnotation("ProductVersion", "10.0.4")
                 .HasAnnotation("Relational:MaxIdentifierLength", 63);
 
             NpgsqlModelBuilderExtensions.UseIdentityByDefaultColumns(modelBuilder);
@@ -54,6 +54,9 @@ namespace Pelveza.Persistence.Postgres.Migrations
                         .HasColumnType("bigint");
 
                     b.HasKey("Id");
+
+                    b.HasIndex("Reference")
+                        .IsUnique();
 
                     b.ToTable("acquisition_orders", null, t =>
                         {
@@ -618,6 +621,26 @@ namespace Pelveza.Persistence.Postgres.Migrations
                             t.HasCheckConstraint("ck_principals_recognition", "\"Recognition\" IN ('Active', 'Suspended', 'Retired')");
 
                             t.HasCheckConstraint("ck_principals_recovery_is_active_system", "NOT \"IsConstitutiveRecovery\" OR (\"Category\" = 'System' AND \"Recognition\" = 'Active')");
+                        });
+
+                    b.HasData(
+                        new
+                        {
+                            Id = new Guid("33333333-3333-3333-3333-333333333333"),
+                            Category = "System",
+                            DisplayName = "Bootstrap System Principal",
+                            IsConstitutiveRecovery = false,
+                            Recognition = "Active",
+                            Version = 0L
+                        },
+                        new
+                        {
+                            Id = new Guid("44444444-4444-4444-4444-444444444444"),
+                            Category = "System",
+                            DisplayName = "Recovery System Principal",
+                            IsConstitutiveRecovery = true,
+                            Recognition = "Active",
+                            Version = 0L
                         });
                 });
 
