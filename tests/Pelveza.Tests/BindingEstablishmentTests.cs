@@ -8,7 +8,6 @@ using Pelveza.Authorization;
 using Pelveza.Composition;
 using Pelveza.Deployment;
 using Pelveza.Establishment;
-using Pelveza.InstallationModel;
 using Pelveza.InstitutionalConfiguration;
 using Pelveza.InstitutionalConfiguration.Persistence.Postgres;
 using Pelveza.OperationalHistory;
