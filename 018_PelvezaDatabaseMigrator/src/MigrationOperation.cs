@@ -252,7 +252,7 @@ namespace Pelveza.DatabaseMigrator
             if (Convert.ToInt32(command.ExecuteScalar()) == 0)
                 throw new InvalidOperationException(
                     "The role 'pelveza_system_key_authority' does not exist in this cluster. The migration is " +
-                    "refused before anything is applied: it must grant that role the one measured write the RSP " +
+                    "refused before anything is applied: it must grant that role the reads and writes the RSP " +
                     "recovery-key enrolment depends on, and an installation whose recovery bootstrap has no home " +
                     "for the public verification key is the state that grant exists to make unreachable. " +
                     "Provision the role, then migrate.");
@@ -271,6 +271,10 @@ namespace Pelveza.DatabaseMigrator
             Exec("GRANT USAGE ON SCHEMA public TO pelveza_system_key_authority");
             Exec("REVOKE ALL ON TABLE public.system_verification_keys FROM pelveza_system_key_authority");
             Exec("GRANT INSERT, SELECT ON TABLE public.system_verification_keys TO pelveza_system_key_authority");
+            Exec("REVOKE ALL ON TABLE public.principals FROM pelveza_system_key_authority");
+            Exec("GRANT SELECT ON TABLE public.principals TO pelveza_system_key_authority");
+            Exec("REVOKE ALL ON TABLE public.occurrences FROM pelveza_system_key_authority");
+            Exec("GRANT INSERT ON TABLE public.occurrences TO pelveza_system_key_authority");
         }
 
         private static void RequireCredentialAuthorityRole(System.Data.Common.DbConnection connection)
