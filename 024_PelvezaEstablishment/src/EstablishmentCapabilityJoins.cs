@@ -1,7 +1,14 @@
 using System.ServiceProcess;
+using Microsoft.EntityFrameworkCore;
+using Npgsql;
+using Pelveza.Composition;
+using Pelveza.Deployment;
 using Pelveza.InstallationContinuation;
 using Pelveza.InstallationModel;
 using Pelveza.MachineTrustGeneration;
+using Pelveza.Orchestration;
+using Pelveza.Persistence.Postgres;
+using Pelveza.PrincipalCore;
 using Pelveza.ProvenanceStore;
 using Pelveza.RecoveryKeyGeneration;
 
@@ -19,10 +26,11 @@ public static class EstablishmentCapabilityJoins
     public const string EstablishmentPrincipal = @"NT SERVICE\PelvezaEstablishment";
 
     /// <param name="selectorCarrierPath">The carrier whose <c>MachineTrust:Certificate</c> section names the material.</param>
+    /// <param name="descriptorPath">The deployment descriptor the recovery key is recorded in; null reads 020's fixed locus.</param>
     /// <param name="binding">Where the continuation reads the committed establishment it continues.</param>
-    public static EstablishmentCapabilities For(string selectorCarrierPath, BindingEstablishmentDetailView binding) => new()
+    public static EstablishmentCapabilities For(string selectorCarrierPath, string? descriptorPath, BindingEstablishmentDetailView binding) => new()
     {
-        RecoveryEnrolment = new RecoveryKeyConvergence(),
+        RecoveryEnrolment = new RecoveryKeyConvergence(descriptorPath),
         MachineTrustMaterial = new MachineTrustMaterialConvergence(selectorCarrierPath),
         MachineTrustAdmission = new MachineTrustSelfAdmission(selectorCarrierPath),
         ServingStart = new HostServiceStart(),
@@ -30,15 +38,94 @@ public static class EstablishmentCapabilityJoins
     };
 }
 
-/// <summary>045: creates or converges the non-exportable recovery key and its custody.</summary>
+/// <summary>
+/// 045: creates or converges the non-exportable recovery key and its custody; then 038 records the
+/// key's public half for the Recovery System Principal under the bootstrap System Principal, over
+/// the deployment connected as <c>pelveza_system_key_enrolment</c> while 041's switch gives it the
+/// system-key authority, relinquished again whatever happened.
+/// </summary>
 public sealed class RecoveryKeyConvergence : IRecoveryEnrolmentCapability
 {
-    public Task<CapabilityResult> EnrolAsync(CancellationToken ct = default)
+    public const string EnrolmentRole = "pelveza_system_key_enrolment";
+    public const string ActivationRole = "pelveza_system_key_activation";
+
+    private readonly string? _descriptorPath;
+
+    /// <param name="descriptorPath">The deployment descriptor; null reads 020's fixed locus.</param>
+    public RecoveryKeyConvergence(string? descriptorPath = null) => _descriptorPath = descriptorPath;
+
+    public async Task<CapabilityResult> EnrolAsync(CancellationToken ct = default)
     {
         var result = new RecoveryKeyGenerationOperation(new WindowsRecoveryKeyStore()).Converge();
-        return Task.FromResult(result.ExitCode == 0
-            ? CapabilityResult.Ran(result.Detail)
-            : CapabilityResult.Failed($"{result.Outcome}: {result.Detail}"));
+        return result.ExitCode == 0
+            ? await RecordAsync(WindowsRecoveryKey.ExportPublicSubjectPublicKeyInfo(), ct)
+            : CapabilityResult.Failed($"{result.Outcome}: {result.Detail}");
+    }
+
+    /// <summary>Records <paramref name="subjectPublicKeyInfo"/> as the Recovery System Principal's verification key.</summary>
+    public async Task<CapabilityResult> RecordAsync(byte[] subjectPublicKeyInfo, CancellationToken ct = default)
+    {
+        var resolution = DeploymentResolver.ResolveVerified(EnrolmentRole, _descriptorPath);
+        if (resolution.Deployment is null) return CapabilityResult.Failed(resolution.Refusal!);
+        var connectionString = ClusterIdentity.ConnectionStringFor(resolution.Deployment.Descriptor, EnrolmentRole);
+
+        try
+        {
+            Switch(connectionString, "SELECT pelveza_activate_system_key_enrolment()");
+        }
+        catch (Exception e) when (e is NpgsqlException or InvalidOperationException)
+        {
+            return CapabilityResult.Failed($"The system-key authority could not be activated, so nothing was recorded: {e.Message}");
+        }
+
+        try
+        {
+            var options = new DbContextOptionsBuilder<PelvezaDbContext>();
+            PostgresAuthoritativeStore.ConfigureOptions(options, connectionString);
+            await using var db = new PelvezaDbContext(options.Options, PersistenceComposition.Modules());
+            var system = PrincipalCategory.System.ToString();
+            var active = PrincipalRecognition.Active.ToString();
+            // The bootstrap System Principal as 047's first run finds it; the recovery one is the constitutive one.
+            var actor = await db.Principals.AsNoTracking()
+                .Where(p => p.Category == system && p.Recognition == active && !p.IsConstitutiveRecovery)
+                .OrderBy(p => p.Id).Select(p => (Guid?)p.Id).FirstOrDefaultAsync(ct);
+            var recovery = await db.Principals.AsNoTracking()
+                .Where(p => p.IsConstitutiveRecovery).Select(p => (Guid?)p.Id).FirstOrDefaultAsync(ct);
+            if (actor is null || recovery is null)
+                return CapabilityResult.Failed("The store records no bootstrap System Principal or no Recovery System Principal.");
+
+            var outcome = await new SystemKeyBootstrap(
+                    new PostgresPrincipalDirectory(db), new PostgresSystemKeyStore(db),
+                    new PostgresAuthoritativeStore(db, new Contexts(options.Options)))
+                .EstablishAsync(new PrincipalId(actor.Value), new PrincipalId(recovery.Value), subjectPublicKeyInfo, DateTimeOffset.UtcNow, ct);
+            return outcome.Kind == SystemKeyOutcomeKind.Established
+                ? CapabilityResult.Ran($"The recovery key's public half is recorded for the Recovery System Principal {recovery}.")
+                : CapabilityResult.Failed($"{outcome.Kind}: {outcome.Detail}");
+        }
+        catch (Exception e) when (e is NpgsqlException or InvalidOperationException)
+        {
+            return CapabilityResult.Failed($"The recovery key could not be recorded ({e.GetType().Name}: {e.Message}).");
+        }
+        finally
+        {
+            Switch(connectionString, "SELECT pelveza_relinquish_system_key_enrolment()");
+        }
+    }
+
+    /// <summary>Calls one of the system-key switches as the activation role, the only role that may call them.</summary>
+    private static void Switch(string connectionString, string sql)
+    {
+        using var connection = new NpgsqlConnection(
+            new NpgsqlConnectionStringBuilder(connectionString) { Username = ActivationRole }.ConnectionString);
+        connection.Open();
+        using var command = new NpgsqlCommand(sql, connection);
+        command.ExecuteNonQuery();
+    }
+
+    /// <summary>A fresh context per acceptance attempt, as the host's context factory gives the store.</summary>
+    private sealed class Contexts(DbContextOptions<PelvezaDbContext> options) : IDbContextFactory<PelvezaDbContext>
+    {
+        public PelvezaDbContext CreateDbContext() => new(options, PersistenceComposition.Modules());
     }
 }
 

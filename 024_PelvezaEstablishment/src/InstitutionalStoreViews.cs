@@ -176,6 +176,12 @@ public sealed class RecoveryKeyEnrolmentView : IRecoveryEnrolmentView
                 $"The machine's recovery key could not be read ({e.GetType().Name}: {e.Message}).");
         }
 
+        return Observe(publicKey);
+    }
+
+    /// <summary>Whether an Active system verification key carries <paramref name="publicKey"/> (a SubjectPublicKeyInfo).</summary>
+    public RecoveryEnrolmentObservation Observe(byte[] publicKey)
+    {
         try
         {
             var (connection, refusal) = ObserverConnection.Open(_descriptorPath, _connectAs);

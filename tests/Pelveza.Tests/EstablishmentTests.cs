@@ -1,4 +1,8 @@
+using System.Net;
+using System.Net.Http.Json;
 using System.Reflection;
+using System.Security.Cryptography;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using Pelveza.Composition;
@@ -8,6 +12,7 @@ using Pelveza.Establishment.Contract;
 using Pelveza.Establishment.MachineObservation;
 using Pelveza.MachineTrustGate;
 using Pelveza.Persistence.Postgres;
+using Pelveza.ServiceHost;
 using Xunit;
 
 namespace Pelveza.Tests;
@@ -16,6 +21,7 @@ namespace Pelveza.Tests;
 /// The establishment endpoint driven through the real coordinator and the observer over all nine
 /// views, on this machine; the deployment descriptor and the machine-local loci are test paths.
 /// </summary>
+[Collection(ProvisionedDatabase.Collection)]
 public sealed class EstablishmentTests : IDisposable
 {
     private readonly DirectoryInfo _directory = Directory.CreateTempSubdirectory("establishment-");
@@ -39,7 +45,7 @@ public sealed class EstablishmentTests : IDisposable
                 TimeSpan.FromMilliseconds(200)),
             new RecoveryKeyEnrolmentView(descriptor, connectAs));
         return new EstablishmentEndpoint(new EstablishmentCoordinator(
-            observer, EstablishmentCapabilityJoins.For(selector, binding)));
+            observer, EstablishmentCapabilityJoins.For(selector, descriptor, binding)));
     }
 
     [Fact]
@@ -80,6 +86,39 @@ public sealed class EstablishmentTests : IDisposable
 
         var reply = await endpoint.ProceedAsync(new ProceedRequest(observed.WorldFingerprint, EstablishmentIntent.ProceedWithNoAdditionalMaterial));
         Assert.Equal(EstablishmentRequestOutcome.Refused, reply.Outcome);
+    }
+
+    [Fact]
+    public async Task The_recorded_recovery_key_reads_enrolled_and_its_custodian_passes_the_system_challenge_with_it()
+    {
+        using var database = ProvisionedDatabase.Migrated("establishment");
+        var descriptor = Path.Combine(_directory.FullName, "deployment.json");
+        DeploymentDescriptor.WriteAtomic(new DeploymentDescriptor(database.Host, database.Port, database.Name,
+            database.Scalar<string>("pelveza_app", "select system_identifier::text from pg_control_system()")), descriptor);
+        // The CNG key is Windows-only; the recording takes any P-256 public half, here this key's.
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var recovery = new RecoveryKeyConvergence(descriptor);
+
+        var recorded = await recovery.RecordAsync(key.ExportSubjectPublicKeyInfo());
+        Assert.True(recorded.Succeeded, recorded.Detail);
+        Assert.Equal(RecoveryEnrolmentState.Enrolled, new RecoveryKeyEnrolmentView(descriptor).Observe(key.ExportSubjectPublicKeyInfo()).State);
+        // A second recording is refused, and the authority is relinquished after either.
+        Assert.StartsWith("AlreadyEnrolled", (await recovery.RecordAsync(key.ExportSubjectPublicKeyInfo())).Detail);
+        Assert.False(database.Scalar<bool>(RecoveryKeyConvergence.EnrolmentRole, "select pg_has_role('pelveza_system_key_authority', 'MEMBER')"));
+
+        // The custodian signs in through the host outside Development, over this database.
+        using var host = new HostUnderTest();
+        using var production = host.Factory.WithWebHostBuilder(web => web.UseEnvironment("Production")
+            .UseSetting("ConnectionStrings:Authoritative", database.ConnectionString("pelveza_app")));
+        using var client = production.CreateClient();
+        var custodian = Guid.Parse("44444444-4444-4444-4444-444444444444");
+        var challenge = (await (await client.PostAsJsonAsync(AuthenticationExchange.SystemChallengeRoute,
+            new AuthenticationExchange.SystemChallengeRequest(custodian))).Content.ReadFromJsonAsync<AuthenticationExchange.SystemChallengeResponse>())!;
+        var signature = key.SignData(Convert.FromBase64String(challenge.Challenge), HashAlgorithmName.SHA256);
+        var proof = await client.PostAsJsonAsync(AuthenticationExchange.SystemProofRoute,
+            new AuthenticationExchange.SystemProofRequest(custodian, challenge.ChallengeId, Convert.ToBase64String(signature)));
+        Assert.Equal(HttpStatusCode.OK, proof.StatusCode);
+        Assert.Contains(proof.Headers.GetValues("Set-Cookie"), c => c.StartsWith(EdgeAuthentication.ContextCookie + "=", StringComparison.Ordinal));
     }
 
     [Fact]
