@@ -95,6 +95,8 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
         var reference = "PO-" + Unique();
         var order = Id((await host.Act("/operations/place-acquisition-order",
             new { reference, supplier = "Books Ltd", resourceId = resource, quantityOrdered = 3 }))["orderId"]);
+        var again = await host.Act("/operations/place-acquisition-order", new { reference, supplier = "Other Ltd", resourceId = resource, quantityOrdered = 1 }, "DuplicateCode");
+        Assert.Equal("An order with this reference already exists.", again["message"]!.ToString());
         var barcode = "ACQ-" + Unique();
         await host.Act("/operations/receive-acquisition", new { orderId = order, barcodes = new[] { barcode }, locationId = location, expectedVersion = 0 });
         await host.Act("/operations/cancel-acquisition-order", new { orderId = order, expectedVersion = 1 });
