@@ -80,7 +80,7 @@ public sealed class AcquisitionOrchestrator : IAcquisitionOrchestrator
 
         // Each barcode is one copy received.
         var expected = new VersionToken(request.ExpectedVersion);
-        var received = order.Receive(request.Barcodes.Count, expected);
+        var received = order.Receive(request.Barcodes?.Count ?? 0, expected);
         if (received.IsFailure) return AcquisitionOperationResponse.Invalid(received.Error.Message);
 
         var location = request.LocationId.HasValue ? new LocationId(request.LocationId.Value) : (LocationId?)null;
