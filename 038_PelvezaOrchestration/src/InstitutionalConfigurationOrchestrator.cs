@@ -98,8 +98,9 @@ public sealed class InstitutionalConfigurationOrchestrator : IInstitutionalConfi
             return InstitutionalConfigurationResponse.Accepted(View(value));
 
         // A concurrency conflict means another set got in first, so the caller is told to reload and
-        // retry rather than shown a failure detail.
-        return commit.Failure.Kind is GuardFailureKind.ConcurrencyConflict
+        // retry rather than shown a failure detail. At the initial version the set inserts the one
+        // row, so a duplicate identity there is the same stale version.
+        return commit.Failure.Kind is GuardFailureKind.ConcurrencyConflict or GuardFailureKind.DuplicateIdentity
             ? InstitutionalConfigurationResponse.ConcurrencyConflict()
             : InstitutionalConfigurationResponse.Failed(commit.Failure.Detail);
     }

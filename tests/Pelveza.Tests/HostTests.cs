@@ -221,6 +221,7 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
         await Assign(HostUnderTest.Librarian, "InstitutionalConfiguration.Change");
         var before = (await host.Get("/institutional-configuration"))!;
         await host.Act("/operations/set-institutional-configuration", new { institutionName = "Riverside Library", loanPeriodDays = 21, expectedVersion = (long)before["version"]! });
+        await host.Act("/operations/set-institutional-configuration", new { institutionName = "Stale Library", loanPeriodDays = 14, expectedVersion = 0 }, "ConcurrencyConflict");
 
         var after = (await host.Get("/institutional-configuration"))!;
         Assert.Equal(("Riverside Library", 21, true), (after["institutionName"]!.ToString(), (int)after["loanPeriodDays"]!, (bool)after["isConfigured"]!));
