@@ -26,6 +26,14 @@ public class ServiceAceTests
     }
 
     [Fact]
+    public void An_empty_dacl_takes_the_entry_before_the_sacl()
+    {
+        Assert.Equal($"D:(A;;LCRPRC;;;{Grantee}){Sacl}", ServiceAce.Converge("D:" + Sacl, Grantee));
+        Assert.Equal($"D:P(A;;RP;;;{Grantee}){Sacl}", ServiceAce.ConvergeRights("D:P" + Sacl, Grantee, "RP"));
+        Assert.Equal($"D:(A;;RP;;;IU){Sacl}", ServiceAce.GrantOrdinaryStart("D:" + Sacl));
+    }
+
+    [Fact]
     public void A_broader_or_narrower_entry_for_the_grantee_is_converged_to_the_given_rights()
     {
         var broader = $"D:{Rest}(A;;CCLCSWRPWPDTLOCRRC;;;{Grantee})";

@@ -102,7 +102,7 @@ public static class ServiceAce
         // Skips any DACL flags such as "P" or "AI" between "D:" and the first ACE, so the new ACE
         // never lands inside the flag run. For "D:P(A;;..." the insert point is just after "P".
         var insert = dacl + 2;
-        while (insert < stripped.Length && stripped[insert] != '(')
+        while (insert < stripped.Length && stripped[insert] != '(' && !stripped.AsSpan(insert).StartsWith("S:"))
         {
             insert++;
         }
@@ -151,7 +151,7 @@ public static class ServiceAce
         }
 
         var insert = dacl + 2;
-        while (insert < stripped.Length && stripped[insert] != '(')
+        while (insert < stripped.Length && stripped[insert] != '(' && !stripped.AsSpan(insert).StartsWith("S:"))
         {
             insert++;
         }
@@ -257,7 +257,7 @@ public static class ServiceAce
         }
 
         var insert = dacl + 2;
-        while (insert < stripped.Length && stripped[insert] != '(')
+        while (insert < stripped.Length && stripped[insert] != '(' && !stripped.AsSpan(insert).StartsWith("S:"))
         {
             insert++;
         }
