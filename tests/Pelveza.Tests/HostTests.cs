@@ -95,6 +95,8 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
         var reference = "PO-" + Unique();
         var order = Id((await host.Act("/operations/place-acquisition-order",
             new { reference, supplier = "Books Ltd", resourceId = resource, quantityOrdered = 3 }))["orderId"]);
+        var again = await host.Act("/operations/place-acquisition-order", new { reference, supplier = "Other Ltd", resourceId = resource, quantityOrdered = 1 }, "DuplicateCode");
+        Assert.Equal("An order with this reference already exists.", again["message"]!.ToString());
         var barcode = "ACQ-" + Unique();
         await host.Act("/operations/receive-acquisition", new { orderId = order, barcodes = new[] { barcode }, locationId = location, expectedVersion = 0 });
         await host.Act("/operations/cancel-acquisition-order", new { orderId = order, expectedVersion = 1 });
@@ -219,6 +221,7 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
         await Assign(HostUnderTest.Librarian, "InstitutionalConfiguration.Change");
         var before = (await host.Get("/institutional-configuration"))!;
         await host.Act("/operations/set-institutional-configuration", new { institutionName = "Riverside Library", loanPeriodDays = 21, expectedVersion = (long)before["version"]! });
+        await host.Act("/operations/set-institutional-configuration", new { institutionName = "Stale Library", loanPeriodDays = 14, expectedVersion = 0 }, "ConcurrencyConflict");
 
         var after = (await host.Get("/institutional-configuration"))!;
         Assert.Equal(("Riverside Library", 21, true), (after["institutionName"]!.ToString(), (int)after["loanPeriodDays"]!, (bool)after["isConfigured"]!));
