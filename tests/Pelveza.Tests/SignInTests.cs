@@ -1,29 +1,26 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using Microsoft.AspNetCore.Builder;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.TestHost;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Pelveza.Authentication;
-using Pelveza.Authorization;
-using Pelveza.Authorization.Persistence.Postgres;
 using Pelveza.Composition;
 using Pelveza.Contracts;
-using Pelveza.InstitutionalConfiguration;
-using Pelveza.InstitutionalConfiguration.Persistence.Postgres;
+using Pelveza.InstallationModel;
 using Pelveza.Kernel;
-using Pelveza.OperationalHistory;
 using Pelveza.Orchestration;
-using Pelveza.Persistence;
 using Pelveza.Persistence.Postgres;
 using Pelveza.PrincipalAdministration;
-using Pelveza.PrincipalAdministration.Persistence.Postgres;
 using Pelveza.PrincipalCore;
-using Pelveza.ReconstitutionAccountability;
-using Pelveza.ReconstitutionAccountability.Persistence.Postgres;
+using Pelveza.ProvenanceStore;
 using Pelveza.ServiceHost;
 using Pelveza.ServiceHost.FirstRun;
 using Xunit;
@@ -31,125 +28,176 @@ using Xunit;
 namespace Pelveza.Tests;
 
 /// <summary>
-/// A test host outside Development with the host's real registrations for sign-in, first run and the
-/// credential acts (as Program.3.cs makes them), its exchange and first-run routes mapped, over an
-/// empty, migrated database of its own on PELVEZA_TEST_POSTGRES; dropped afterwards. The installation
-/// has enrolled what the establishment service enrols: a bootstrap System Principal, and the Recovery
-/// System Principal (the custodian) with its verification key.
+/// The host as Program.3.cs starts it outside Development (Production), over a database provisioned with
+/// 041's roles and migrated by 018, connected as pelveza_app, with this run's serving certificate admitted as
+/// <see cref="HostUnderTest"/> admits it. The test inserts no principal: the schema records the bootstrap and
+/// the Recovery System Principal, and everyone else comes from the first run and its administrator. The
+/// licensing write gate refuses every write here; what lies behind it is reached through the host's own
+/// registrations: the routes as mapped (<see cref="BehindTheGateAsync{T}"/>), channels and orchestrators.
 /// </summary>
-public sealed class SignInHost : IAsyncLifetime
+public sealed class ProductionHost : IAsyncLifetime
 {
-    private TestDatabase _database = null!;
-    private WebApplication _app = null!;
+    public const string Passphrase = "correct horse battery";
 
-    public HttpClient Client { get; private set; } = null!;
-    public IServiceProvider Services => _app.Services;
+    readonly ProvisionedDatabase _database = ProvisionedDatabase.Migrated("signin");
+    readonly string _id = Guid.NewGuid().ToString("N")[..12];
+    readonly string _folder = Directory.CreateTempSubdirectory("pelveza-signin-").FullName;
+    readonly List<string> _made = [];
+    readonly X509Certificate2 _certificate;
+    EstablishedActor? _administrator;
+
+    public ProductionHost()
+    {
+        var subject = $"CN=pelveza-signin-{_id}";
+        _certificate = MachineTrustTests.Issue(subject);
+        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(_certificate);
+        }
+
+        var locus = MachineTrustAdmissionLocus.DefaultLocus;
+        foreach (var directory in new[] { locus, Path.Combine(locus, "attempts"), Path.Combine(locus, "committed") })
+        {
+            if (!Directory.Exists(directory)) { Directory.CreateDirectory(directory); _made.Insert(0, directory); }
+        }
+        var admissions = MachineTrustAdmissionLocus.OpenForAppend(locus, Array.Empty<string>());
+        admissions.AppendAdmissionIntent(StoreLocation.CurrentUser, "My", _certificate.Thumbprint,
+            ProvenanceCategory.PelvezaCreated, RecordedDisposition.InstallationOwned,
+            LineageAssociation.None(), $"signin-admission-{_id}", $"signin-i-{_id}");
+        admissions.AppendAdmissionCompletion($"signin-admission-{_id}", $"signin-c-{_id}");
+
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(web => web
+            .UseEnvironment("Production")
+            .UseSetting("ConnectionStrings:Authoritative", _database.ConnectionString("pelveza_app"))
+            .UseSetting("Monitoring:EvidenceDirectory", EvidenceDirectory)
+            .UseSetting("Monitoring:MaxActiveBytes", "67108864")
+            .UseSetting("Monitoring:MaxActiveRecords", "100000")
+            .UseSetting("Backup:Directory", Path.Combine(_folder, "schedule"))
+            .UseSetting("MachineTrust:Certificate:Subject", subject)
+            .UseSetting("MachineTrust:Certificate:Store", "My")
+            .UseSetting("MachineTrust:Certificate:Location", "CurrentUser"));
+        Client = Factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), HandleCookies = false });
+    }
+
+    public WebApplicationFactory<Program> Factory { get; }
+    public HttpClient Client { get; }
+    public IServiceProvider Services => Factory.Services;
+    internal ProvisionedDatabase Database => _database;
+    public string EvidenceDirectory => Path.Combine(_folder, "evidence");
     // The two System Principals that the schema records.
     public PrincipalId Bootstrap { get; } = new(Guid.Parse("33333333-3333-3333-3333-333333333333"));
     public PrincipalId Custodian { get; } = new(Guid.Parse("44444444-4444-4444-4444-444444444444"));
     public ECDsa CustodianKey { get; } = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync() => EnrolCustodianKeyAsync();
+
+    /// <summary>
+    /// The custodian's verification key, recorded by 038's SystemKeyBootstrap under the bootstrap principal. The
+    /// installation is to record it itself (issue 19); until then this one place does, as the server's
+    /// superuser: 018 grants pelveza_system_key_authority only system_verification_keys, and SystemKeyBootstrap
+    /// also reads principals and records an occurrence.
+    /// </summary>
+    async Task EnrolCustodianKeyAsync()
     {
-        _database = await TestDatabase.CreateAsync("signin");
-        var connectionString = _database.ConnectionString;
-
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Production" });
-        builder.WebHost.UseTestServer();
-        var services = builder.Services;
-        services.AddSingleton<IClock, SystemClock>();
-        services.AddDbContext<PelvezaDbContext>(o => PostgresAuthoritativeStore.ConfigureOptions(o, connectionString));
-        services.AddDbContextFactory<PelvezaDbContext>(o => PostgresAuthoritativeStore.ConfigureOptions(o, connectionString), ServiceLifetime.Scoped);
-        foreach (var module in PersistenceComposition.Modules())
-        {
-            services.AddSingleton(module);
-        }
-
-        services.AddScoped<IPrincipalDirectory, PostgresPrincipalDirectory>();
-        services.AddScoped<IStandingAuthoritySource, PostgresStandingAuthoritySource>();
-        services.AddScoped<IConstitutiveAuthoritySource, PostgresConstitutiveAuthoritySource>();
-        services.AddScoped<IAuthoritySource, StandingAssignmentAuthority>();
-        services.AddScoped<IAuthoritySource, ConstitutiveAuthority>();
-        services.AddScoped<IAuthorizationService>(sp => new PolicyAuthorizationService(sp.GetServices<IAuthoritySource>()));
-        services.AddScoped<IAuthoritativeStore, PostgresAuthoritativeStore>();
-        services.AddScoped<IInstitutionalConfigurationStore, PostgresInstitutionalConfigurationStore>();
-        services.AddScoped<IReconstitutionBoundaryStore, PostgresReconstitutionBoundaryStore>();
-        services.AddScoped<IPrincipalRegistry, PostgresPrincipalRegistry>();
-        services.AddScoped<IPrincipalLifecycleSubjects, PostgresPrincipalLifecycleSubjects>();
-        services.AddScoped<IPrincipalAdministrationOrchestrator, PrincipalAdministrationOrchestrator>();
-        services.AddScoped<IRecoveryOrchestrator, RecoveryOrchestrator>();
-        services.AddScoped<FirstRunReadModel>();
-        services.AddSingleton<RecoveryCeremonyTrigger>();
-        services.AddSingleton<CredentialCeremonyChannel>();
-        services.AddSingleton<CredentialIssuanceCeremonyChannel>();
-        services.AddScoped<IPassphraseVerifierStore, PostgresPassphraseVerifierStore>();
-        services.AddScoped<IAuthenticator>(sp => new PassphraseAuthenticator(
-            sp.GetRequiredService<IPrincipalDirectory>(), sp.GetRequiredService<IPassphraseVerifierStore>()));
-        services.AddScoped<ISystemKeyStore, PostgresSystemKeyStore>();
-        services.AddSingleton<SystemChallengeIssuer>();
-        services.AddScoped<SystemKeyAuthenticator>(sp => new SystemKeyAuthenticator(
-            sp.GetRequiredService<IPrincipalDirectory>(), sp.GetRequiredService<ISystemKeyStore>(),
-            sp.GetRequiredService<SystemChallengeIssuer>()));
-        services.AddSingleton<ContextEnvelopeProtector>();
-        services.AddScoped<CredentialReset>();
-        services.AddScoped<CredentialRevocation>();
-        services.AddScoped<ICredentialLifecycleAdministrationOrchestrator, CredentialLifecycleAdministrationOrchestrator>();
-        services.AddScoped<IContextTerminationSource, PostgresCredentialContinuationSource>();
-        services.AddScoped<ProtectedAccessReevaluation>(sp => new ProtectedAccessReevaluation(
-            sp.GetRequiredService<ContextEnvelopeProtector>(), ProductionAccessPolicy.Policy,
-            sp.GetRequiredService<IPrincipalDirectory>(), sp.GetRequiredService<IContextTerminationSource>()));
-
-        _app = builder.Build();
-        _app.MapAuthenticationExchange();
-        _app.MapSystemChallenge();
-        _app.MapRelinquish();
-        _app.MapFirstRun();
-        await _app.StartAsync();
-        Client = _app.GetTestClient();
-
-        using var scope = Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<PelvezaDbContext>();
-        await db.Database.MigrateAsync();
-
-        var enrolled = await new SystemKeyBootstrap(
-                scope.ServiceProvider.GetRequiredService<IPrincipalDirectory>(),
-                scope.ServiceProvider.GetRequiredService<ISystemKeyStore>(),
-                scope.ServiceProvider.GetRequiredService<IAuthoritativeStore>())
+        var services = new ServiceCollection();
+        foreach (var module in PersistenceComposition.Modules()) { services.AddSingleton(module); }
+        services.AddDbContextFactory<PelvezaDbContext>(o => PostgresAuthoritativeStore.ConfigureOptions(o,
+            new NpgsqlConnectionStringBuilder(TestDatabase.Server) { Database = _database.Name, Pooling = false }.ConnectionString));
+        await using var provider = services.BuildServiceProvider();
+        var contexts = provider.GetRequiredService<IDbContextFactory<PelvezaDbContext>>();
+        await using var db = contexts.CreateDbContext();
+        var enrolled = await new SystemKeyBootstrap(new PostgresPrincipalDirectory(db), new PostgresSystemKeyStore(db), new PostgresAuthoritativeStore(db, contexts))
             .EstablishAsync(Bootstrap, Custodian, CustodianKey.ExportSubjectPublicKeyInfo(), DateTimeOffset.UtcNow);
         Assert.Equal(SystemKeyOutcomeKind.Established, enrolled.Kind);
     }
 
-    public async Task DisposeAsync()
+    public Task DisposeAsync()
     {
-        await _app.DisposeAsync();
+        Client.Dispose();
+        Factory.Dispose();
         CustodianKey.Dispose();
-        await _database.DisposeAsync();
+        _database.Dispose();
+        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(_certificate);
+        }
+        _certificate.Dispose();
+        foreach (var record in new[] { $"signin-i-{_id}", $"signin-c-{_id}" })
+        {
+            File.Delete(Path.Combine(MachineTrustAdmissionLocus.DefaultLocus, "committed", record + ".record"));
+        }
+        foreach (var directory in _made.Where(d => !Directory.EnumerateFileSystemEntries(d).Any())) { Directory.Delete(directory); }
+        Directory.Delete(_folder, recursive: true);
+        return Task.CompletedTask;
     }
 
     /// <summary>
-    /// A Human Principal holding <paramref name="acts"/> by standing assignment and, unless the
-    /// passphrase is null, its initial credential, each through the store as the owning acts write them.
+    /// Runs a POST route's own handler, as Program.3.cs mapped it, in a scope of the host's services; over
+    /// HTTP the licensing write gate refuses it before the handler runs.
+    /// </summary>
+    public async Task<T> BehindTheGateAsync<T>(string route, object body)
+    {
+        var endpoint = Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
+            .Single(e => e.RoutePattern.RawText == route && e.Metadata.GetMetadata<IHttpMethodMetadata>()!.HttpMethods.Contains("POST"));
+        await using var scope = Services.CreateAsyncScope();
+        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        http.Features.Set<IHttpRequestBodyDetectionFeature>(new HasBody());
+        http.Request.Method = "POST";
+        http.Request.ContentType = "application/json";
+        http.Request.Body = new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web));
+        http.Response.Body = new MemoryStream();
+        await endpoint.RequestDelegate!(http);
+        http.Response.Body.Position = 0;
+        return (await JsonSerializer.DeserializeAsync<T>(http.Response.Body, JsonSerializerOptions.Web))!;
+    }
+
+    /// <summary>
+    /// The first administrator, stood up by the first run (as FirstRunTests walks it) with
+    /// <see cref="Passphrase"/>, signed in and holding every administrator act.
+    /// </summary>
+    public async Task<EstablishedActor> AdministratorAsync()
+    {
+        if (_administrator is null)
+        {
+            var established = await BehindTheGateAsync<EstablishAdministratorResponse>(
+                FirstRunEndpoints.AdministratorRoute, new EstablishAdministratorRequest("Ada Founder"));
+            await BehindTheGateAsync<EstablishCredentialResponse>(FirstRunEndpoints.CredentialRoute, new EstablishCredentialRequest(Passphrase));
+            _administrator = Evaluate((await SignInAsync(new PrincipalId(established.AdministratorPrincipalId!.Value), Passphrase)).Cookie).Actor!;
+            Assert.Equal("Accepted", (await WithAsync(sp => sp.GetRequiredService<IAuthorizationPolicyAdministrationOrchestrator>()
+                .SelfAssignAllAdministratorAuthorityAsync(_administrator))).Status);
+        }
+
+        return _administrator;
+    }
+
+    /// <summary>
+    /// A Human Principal established by the administrator, holding <paramref name="acts"/> and, unless the
+    /// passphrase is null, the credential the administrator issues it.
     /// </summary>
     public async Task<PrincipalId> HumanAsync(string name, string? passphrase, params OperationName[] acts)
     {
-        using var scope = Services.CreateScope();
-        var sp = scope.ServiceProvider;
-        var human = new Principal(PrincipalId.New(), PrincipalCategory.Human, name, PrincipalRecognition.Active);
-        var effects = new List<StateEffect> { new EstablishPrincipalEffect(human) };
-        effects.AddRange(acts.Select(a => new AssignStandingAuthorityEffect(human.Id.Value, a.Value, null)));
-        var accepted = await sp.GetRequiredService<IAuthoritativeStore>().AcceptAsync(new DurableOutcome(
-            effects, [Occurrence.Create("PrincipalEstablished", Bootstrap, DateTimeOffset.UtcNow, human.Id.ToString(), name)]));
-        Assert.Equal(AcceptanceStatus.Accepted, accepted.Status);
+        var administrator = await AdministratorAsync();
+        var id = Guid.NewGuid();
+        await WithAsync(async sp =>
+        {
+            Assert.Equal("Accepted", (await sp.GetRequiredService<IPrincipalAdministrationOrchestrator>().EstablishPrincipalAsync(
+                administrator, new EstablishPrincipalRequest(id, name, "Human", "Active"))).Status);
+            foreach (var act in acts)
+            {
+                Assert.Equal("Accepted", (await sp.GetRequiredService<IAuthorizationPolicyAdministrationOrchestrator>().AssignStandingAuthorityAsync(
+                    administrator, new AssignStandingAuthorityRequest(id, act.Value, null))).Status);
+            }
+            return id;
+        });
         if (passphrase is not null)
         {
-            var credential = await new InitialCredentialBootstrap(
-                    sp.GetRequiredService<IPrincipalDirectory>(), sp.GetRequiredService<IPassphraseVerifierStore>(),
-                    sp.GetRequiredService<IAuthoritativeStore>())
-                .EstablishAsync(Bootstrap, human.Id, passphrase, DateTimeOffset.UtcNow);
-            Assert.Equal(InitialCredentialOutcomeKind.Established, credential.Kind);
+            Assert.Equal(CredentialIssuanceCeremonyChannel.ChannelStatus.Issued, (await Services.GetRequiredService<CredentialIssuanceCeremonyChannel>()
+                .IssueAsync(administrator.Principal.Value, id, passphrase)).Status);
         }
 
-        return human.Id;
+        return new PrincipalId(id);
     }
 
     /// <summary>Signs in by passphrase; the context cookie's value when one was set.</summary>
@@ -190,11 +238,17 @@ public sealed class SignInHost : IAsyncLifetime
             : null;
         return (response.StatusCode, cookie);
     }
+
+    sealed class HasBody : IHttpRequestBodyDetectionFeature
+    {
+        public bool CanHaveBody => true;
+    }
 }
 
-public sealed class SignInTests(SignInHost host) : IClassFixture<SignInHost>
+[Collection(ProvisionedDatabase.Collection)]
+public sealed class SignInTests(ProductionHost host) : IClassFixture<ProductionHost>
 {
-    private const string Passphrase = "correct horse battery";
+    private const string Passphrase = ProductionHost.Passphrase;
 
     [Fact]
     public async Task The_right_passphrase_gives_the_context_cookie_and_a_wrong_one_is_refused()
@@ -214,7 +268,7 @@ public sealed class SignInTests(SignInHost host) : IClassFixture<SignInHost>
     [Fact]
     public async Task A_relinquished_or_retired_principals_cookie_is_refused_afterwards()
     {
-        var administrator = await host.HumanAsync("Grace Admin", Passphrase, PrincipalAdministrationActs.Retire);
+        var administrator = await host.AdministratorAsync();
         var person = await host.HumanAsync("Bo Reader", Passphrase);
         var (_, relinquished) = await host.SignInAsync(person, Passphrase);
 
@@ -225,12 +279,11 @@ public sealed class SignInTests(SignInHost host) : IClassFixture<SignInHost>
 
         var (_, later) = await host.SignInAsync(person, Passphrase);
         Assert.NotNull(host.Evaluate(later).Actor);
-        var (_, adminCookie) = await host.SignInAsync(administrator, Passphrase);
         var retired = await host.WithAsync(async sp =>
         {
             var subject = await sp.GetRequiredService<IPrincipalLifecycleSubjects>().FindAsync(person);
             return await sp.GetRequiredService<IPrincipalAdministrationOrchestrator>().RetirePrincipalAsync(
-                host.Evaluate(adminCookie).Actor!, new RetirePrincipalRequest(person.Value, subject!.Version.Value));
+                administrator, new RetirePrincipalRequest(person.Value, subject!.Version.Value));
         });
         Assert.Equal("Accepted", retired.Status);
         Assert.Equal(ReevaluationRefusal.EstablishmentConditionsNoLongerHold, host.Evaluate(later).Refusal);
@@ -252,10 +305,8 @@ public sealed class SignInTests(SignInHost host) : IClassFixture<SignInHost>
     [Fact]
     public async Task A_human_credential_is_issued_reset_and_revoked_by_an_authorized_administrator_only()
     {
-        var administrator = await host.HumanAsync("Lin Admin", Passphrase,
-            CredentialLifecycleActs.Issue, CredentialLifecycleActs.Reset, CredentialLifecycleActs.Revoke);
+        var admin = await host.AdministratorAsync();
         var person = await host.HumanAsync("Cy Reader", passphrase: null);
-        var admin = host.Evaluate((await host.SignInAsync(administrator, Passphrase)).Cookie).Actor!;
         var channel = host.Services.GetRequiredService<CredentialIssuanceCeremonyChannel>();
 
         var issued = await channel.IssueAsync(admin.Principal.Value, person.Value, Passphrase);
@@ -279,5 +330,23 @@ public sealed class SignInTests(SignInHost host) : IClassFixture<SignInHost>
         Assert.Equal("Accepted", revoked.Status);
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.SignInAsync(person, "a brand new passphrase")).Status);
         Assert.Null(host.Evaluate(personCookie).Actor);
+    }
+
+    [Fact]
+    public async Task The_custodian_recovers_institutional_administration_while_unbound_and_no_one_else_may()
+    {
+        var custodian = host.Evaluate((await host.SystemSignInAsync(host.Custodian, host.CustodianKey)).Cookie).Actor!;
+        var administrator = await host.AdministratorAsync();
+        var recovered = Guid.NewGuid();
+
+        var refused = await host.WithAsync(sp => sp.GetRequiredService<IRecoveryOrchestrator>()
+            .RecoverInstitutionalAdministrationAsync(administrator, new RecoverInstitutionalAdministrationRequest(recovered, "Recovered Admin")));
+        Assert.Equal("Unauthorized", refused.Status);
+
+        var accepted = await host.WithAsync(sp => sp.GetRequiredService<IRecoveryOrchestrator>()
+            .RecoverInstitutionalAdministrationAsync(custodian, new RecoverInstitutionalAdministrationRequest(recovered, "Recovered Admin")));
+        Assert.Equal(("Accepted", (Guid?)recovered), (accepted.Status, accepted.RecoveredPrincipalId));
+        Assert.True(await host.WithAsync(sp => Task.FromResult(sp.GetRequiredService<Pelveza.Authorization.IAuthorizationService>()
+            .Authorize(sp.GetRequiredService<IPrincipalDirectory>().Resolve(new PrincipalId(recovered))!, Pelveza.Authorization.AuthorizationPolicyActs.Assign).Allowed)));
     }
 }

@@ -2,7 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Pelveza.Authentication;
 using Pelveza.Kernel;
 using Pelveza.Orchestration;
-using Pelveza.Persistence;
+using Pelveza.Persistence.Postgres;
 using Pelveza.PrincipalCore;
 
 namespace Pelveza.ServiceHost.FirstRun;
@@ -12,7 +12,9 @@ namespace Pelveza.ServiceHost.FirstRun;
 /// passphrase, in process, to the deployment-bootstrap establishment of the initial credential
 /// (<see cref="InitialCredentialBootstrap"/>), acting as the bootstrap System Principal. Only the
 /// process that owns this instance can start a ceremony; the passphrase is never stored or logged
-/// here. A singleton, so each ceremony opens its own scope over the authoritative store.
+/// here. A singleton, so each ceremony opens its own scope over the authoritative store; the
+/// establishment itself runs as <c>pelveza_credential_enrolment</c> under the credential authority
+/// (<see cref="CredentialAuthority"/>).
 /// </summary>
 public sealed class CredentialCeremonyChannel(IServiceScopeFactory scopes, IClock clock)
 {
@@ -29,11 +31,11 @@ public sealed class CredentialCeremonyChannel(IServiceScopeFactory scopes, ICloc
                 Detail: "No bootstrap System Principal is recognised; the installation has not enrolled one.");
         }
 
-        var bootstrap = new InitialCredentialBootstrap(
-            services.GetRequiredService<IPrincipalDirectory>(),
-            services.GetRequiredService<IPassphraseVerifierStore>(),
-            services.GetRequiredService<IAuthoritativeStore>());
-        return await bootstrap.EstablishAsync(
-            bootstrapActor, new PrincipalId(administrator), passphrase ?? string.Empty, clock.UtcNow, ct);
+        return await CredentialAuthority.RunAsync(
+            services, "pelveza_credential_enrolment", "credential_establishment",
+            (db, store) => new InitialCredentialBootstrap(
+                    new PostgresPrincipalDirectory(db), new PostgresPassphraseVerifierStore(db), store)
+                .EstablishAsync(bootstrapActor, new PrincipalId(administrator), passphrase ?? string.Empty, clock.UtcNow, ct),
+            detail => new InitialCredentialOutcome(InitialCredentialOutcomeKind.Failed, Detail: detail));
     }
 }

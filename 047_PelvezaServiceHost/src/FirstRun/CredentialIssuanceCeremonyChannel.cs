@@ -3,7 +3,7 @@ using Pelveza.Authentication;
 using Pelveza.Authorization;
 using Pelveza.Kernel;
 using Pelveza.Orchestration;
-using Pelveza.Persistence;
+using Pelveza.Persistence.Postgres;
 using Pelveza.PrincipalCore;
 
 namespace Pelveza.ServiceHost.FirstRun;
@@ -12,7 +12,8 @@ namespace Pelveza.ServiceHost.FirstRun;
 /// Issues a human Principal's FIRST credential (<see cref="CredentialIssuance"/>) for an
 /// authenticated actor. The act is authorized through the registered authorization service, the
 /// constitutive authority among its sources, and never bypassed. A singleton, so each issuance
-/// opens its own scope over the authoritative store.
+/// opens its own scope over the authoritative store; the issuance itself runs as
+/// <c>pelveza_credential_issuance</c> under the credential authority (<see cref="CredentialAuthority"/>).
 /// </summary>
 public sealed class CredentialIssuanceCeremonyChannel(IServiceScopeFactory scopes, IClock clock)
 {
@@ -45,17 +46,17 @@ public sealed class CredentialIssuanceCeremonyChannel(IServiceScopeFactory scope
             return new Outcome(ChannelStatus.Unauthorized, decision.Reason ?? "Not authorized to issue a credential.");
         }
 
-        var issuance = new CredentialIssuance(
-            directory,
-            services.GetRequiredService<IPassphraseVerifierStore>(),
-            services.GetRequiredService<ISystemKeyStore>(),
-            services.GetRequiredService<IAuthoritativeStore>());
         // The basis is composed here from the act just authorized, never taken from the request.
-        var outcome = await issuance.IssueHumanAsync(
-            principal.Id, new PrincipalId(subject), passphrase ?? string.Empty,
-            $"Standing assignment for {CredentialLifecycleActs.Issue.Value}, " +
-            "evaluated against current authoritative policy state at the moment of this act.",
-            clock.UtcNow, ct);
+        var outcome = await CredentialAuthority.RunAsync(
+            services, "pelveza_credential_issuance", "credential_issuance",
+            (db, store) => new CredentialIssuance(
+                    new PostgresPrincipalDirectory(db), new PostgresPassphraseVerifierStore(db), new PostgresSystemKeyStore(db), store)
+                .IssueHumanAsync(
+                    principal.Id, new PrincipalId(subject), passphrase ?? string.Empty,
+                    $"Standing assignment for {CredentialLifecycleActs.Issue.Value}, " +
+                    "evaluated against current authoritative policy state at the moment of this act.",
+                    clock.UtcNow, ct),
+            detail => new CredentialIssuanceOutcome(CredentialIssuanceOutcomeKind.Failed, null, detail));
 
         return outcome.Kind switch
         {
