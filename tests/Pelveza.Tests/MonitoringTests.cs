@@ -1,3 +1,5 @@
+using System.Net;
+using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Pelveza.Authentication;
@@ -9,7 +11,8 @@ using AuthenticationOutcome = Pelveza.Monitoring.AuthenticationOutcome;
 
 namespace Pelveza.Tests;
 
-public sealed class MonitoringTests : IDisposable
+[Collection(ProvisionedDatabase.Collection)]
+public sealed class MonitoringTests(ProductionHost host) : IClassFixture<ProductionHost>, IDisposable
 {
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "monitoring-" + Guid.NewGuid().ToString("N"));
 
@@ -19,28 +22,32 @@ public sealed class MonitoringTests : IDisposable
     }
 
     [Fact]
-    public void The_declared_posture_records_authentication_evidence_into_one_stewardship()
+    public async Task Each_sign_in_established_or_refused_adds_one_chained_record_to_the_declared_evidence()
     {
+        var person = await host.HumanAsync("Di Reader", ProductionHost.Passphrase);
+        Assert.Equal(HttpStatusCode.OK, (await host.SignInAsync(person, ProductionHost.Passphrase)).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.SignInAsync(person, "wrong horse battery")).Status);
+        Assert.Equal(HttpStatusCode.OK, (await host.SystemSignInAsync(host.Custodian, host.CustodianKey)).Status);
+        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.SystemSignInAsync(host.Custodian, other)).Status);
+
+        var stewardship = host.Services.GetRequiredService<EvidenceStewardship>();
+        Assert.Same(stewardship, host.Services.GetRequiredService<IRecognisedObservationSink>());
+        var all = stewardship.Retrieve(new EvidenceQuery());
+        Assert.True(all.IsComplete);
+        // The administrator's own sign-in (host setup) comes first, then these four, one line each.
+        Assert.Equal(all.Items.Count, File.ReadAllLines(Path.Combine(host.EvidenceDirectory, "active.evidence")).Length);
+        Assert.Equal(
+            [(AuthenticationOutcome.Established, person, null), (AuthenticationOutcome.Refused, null, AuthenticationRefusalReason.RequiredEvidenceNotSatisfied),
+             (AuthenticationOutcome.Established, host.Custodian, null), (AuthenticationOutcome.Refused, null, AuthenticationRefusalReason.RequiredEvidenceNotSatisfied)],
+            all.Items.TakeLast(4).Select(i => (i.Record.Outcome, i.Record.Principal, i.Record.Refusal)));
+
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Monitoring:EvidenceDirectory"] = _directory,
             ["Monitoring:MaxActiveBytes"] = "67108864",
-            ["Monitoring:MaxActiveRecords"] = "100000",
+            ["Monitoring:MaxActiveRecords"] = "0",
         }).Build();
-        var services = new ServiceCollection();
-        services.AddDeclaredMonitoringPosture(configuration);
-        using var provider = services.BuildServiceProvider();
-
-        Assert.Same(provider.GetRequiredService<EvidenceStewardship>(), provider.GetRequiredService<IRecognisedObservationSink>());
-        var recognition = provider.GetRequiredService<AuthenticationRecognition>();
-        var refused = recognition.Recognise(Pelveza.Authentication.AuthenticationOutcome.Refused(AuthenticationRefusal.EvidenceNotSatisfied), DateTimeOffset.UtcNow);
-        Assert.Equal(PreservationOutcome.Preserved, refused.Outcome);
-
-        var kept = Assert.Single(provider.GetRequiredService<EvidenceStewardship>().Retrieve(new EvidenceQuery()).Items);
-        Assert.Equal(AuthenticationRefusalReason.RequiredEvidenceNotSatisfied, kept.Record.Refusal);
-        Assert.True(kept.IsIntactPreservedObservation);
-
-        configuration["Monitoring:MaxActiveRecords"] = "0";
         Assert.Throws<InvalidOperationException>(() => new ServiceCollection().AddDeclaredMonitoringPosture(configuration));
     }
 

@@ -16,7 +16,9 @@ namespace Pelveza.ServiceHost;
 /// in the <see cref="EdgeAuthentication.ContextCookie"/> cookie, which every later request presents and the edge
 /// (<see cref="ProtectedAccessReevaluation"/>) re-checks in full. Relinquishing ends the principal's
 /// contexts through the credential slot's continuation cutoff — the same record that revocation and
-/// retirement are read from. Each route answers 404 where its authenticator is not registered.
+/// retirement are read from. Each route answers 404 where its authenticator is not registered. Each
+/// sign-in outcome, established or refused, is handed to the monitoring posture's
+/// <see cref="Pelveza.Monitoring.AuthenticationRecognition"/>, which records it in the evidence.
 /// </summary>
 public static class AuthenticationExchange
 {
@@ -159,11 +161,14 @@ public static class AuthenticationExchange
             [evidence]);
 
     /// <summary>
-    /// An established context leaves as the protected envelope, valid from its establishment to its
-    /// boundary; a refusal names its reason and sets nothing.
+    /// The outcome is recorded in the monitoring evidence; then an established context leaves as the
+    /// protected envelope, valid from its establishment to its boundary, and a refusal names its
+    /// reason and sets nothing.
     /// </summary>
     private static IResult Complete(HttpContext http, AuthenticationOutcome outcome)
     {
+        http.RequestServices.GetRequiredService<Pelveza.Monitoring.AuthenticationRecognition>()
+            .Recognise(outcome, http.RequestServices.GetRequiredService<IClock>().UtcNow);
         if (outcome.Context is not { } context)
         {
             return Results.Json(new SignInRefused(outcome.Refusal.ToString()), statusCode: StatusCodes.Status401Unauthorized);
