@@ -1,3 +1,4 @@
+using Pelveza.DatabaseBackup;
 using Pelveza.Deployment;
 using System;
 
@@ -15,8 +16,8 @@ internal class Program
         string verb = Environment.GetCommandLineArgs().Length > 1 ? Environment.GetCommandLineArgs()[1] : string.Empty;
         string as_ = Arg("--as") ?? "pelveza_migrator";
 
-        // Exit codes: 0 means verified or rebound, 1 means usage error or no readable record, and
-        // 2 means the resolver or rebind refused.
+        // Exit codes: 0 means verified, rebound or restored, 1 means usage error or no readable record,
+        // and 2 means the resolver, rebind or restore refused.
         switch (verb)
         {
             case "show":
@@ -69,11 +70,39 @@ internal class Program
                     return ok ? 0 : 2;
                 }
 
+            case "restore":
+                {
+                    // Restores an artifact into an empty database of the cluster already bound; host and
+                    // port are the verified descriptor's.
+                    string? artifact = Arg("--artifact");
+                    string? db = Arg("--database");
+                    if (string.IsNullOrWhiteSpace(artifact) || string.IsNullOrWhiteSpace(db))
+                    {
+                        Console.WriteLine("REFUSED. 'restore' requires --artifact <file> and --database <empty target>.");
+                        return 1;
+                    }
+                    var answer = DeploymentResolver.ResolveVerified(as_);
+                    if (answer.Deployment is not { } verified)
+                    {
+                        Console.WriteLine(answer.Refusal!);
+                        Console.WriteLine("AUTHORITY-END");
+                        return 2;
+                    }
+                    var check = RestoreOperation.Run(verified.Descriptor.Host, verified.Descriptor.Port, db, artifact);
+                    Console.WriteLine(check.Passed
+                        ? $"RESTORED. '{artifact}' is restored into '{db}' with the deployment's privileges; 'rebind --database {db}' makes it the deployment's."
+                        : "REFUSED. " + string.Join(" ", check.Detail!.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)));
+                    Console.WriteLine("AUTHORITY-END");
+                    return check.Passed ? 0 : 2;
+                }
+
             default:
                 Console.WriteLine(
                     "Pelveza deployment authority.\n\n" +
                     "  show                          what is recorded, and whether the answering cluster matches\n" +
-                    "  rebind --database <name>      move the database within the cluster already bound\n\n" +
+                    "  rebind --database <name>      move the database within the cluster already bound\n" +
+                    "  restore --artifact <file> --database <empty target>\n" +
+                    "                                restore a backup into an empty database of that cluster\n\n" +
                     "  --as <role>                   the role to authenticate as (SSPI); defaults to pelveza_migrator\n\n" +
                     "There is no argument for host, port or cluster identifier. Changing those is a\n" +
                     "deployment-binding change and is not performed here.");

@@ -69,6 +69,44 @@ public class DatabaseProgramTests
         Assert.Contains("it does not exist", output);
     }
 
+    [Fact]
+    public void The_deployment_authority_restores_a_scheduled_backup_into_an_empty_target_of_the_verified_cluster()
+    {
+        Assert.False(File.Exists(DeploymentLocus.DescriptorPath),
+            $"{DeploymentLocus.DescriptorPath} exists on this machine (a provisioned deployment); this test writes its own.");
+        using var source = ProvisionedDatabase.Migrated("restore");
+        using var target = new ProvisionedDatabase("restore", provision: false);
+        var artifact = Path.Combine(Path.GetTempPath(), source.Name + ".backup");
+        var cluster = source.Scalar<long>("pelveza_migrator", "select system_identifier from pg_control_system()");
+        Assert.True(DeploymentDescriptor.WriteAtomic(new(source.Host, source.Port, source.Name, cluster.ToString()), DeploymentLocus.DescriptorPath).Written);
+        try
+        {
+            Assert.True(BackupOperation.Run(source.Host, source.Port, source.Name, artifact).Passed);
+            source.Execute(source.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
+            Process run;
+            string output;
+            try
+            {
+                run = Process.Start(new ProcessStartInfo("dotnet",
+                    [Path.Combine(AppContext.BaseDirectory, "Pelveza.DeploymentAuthority.dll"), "restore", "--artifact", artifact, "--database", target.Name])
+                {
+                    RedirectStandardOutput = true,
+                })!;
+                output = run.StandardOutput.ReadToEnd();
+                run.WaitForExit();
+            }
+            finally { source.Execute(source.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
+
+            Assert.True(run.ExitCode == 0, output);
+            Assert.StartsWith($"RESTORED. '{artifact}' is restored into '{target.Name}'", output);
+        }
+        finally
+        {
+            File.Delete(artifact);
+            File.Delete(DeploymentLocus.DescriptorPath);
+        }
+    }
+
     private sealed class Typed(string password) : IInteractivePasswordReader
     {
         public string ReadMigratorPassword(string prompt) => password;
