@@ -89,7 +89,7 @@ public sealed class EstablishmentTests : IDisposable
     }
 
     [Fact]
-    public async Task The_recorded_recovery_key_reads_enrolled_and_its_custodian_passes_the_system_challenge_with_it()
+    public async Task The_recorded_recovery_key_reads_enrolled_once_and_the_authority_is_relinquished()
     {
         using var database = ProvisionedDatabase.Migrated("establishment");
         var descriptor = Path.Combine(_directory.FullName, "deployment.json");
@@ -105,20 +105,7 @@ public sealed class EstablishmentTests : IDisposable
         // A second recording is refused, and the authority is relinquished after either.
         Assert.StartsWith("AlreadyEnrolled", (await recovery.RecordAsync(key.ExportSubjectPublicKeyInfo())).Detail);
         Assert.False(database.Scalar<bool>(RecoveryKeyConvergence.EnrolmentRole, "select pg_has_role('pelveza_system_key_authority', 'MEMBER')"));
-
-        // The custodian signs in through the host outside Development, over this database.
-        using var host = new HostUnderTest();
-        using var production = host.Factory.WithWebHostBuilder(web => web.UseEnvironment("Production")
-            .UseSetting("ConnectionStrings:Authoritative", database.ConnectionString("pelveza_app")));
-        using var client = production.CreateClient();
-        var custodian = Guid.Parse("44444444-4444-4444-4444-444444444444");
-        var challenge = (await (await client.PostAsJsonAsync(AuthenticationExchange.SystemChallengeRoute,
-            new AuthenticationExchange.SystemChallengeRequest(custodian))).Content.ReadFromJsonAsync<AuthenticationExchange.SystemChallengeResponse>())!;
-        var signature = key.SignData(Convert.FromBase64String(challenge.Challenge), HashAlgorithmName.SHA256);
-        var proof = await client.PostAsJsonAsync(AuthenticationExchange.SystemProofRoute,
-            new AuthenticationExchange.SystemProofRequest(custodian, challenge.ChallengeId, Convert.ToBase64String(signature)));
-        Assert.Equal(HttpStatusCode.OK, proof.StatusCode);
-        Assert.Contains(proof.Headers.GetValues("Set-Cookie"), c => c.StartsWith(EdgeAuthentication.ContextCookie + "=", StringComparison.Ordinal));
+        // The custodian signs in with a key recorded this way: SignInTests (ProductionHost records it so).
     }
 
     [Fact]

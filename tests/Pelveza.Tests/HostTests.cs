@@ -327,32 +327,11 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
 public sealed class HostUnderTest : IDisposable
 {
     readonly ProvisionedDatabase _database = ProvisionedDatabase.Migrated("host");
-    readonly X509Certificate2 _certificate;
-    readonly string _id = Guid.NewGuid().ToString("N")[..12];
-    readonly List<string> _made = [];
+    readonly AdmittedCertificate _certificate = new("host");
 
     public HostUnderTest()
     {
         Folder = Directory.CreateTempSubdirectory("pelveza-host-").FullName;
-        var subject = $"CN=pelveza-host-{_id}";
-        _certificate = MachineTrustTests.Issue(subject);
-        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
-        {
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(_certificate);
-        }
-
-        var locus = MachineTrustAdmissionLocus.DefaultLocus;
-        foreach (var directory in new[] { locus, Path.Combine(locus, "attempts"), Path.Combine(locus, "committed") })
-        {
-            if (!Directory.Exists(directory)) { Directory.CreateDirectory(directory); _made.Insert(0, directory); }
-        }
-        var admissions = MachineTrustAdmissionLocus.OpenForAppend(locus, Array.Empty<string>());
-        admissions.AppendAdmissionIntent(StoreLocation.CurrentUser, "My", _certificate.Thumbprint,
-            ProvenanceCategory.PelvezaCreated, RecordedDisposition.InstallationOwned,
-            LineageAssociation.None(), $"host-admission-{_id}", $"host-i-{_id}");
-        admissions.AppendAdmissionCompletion($"host-admission-{_id}", $"host-c-{_id}");
-
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(web => web
             .UseEnvironment("Development")
             .UseSetting("ConnectionStrings:Authoritative", _database.ConnectionString("pelveza_app"))
@@ -360,7 +339,7 @@ public sealed class HostUnderTest : IDisposable
             .UseSetting("Monitoring:MaxActiveBytes", "67108864")
             .UseSetting("Monitoring:MaxActiveRecords", "100000")
             .UseSetting("Backup:Directory", Path.Combine(Folder, "schedule"))
-            .UseSetting("MachineTrust:Certificate:Subject", subject)
+            .UseSetting("MachineTrust:Certificate:Subject", _certificate.Subject)
             .UseSetting("MachineTrust:Certificate:Store", "My")
             .UseSetting("MachineTrust:Certificate:Location", "CurrentUser")
             // The test server gives no remote address; a desk's browser on this machine is loopback.
@@ -414,18 +393,7 @@ public sealed class HostUnderTest : IDisposable
         Client.Dispose();
         Factory.Dispose();
         _database.Dispose();
-        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
-        {
-            store.Open(OpenFlags.ReadWrite);
-            store.Remove(_certificate);
-        }
         _certificate.Dispose();
-        var committed = Path.Combine(MachineTrustAdmissionLocus.DefaultLocus, "committed");
-        foreach (var record in new[] { $"host-i-{_id}", $"host-c-{_id}" })
-        {
-            File.Delete(Path.Combine(committed, record + ".record"));
-        }
-        foreach (var directory in _made.Where(d => !Directory.EnumerateFileSystemEntries(d).Any())) { Directory.Delete(directory); }
         Directory.Delete(Folder, recursive: true);
     }
 
@@ -440,5 +408,57 @@ public sealed class HostUnderTest : IDisposable
             });
             next(app);
         };
+    }
+}
+
+/// <summary>
+/// This run's serving certificate in CurrentUser\My, admitted in the machine-trust admission locus as the
+/// ceremony records it; removed with its records on disposal.
+/// </summary>
+public sealed class AdmittedCertificate : IDisposable
+{
+    readonly X509Certificate2 _certificate;
+    readonly string _id = Guid.NewGuid().ToString("N")[..12];
+    readonly string _area;
+    readonly List<string> _made = [];
+
+    public AdmittedCertificate(string area)
+    {
+        _area = area;
+        Subject = $"CN=pelveza-{area}-{_id}";
+        _certificate = MachineTrustTests.Issue(Subject);
+        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(_certificate);
+        }
+
+        var locus = MachineTrustAdmissionLocus.DefaultLocus;
+        foreach (var directory in new[] { locus, Path.Combine(locus, "attempts"), Path.Combine(locus, "committed") })
+        {
+            if (!Directory.Exists(directory)) { Directory.CreateDirectory(directory); _made.Insert(0, directory); }
+        }
+        var admissions = MachineTrustAdmissionLocus.OpenForAppend(locus, Array.Empty<string>());
+        admissions.AppendAdmissionIntent(StoreLocation.CurrentUser, "My", _certificate.Thumbprint,
+            ProvenanceCategory.PelvezaCreated, RecordedDisposition.InstallationOwned,
+            LineageAssociation.None(), $"{area}-admission-{_id}", $"{area}-i-{_id}");
+        admissions.AppendAdmissionCompletion($"{area}-admission-{_id}", $"{area}-c-{_id}");
+    }
+
+    public string Subject { get; }
+
+    public void Dispose()
+    {
+        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(_certificate);
+        }
+        _certificate.Dispose();
+        foreach (var record in new[] { $"{_area}-i-{_id}", $"{_area}-c-{_id}" })
+        {
+            File.Delete(Path.Combine(MachineTrustAdmissionLocus.DefaultLocus, "committed", record + ".record"));
+        }
+        foreach (var directory in _made.Where(d => !Directory.EnumerateFileSystemEntries(d).Any())) { Directory.Delete(directory); }
     }
 }

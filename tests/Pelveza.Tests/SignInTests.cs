@@ -14,6 +14,8 @@ using Npgsql;
 using Pelveza.Authentication;
 using Pelveza.Composition;
 using Pelveza.Contracts;
+using Pelveza.Deployment;
+using Pelveza.Establishment;
 using Pelveza.InstallationModel;
 using Pelveza.Kernel;
 using Pelveza.Orchestration;
@@ -40,33 +42,12 @@ public sealed class ProductionHost : IAsyncLifetime
     public const string Passphrase = "correct horse battery";
 
     readonly ProvisionedDatabase _database = ProvisionedDatabase.Migrated("signin");
-    readonly string _id = Guid.NewGuid().ToString("N")[..12];
     readonly string _folder = Directory.CreateTempSubdirectory("pelveza-signin-").FullName;
-    readonly List<string> _made = [];
-    readonly X509Certificate2 _certificate;
+    readonly AdmittedCertificate _certificate = new("signin");
     EstablishedActor? _administrator;
 
     public ProductionHost()
     {
-        var subject = $"CN=pelveza-signin-{_id}";
-        _certificate = MachineTrustTests.Issue(subject);
-        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
-        {
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(_certificate);
-        }
-
-        var locus = MachineTrustAdmissionLocus.DefaultLocus;
-        foreach (var directory in new[] { locus, Path.Combine(locus, "attempts"), Path.Combine(locus, "committed") })
-        {
-            if (!Directory.Exists(directory)) { Directory.CreateDirectory(directory); _made.Insert(0, directory); }
-        }
-        var admissions = MachineTrustAdmissionLocus.OpenForAppend(locus, Array.Empty<string>());
-        admissions.AppendAdmissionIntent(StoreLocation.CurrentUser, "My", _certificate.Thumbprint,
-            ProvenanceCategory.PelvezaCreated, RecordedDisposition.InstallationOwned,
-            LineageAssociation.None(), $"signin-admission-{_id}", $"signin-i-{_id}");
-        admissions.AppendAdmissionCompletion($"signin-admission-{_id}", $"signin-c-{_id}");
-
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(web => web
             .UseEnvironment("Production")
             .UseSetting("ConnectionStrings:Authoritative", _database.ConnectionString("pelveza_app"))
@@ -74,7 +55,7 @@ public sealed class ProductionHost : IAsyncLifetime
             .UseSetting("Monitoring:MaxActiveBytes", "67108864")
             .UseSetting("Monitoring:MaxActiveRecords", "100000")
             .UseSetting("Backup:Directory", Path.Combine(_folder, "schedule"))
-            .UseSetting("MachineTrust:Certificate:Subject", subject)
+            .UseSetting("MachineTrust:Certificate:Subject", _certificate.Subject)
             .UseSetting("MachineTrust:Certificate:Store", "My")
             .UseSetting("MachineTrust:Certificate:Location", "CurrentUser"));
         Client = Factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), HandleCookies = false });
@@ -93,23 +74,16 @@ public sealed class ProductionHost : IAsyncLifetime
     public Task InitializeAsync() => EnrolCustodianKeyAsync();
 
     /// <summary>
-    /// The custodian's verification key, recorded by 038's SystemKeyBootstrap under the bootstrap principal. The
-    /// installation is to record it itself (issue 19); until then this one place does, as the server's
-    /// superuser: 018 grants pelveza_system_key_authority only system_verification_keys, and SystemKeyBootstrap
-    /// also reads principals and records an occurrence.
+    /// The custodian's verification key, recorded as the establishment's EnrolRecoveryKey records it (024's
+    /// RecoveryKeyConvergence, after the Windows-only key generation) over this deployment's descriptor.
     /// </summary>
     async Task EnrolCustodianKeyAsync()
     {
-        var services = new ServiceCollection();
-        foreach (var module in PersistenceComposition.Modules()) { services.AddSingleton(module); }
-        services.AddDbContextFactory<PelvezaDbContext>(o => PostgresAuthoritativeStore.ConfigureOptions(o,
-            new NpgsqlConnectionStringBuilder(TestDatabase.Server) { Database = _database.Name, Pooling = false }.ConnectionString));
-        await using var provider = services.BuildServiceProvider();
-        var contexts = provider.GetRequiredService<IDbContextFactory<PelvezaDbContext>>();
-        await using var db = contexts.CreateDbContext();
-        var enrolled = await new SystemKeyBootstrap(new PostgresPrincipalDirectory(db), new PostgresSystemKeyStore(db), new PostgresAuthoritativeStore(db, contexts))
-            .EstablishAsync(Bootstrap, Custodian, CustodianKey.ExportSubjectPublicKeyInfo(), DateTimeOffset.UtcNow);
-        Assert.Equal(SystemKeyOutcomeKind.Established, enrolled.Kind);
+        var descriptor = Path.Combine(_folder, "deployment.json");
+        DeploymentDescriptor.WriteAtomic(new DeploymentDescriptor(_database.Host, _database.Port, _database.Name,
+            _database.Scalar<string>("pelveza_app", "select system_identifier::text from pg_control_system()")), descriptor);
+        var recorded = await new RecoveryKeyConvergence(descriptor).RecordAsync(CustodianKey.ExportSubjectPublicKeyInfo());
+        Assert.True(recorded.Succeeded, recorded.Detail);
     }
 
     public Task DisposeAsync()
@@ -118,17 +92,7 @@ public sealed class ProductionHost : IAsyncLifetime
         Factory.Dispose();
         CustodianKey.Dispose();
         _database.Dispose();
-        using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
-        {
-            store.Open(OpenFlags.ReadWrite);
-            store.Remove(_certificate);
-        }
         _certificate.Dispose();
-        foreach (var record in new[] { $"signin-i-{_id}", $"signin-c-{_id}" })
-        {
-            File.Delete(Path.Combine(MachineTrustAdmissionLocus.DefaultLocus, "committed", record + ".record"));
-        }
-        foreach (var directory in _made.Where(d => !Directory.EnumerateFileSystemEntries(d).Any())) { Directory.Delete(directory); }
         Directory.Delete(_folder, recursive: true);
         return Task.CompletedTask;
     }
