@@ -25,21 +25,20 @@ internal static class BindingEstablishmentOperation
     internal static async Task<(BindingActorStatus Status, string Detail)> EstablishAsync(
         DeploymentDescriptor deployment, Guid principal, Guid transaction, CancellationToken ct = default)
     {
-        try
-        {
-            Switch(deployment, "SELECT pelveza_activate_binding()");
-        }
-        catch (Exception exception) when (exception is NpgsqlException or InvalidOperationException)
-        {
-            return (BindingActorStatus.Failed,
-                $"The binding authority could not be activated, so nothing was written: {exception.Message}");
-        }
+        var connectionString = ClusterIdentity.ConnectionStringFor(deployment, BindingEstablishmentIdentity.EstablishmentRole);
+        return await AuthorityActivation.RunAsync(connectionString, "pelveza_binding_activation", "binding",
+            () => EstablishActivatedAsync(connectionString, principal, transaction, ct),
+            reason => (BindingActorStatus.Failed, $"The binding authority could not be activated, so nothing was written: {reason}"));
+    }
 
+    /// <summary>The establishment proper, while <c>pelveza_binding_establishment</c> holds the binding authority.</summary>
+    private static async Task<(BindingActorStatus Status, string Detail)> EstablishActivatedAsync(
+        string connectionString, Guid principal, Guid transaction, CancellationToken ct)
+    {
         try
         {
             var options = new DbContextOptionsBuilder<PelvezaDbContext>();
-            PostgresAuthoritativeStore.ConfigureOptions(options,
-                ClusterIdentity.ConnectionStringFor(deployment, BindingEstablishmentIdentity.EstablishmentRole));
+            PostgresAuthoritativeStore.ConfigureOptions(options, connectionString);
             await using var db = new PelvezaDbContext(options.Options, PersistenceComposition.Modules());
             var preconditions = await new BindingPreconditions(db, new PostgresInstitutionalConfigurationStore(db))
                 .CheckAsync(principal, ct);
@@ -72,18 +71,5 @@ internal static class BindingEstablishmentOperation
         {
             return (BindingActorStatus.Failed, $"The binding could not be established: {exception.Message}");
         }
-        finally
-        {
-            Switch(deployment, "SELECT pelveza_relinquish_binding()");
-        }
-    }
-
-    /// <summary>Calls one of the binding switches as the activation role, the only role that may call them.</summary>
-    private static void Switch(DeploymentDescriptor deployment, string sql)
-    {
-        using var connection = new NpgsqlConnection(ClusterIdentity.ConnectionStringFor(deployment, "pelveza_binding_activation"));
-        connection.Open();
-        using var command = new NpgsqlCommand(sql, connection);
-        command.ExecuteNonQuery();
     }
 }

@@ -69,20 +69,20 @@ public sealed class RecoveryKeyConvergence : IRecoveryEnrolmentCapability
         if (resolution.Deployment is null) return CapabilityResult.Failed(resolution.Refusal!);
         var connectionString = ClusterIdentity.ConnectionStringFor(resolution.Deployment.Descriptor, EnrolmentRole);
 
-        try
-        {
-            Switch(connectionString, "SELECT pelveza_activate_system_key_enrolment()");
-        }
-        catch (Exception e) when (e is NpgsqlException or InvalidOperationException)
-        {
-            return CapabilityResult.Failed($"The system-key authority could not be activated, so nothing was recorded: {e.Message}");
-        }
+        return await AuthorityActivation.RunAsync(connectionString, ActivationRole, "system_key_enrolment",
+            () => RecordActivatedAsync(connectionString, subjectPublicKeyInfo, ct),
+            reason => CapabilityResult.Failed($"The system-key authority could not be activated, so nothing was recorded: {reason}"));
+    }
 
+    /// <summary>The recording proper, while <see cref="EnrolmentRole"/> holds the system-key authority.</summary>
+    private static async Task<CapabilityResult> RecordActivatedAsync(string connectionString, byte[] subjectPublicKeyInfo, CancellationToken ct)
+    {
         try
         {
             var options = new DbContextOptionsBuilder<PelvezaDbContext>();
             PostgresAuthoritativeStore.ConfigureOptions(options, connectionString);
-            await using var db = new PelvezaDbContext(options.Options, PersistenceComposition.Modules());
+            var contexts = new PelvezaContextFactory(options.Options, PersistenceComposition.Modules());
+            await using var db = contexts.CreateDbContext();
             var system = PrincipalCategory.System.ToString();
             var active = PrincipalRecognition.Active.ToString();
             // The bootstrap System Principal as 047's first run finds it; the recovery one is the constitutive one.
@@ -95,8 +95,7 @@ public sealed class RecoveryKeyConvergence : IRecoveryEnrolmentCapability
                 return CapabilityResult.Failed("The store records no bootstrap System Principal or no Recovery System Principal.");
 
             var outcome = await new SystemKeyBootstrap(
-                    new PostgresPrincipalDirectory(db), new PostgresSystemKeyStore(db),
-                    new PostgresAuthoritativeStore(db, new Contexts(options.Options)))
+                    new PostgresPrincipalDirectory(db), new PostgresSystemKeyStore(db), new PostgresAuthoritativeStore(db, contexts))
                 .EstablishAsync(new PrincipalId(actor.Value), new PrincipalId(recovery.Value), subjectPublicKeyInfo, DateTimeOffset.UtcNow, ct);
             return outcome.Kind == SystemKeyOutcomeKind.Established
                 ? CapabilityResult.Ran($"The recovery key's public half is recorded for the Recovery System Principal {recovery}.")
@@ -106,26 +105,6 @@ public sealed class RecoveryKeyConvergence : IRecoveryEnrolmentCapability
         {
             return CapabilityResult.Failed($"The recovery key could not be recorded ({e.GetType().Name}: {e.Message}).");
         }
-        finally
-        {
-            Switch(connectionString, "SELECT pelveza_relinquish_system_key_enrolment()");
-        }
-    }
-
-    /// <summary>Calls one of the system-key switches as the activation role, the only role that may call them.</summary>
-    private static void Switch(string connectionString, string sql)
-    {
-        using var connection = new NpgsqlConnection(
-            new NpgsqlConnectionStringBuilder(connectionString) { Username = ActivationRole }.ConnectionString);
-        connection.Open();
-        using var command = new NpgsqlCommand(sql, connection);
-        command.ExecuteNonQuery();
-    }
-
-    /// <summary>A fresh context per acceptance attempt, as the host's context factory gives the store.</summary>
-    private sealed class Contexts(DbContextOptions<PelvezaDbContext> options) : IDbContextFactory<PelvezaDbContext>
-    {
-        public PelvezaDbContext CreateDbContext() => new(options, PersistenceComposition.Modules());
     }
 }
 
