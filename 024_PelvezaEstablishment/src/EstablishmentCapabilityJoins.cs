@@ -8,7 +8,6 @@ using Pelveza.InstallationModel;
 using Pelveza.MachineTrustGeneration;
 using Pelveza.Orchestration;
 using Pelveza.Persistence.Postgres;
-using Pelveza.PrincipalCore;
 using Pelveza.ProvenanceStore;
 using Pelveza.RecoveryKeyGeneration;
 
@@ -83,20 +82,14 @@ public sealed class RecoveryKeyConvergence : IRecoveryEnrolmentCapability
             PostgresAuthoritativeStore.ConfigureOptions(options, connectionString);
             var contexts = new PelvezaContextFactory(options.Options, PersistenceComposition.Modules());
             await using var db = contexts.CreateDbContext();
-            var system = PrincipalCategory.System.ToString();
-            var active = PrincipalRecognition.Active.ToString();
-            // The bootstrap System Principal as 047's first run finds it; the recovery one is the constitutive one.
-            var actor = await db.Principals.AsNoTracking()
-                .Where(p => p.Category == system && p.Recognition == active && !p.IsConstitutiveRecovery)
-                .OrderBy(p => p.Id).Select(p => (Guid?)p.Id).FirstOrDefaultAsync(ct);
-            var recovery = await db.Principals.AsNoTracking()
-                .Where(p => p.IsConstitutiveRecovery).Select(p => (Guid?)p.Id).FirstOrDefaultAsync(ct);
+            var actor = await SystemPrincipals.BootstrapActorAsync(db, ct);
+            var recovery = await SystemPrincipals.RecoveryPrincipalAsync(db, ct);
             if (actor is null || recovery is null)
                 return CapabilityResult.Failed("The store records no bootstrap System Principal or no Recovery System Principal.");
 
             var outcome = await new SystemKeyBootstrap(
                     new PostgresPrincipalDirectory(db), new PostgresSystemKeyStore(db), new PostgresAuthoritativeStore(db, contexts))
-                .EstablishAsync(new PrincipalId(actor.Value), new PrincipalId(recovery.Value), subjectPublicKeyInfo, DateTimeOffset.UtcNow, ct);
+                .EstablishAsync(actor.Value, recovery.Value, subjectPublicKeyInfo, DateTimeOffset.UtcNow, ct);
             return outcome.Kind == SystemKeyOutcomeKind.Established
                 ? CapabilityResult.Ran($"The recovery key's public half is recorded for the Recovery System Principal {recovery}.")
                 : CapabilityResult.Failed($"{outcome.Kind}: {outcome.Detail}");

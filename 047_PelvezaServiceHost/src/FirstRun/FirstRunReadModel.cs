@@ -66,15 +66,5 @@ public sealed class FirstRunReadModel(PelvezaDbContext db, IInstitutionalConfigu
     /// Principal other than the constitutive Recovery System Principal, which holds only its one
     /// constitutive act. Null when the installation has enrolled none.
     /// </summary>
-    public async Task<PrincipalId?> BootstrapActorAsync(CancellationToken ct = default)
-    {
-        var system = PrincipalCategory.System.ToString();
-        var active = PrincipalRecognition.Active.ToString();
-        var id = await db.Principals.AsNoTracking()
-            .Where(p => p.Category == system && p.Recognition == active && !p.IsConstitutiveRecovery)
-            .OrderBy(p => p.Id)
-            .Select(p => (Guid?)p.Id)
-            .FirstOrDefaultAsync(ct);
-        return id is { } value ? new PrincipalId(value) : null;
-    }
+    public Task<PrincipalId?> BootstrapActorAsync(CancellationToken ct = default) => SystemPrincipals.BootstrapActorAsync(db, ct);
 }
