@@ -8,31 +8,6 @@ namespace Pelveza.Tests;
 public class BackupTests
 {
     [Fact]
-    public void A_backup_restores_into_an_empty_database_with_the_deployments_privileges()
-    {
-        using var source = ProvisionedDatabase.Migrated("backup");
-        using var target = new ProvisionedDatabase("backup", provision: false);
-        var artifact = Path.Combine(Path.GetTempPath(), source.Name + ".dump");
-        try
-        {
-            var backup = BackupOperation.Run(source.Host, source.Port, source.Name, artifact);
-            Assert.True(backup.Passed, backup.Detail);
-            Assert.False(source.Scalar<bool>("pelveza_backup", "select pg_has_role('pelveza_backup_authority', 'MEMBER')"));
-
-            source.Execute(source.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
-            ArtifactCheck restore;
-            try { restore = RestoreOperation.Run(target.Host, target.Port, target.Name, artifact); }
-            finally { source.Execute(source.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
-            Assert.True(restore.Passed, restore.Detail);
-            Assert.Equal(3L, target.Scalar<long>("pelveza_app", "select count(*) from public.\"__EFMigrationsHistory\""));
-        }
-        finally
-        {
-            File.Delete(artifact);
-        }
-    }
-
-    [Fact]
     public void A_restore_into_a_database_that_is_not_empty_is_refused_before_anything_is_restored()
     {
         using var target = new ProvisionedDatabase("backup", provision: false);
@@ -77,7 +52,7 @@ internal sealed class ProvisionedDatabase : IDisposable
             catch (PostgresException e) when (e.SqlState is "42710" or "23505") { } // made at the same moment by another test
         }
         Execute("postgres", "ALTER ROLE pelveza_recovery CREATEDB");
-        // An unprovisioned database is an empty restore target, made as the restore makes it: by pelveza_recovery.
+        // An unprovisioned database is a bare one, made by pelveza_recovery (CREATEDB): no restore target.
         Execute("postgres", $"CREATE DATABASE {Name}", provision ? null : "pelveza_recovery");
         if (!provision) { return; }
 

@@ -70,40 +70,51 @@ public class DatabaseProgramTests
     }
 
     [Fact]
-    public void The_deployment_authority_restores_a_scheduled_backup_into_an_empty_target_of_the_verified_cluster()
+    public void The_deployment_authority_restores_a_backup_into_the_provisioned_database_whose_switches_then_serve_and_refuses_a_bare_one()
     {
         Assert.False(File.Exists(DeploymentLocus.DescriptorPath),
             $"{DeploymentLocus.DescriptorPath} exists on this machine (a provisioned deployment); this test writes its own.");
         using var source = ProvisionedDatabase.Migrated("restore");
-        using var target = new ProvisionedDatabase("restore", provision: false);
+        using var target = new ProvisionedDatabase("restore");
+        using var bare = new ProvisionedDatabase("restore", provision: false);
         var artifact = Path.Combine(Path.GetTempPath(), source.Name + ".backup");
         var cluster = source.Scalar<long>("pelveza_migrator", "select system_identifier from pg_control_system()");
         Assert.True(DeploymentDescriptor.WriteAtomic(new(source.Host, source.Port, source.Name, cluster.ToString()), DeploymentLocus.DescriptorPath).Written);
         try
         {
             Assert.True(BackupOperation.Run(source.Host, source.Port, source.Name, artifact).Passed);
-            source.Execute(source.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
-            Process run;
-            string output;
-            try
-            {
-                run = Process.Start(new ProcessStartInfo("dotnet",
-                    [Path.Combine(AppContext.BaseDirectory, "Pelveza.DeploymentAuthority.dll"), "restore", "--artifact", artifact, "--database", target.Name])
-                {
-                    RedirectStandardOutput = true,
-                })!;
-                output = run.StandardOutput.ReadToEnd();
-                run.WaitForExit();
-            }
-            finally { source.Execute(source.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
+            target.Execute(target.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
+            (int Code, string Output) restored, refused;
+            try { (restored, refused) = (Restore(target.Name), Restore(bare.Name)); }
+            finally { target.Execute(target.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
 
-            Assert.True(run.ExitCode == 0, output);
-            Assert.StartsWith($"RESTORED. '{artifact}' is restored into '{target.Name}'", output);
+            Assert.True(restored.Code == 0, restored.Output);
+            Assert.StartsWith($"RESTORED. '{artifact}' is restored into '{target.Name}'", restored.Output);
+            var backup = BackupOperation.Run(target.Host, target.Port, target.Name, artifact + ".next");
+            Assert.True(backup.Passed, backup.Detail);
+            Assert.False(target.Scalar<bool>("pelveza_backup", "select pg_has_role('pelveza_backup_authority', 'MEMBER')"));
+
+            Assert.Equal(2, refused.Code);
+            Assert.StartsWith($"REFUSED. Target database '{bare.Name}' does not provide pelveza_activate_migration() owned by pelveza_migration_authority", refused.Output);
+            Assert.Equal(0L, bare.Scalar<long>("pelveza_migrator", "select count(*) from pg_class where relnamespace = 'public'::regnamespace"));
         }
         finally
         {
             File.Delete(artifact);
+            File.Delete(artifact + ".next");
             File.Delete(DeploymentLocus.DescriptorPath);
+        }
+
+        (int, string) Restore(string database)
+        {
+            var run = Process.Start(new ProcessStartInfo("dotnet",
+                [Path.Combine(AppContext.BaseDirectory, "Pelveza.DeploymentAuthority.dll"), "restore", "--artifact", artifact, "--database", database])
+            {
+                RedirectStandardOutput = true,
+            })!;
+            var output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+            return (run.ExitCode, output);
         }
     }
 

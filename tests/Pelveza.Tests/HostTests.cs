@@ -284,12 +284,11 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
         Assert.NotNull((await host.Get("/backup/schedule"))!["lastRunUtc"]!.GetValue<DateTimeOffset?>());
         Assert.Null(service.RunIfDue());
 
-        using var target = new ProvisionedDatabase("host", provision: false);
-        var source = host.Database;
-        source.Execute(source.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
+        using var target = new ProvisionedDatabase("host");
+        target.Execute(target.Name, "SELECT pelveza_activate_migration()", "pelveza_migration_activation");
         ArtifactCheck restore;
         try { restore = RestoreOperation.Run(target.Host, target.Port, target.Name, artifact); }
-        finally { source.Execute(source.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
+        finally { target.Execute(target.Name, "SELECT pelveza_relinquish_migration()", "pelveza_migration_activation"); }
         Assert.True(restore.Passed, restore.Detail);
         Assert.Equal("Dana Whitfield", target.Scalar<string>("pelveza_app", $"select \"DisplayName\" from principals where \"Id\" = '{HostUnderTest.Librarian}'"));
     }
