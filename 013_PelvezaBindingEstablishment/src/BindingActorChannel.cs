@@ -64,6 +64,7 @@ internal sealed class BindingActorChannel : IDisposable
     internal async Task<Request?> AcceptOneAsync(TimeSpan timeout, CancellationToken ct)
     {
         // Single instance: one request at a time.
+        _pipe?.Dispose();
         _pipe = NamedPipeServerStreamAcl.Create(
             PipeName,
             PipeDirection.InOut,
