@@ -91,6 +91,7 @@ namespace Pelveza.DatabaseMigrator
                         RequireSystemKeyEnrolmentRole(context.Database.GetDbConnection());
                         RequireCredentialAuthorityRole(context.Database.GetDbConnection());
                         RequireBackupAuthorityRole(context.Database.GetDbConnection());
+                        RequireBindingRoles(context.Database.GetDbConnection());
                         // Ordinal comparison: role names are compared exactly as the server
                         // reports them, with no case folding.
                         var ownerRoleReached = string.Equals(before.CurrentUser, OwnershipRole, StringComparison.Ordinal);
@@ -241,6 +242,23 @@ namespace Pelveza.DatabaseMigrator
             {
                 Exec("REVOKE ALL ON TABLE public." + table + " FROM pelveza_binding_establishment");
                 Exec("GRANT SELECT ON TABLE public." + table + " TO pelveza_binding_establishment");
+            }
+        }
+
+        private static void RequireBindingRoles(System.Data.Common.DbConnection connection)
+        {
+            foreach (var role in new[] { "pelveza_binding_authority", "pelveza_binding_establishment" })
+            {
+                using var command = connection.CreateCommand();
+                command.CommandText = "select count(*) from pg_roles where rolname = @role";
+                var parameter = command.CreateParameter();
+                parameter.ParameterName = "role";
+                parameter.Value = role;
+                command.Parameters.Add(parameter);
+                if (Convert.ToInt64(command.ExecuteScalar() ?? 0L) != 1)
+                    throw new InvalidOperationException(
+                        "The role '" + role + "' does not exist in this cluster. The migration is " +
+                        "refused before any DDL: the binding power it must grant post-DDL has no grantee.");
             }
         }
 
