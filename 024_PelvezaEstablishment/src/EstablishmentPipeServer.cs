@@ -133,6 +133,16 @@ public sealed class EstablishmentPipeServer
             // attempted on a connected pipe.
             if (pipe.IsConnected)
             {
+                // Wait until the client has read the reply so Disconnect does not discard it.
+                try
+                {
+                    pipe.WaitForPipeDrain();
+                }
+                catch (IOException)
+                {
+                    // The client closed its end while the reply was being drained.
+                }
+
                 pipe.Disconnect();
             }
         }
