@@ -165,7 +165,17 @@ public sealed class CheckpointAdmissionStore
         // Same-volume rename atomically claims the output identity. Measured:
         // it refuses to overwrite an admitted record; there is no Move with
         // overwrite on this path.
-        File.Move(attemptPath, activePath);
+        try
+        {
+            File.Move(attemptPath, activePath);
+        }
+        catch (IOException) when (File.Exists(activePath))
+        {
+            // Another writer admitted this identity first; this attempt is withdrawn and the
+            // proposal is judged against the admitted record.
+            File.Delete(attemptPath);
+            return Admit(proposed);
+        }
 
         // Admission is confirmed by reading the promoted record back, not by the rename having
         // returned; a record that fails the strict read yields RefusedMalformed.
