@@ -222,7 +222,12 @@ public static class DisposalExecutor
                 continue;
             }
 
-            if (DisposalPlanner.Fingerprint(removal.Path) != removal.Fingerprint)
+            // A container's child names change as its authorized members are removed earlier in
+            // plan order; any child not covered by the authorization still blocks it in Remove.
+            var currentFingerprint = DisposalPlanner.Fingerprint(removal.Path);
+            if (currentFingerprint != removal.Fingerprint
+                && !(currentFingerprint.StartsWith("dir:", StringComparison.Ordinal)
+                     && removal.Fingerprint.StartsWith("dir:", StringComparison.Ordinal)))
             {
                 results.Add(new DisposalResult(removal.Path, DisposalResultKind.RefusedBeforeMutation,
                     "The artifact is not in the state it was authorized in; a stale authorization is not permission."));

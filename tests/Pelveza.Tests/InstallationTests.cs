@@ -83,13 +83,19 @@ public sealed class InstallationTests : IDisposable
         var scope = Directory.CreateDirectory(Path.Combine(_root, "app")).FullName;
         string owned = Path.Combine(scope, "owned.dll"), supplied = Path.Combine(scope, "supplied.pfx"),
             preserved = Path.Combine(scope, "preserved.db"), unknown = Path.Combine(scope, "unknown.txt"),
-            stale = Path.Combine(scope, "stale.dll");
-        foreach (var path in new[] { owned, supplied, preserved, unknown, stale }) File.WriteAllText(path, "x");
+            stale = Path.Combine(scope, "stale.dll"), container = Path.Combine(scope, "runtimes"),
+            member = Path.Combine(container, "member.dll");
+        Directory.CreateDirectory(container);
+        foreach (var path in new[] { owned, supplied, preserved, unknown, stale, member }) File.WriteAllText(path, "x");
         ProvenanceEntry Entry(string path, ProvenanceCategory category, RecordedDisposition disposition) =>
             new(path, category, ProvenanceEntryState.Completed, disposition);
 
-        var plan = DisposalPlanner.Plan(scope, [File_(owned), File_(supplied), File_(preserved), File_(unknown), File_(stale)],
+        // The container's owned member comes first in plan order; the container follows it.
+        var plan = DisposalPlanner.Plan(scope, [File_(owned), File_(supplied), File_(preserved), File_(unknown), File_(stale),
+                File_(member), File_(container)],
             [
+                Entry(member, ProvenanceCategory.PelvezaCreated, RecordedDisposition.InstallationOwned),
+                Entry(container, ProvenanceCategory.PelvezaCreated, RecordedDisposition.InstallationOwned),
                 Entry(owned, ProvenanceCategory.PelvezaCreated, RecordedDisposition.InstallationOwned),
                 Entry(supplied, ProvenanceCategory.ExternallySupplied, RecordedDisposition.InstallationOwned),
                 Entry(preserved, ProvenanceCategory.PelvezaCreated, RecordedDisposition.Preserve),
@@ -102,6 +108,8 @@ public sealed class InstallationTests : IDisposable
 
         Assert.Equal(DisposalResultKind.RemovedAsAuthorized, results[owned]);
         Assert.False(File.Exists(owned));
+        Assert.Equal(DisposalResultKind.RemovedAsAuthorized, results[container]);
+        Assert.False(Directory.Exists(container));
         Assert.Equal(DisposalResultKind.RefusedBeforeMutation, results[stale]);
         Assert.All(new[] { supplied, preserved, unknown, stale }, path => Assert.True(File.Exists(path)));
         Assert.DoesNotContain(DisposalResultKind.RemovedAsAuthorized, new[] { results[supplied], results[preserved], results[unknown] });
