@@ -217,7 +217,9 @@ public static class MachineTrustAdmissionOperation
         if (legacyName is not null)
         {
             candidates.Add(Path.Combine(machineProfile, @"Microsoft\Crypto\RSA\MachineKeys", legacyName));
-            candidates.Add(Path.Combine(userProfile, @"Microsoft\Crypto\RSA", legacyName));
+            // The per-user legacy key file lies in a subfolder named for the user's SID.
+            using WindowsIdentity current = WindowsIdentity.GetCurrent();
+            candidates.Add(Path.Combine(userProfile, @"Microsoft\Crypto\RSA", current.User?.Value ?? string.Empty, legacyName));
         }
         // Null when no candidate exists, including when neither kind of name was found.
         return candidates.FirstOrDefault(File.Exists);
