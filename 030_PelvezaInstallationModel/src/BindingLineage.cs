@@ -63,10 +63,10 @@ public static class BindingLineageEvaluation
         // the superseding binding's index.
         var successor = IndexOf(lineage, supersededBindingReference);
         var inSuccessor = IndexOf(lineage, supersedingBindingReference);
-        // The chain runs oldest first, so the superseded index must not be greater than the
-        // superseding one. For example, chain [a, b, c] admits a superseded by c (0 ≤ 2) and
-        // refuses c superseded by a. Equal indices pass, and any missing reference (-1) refuses.
-        if (successor < 0 || inSuccessor < 0 || successor > inSuccessor)
+        // The chain runs oldest first, so the superseded index must be less than the
+        // superseding one. For example, chain [a, b, c] admits a superseded by c (0 < 2) and
+        // refuses c superseded by a. Equal indices refuse, and any missing reference (-1) refuses.
+        if (successor < 0 || inSuccessor < 0 || successor >= inSuccessor)
             return TransitionDisposition.Refused(
                 "The bindings do not stand in the required predecessor relation within the authoritative chain.",
                 RuleId.ISM_R10);
