@@ -46,8 +46,16 @@ public static class DatabaseCoordinateBoundary
                 RuleId.M5_R2, RuleId.M5_B4);
         }
 
-        // Any Object 1 value other than the predecessor, including one unrelated to both, is
-        // treated as already committed.
+        // An Object 1 value equal to neither the predecessor nor the target is drift and is
+        // refused; only the target itself counts as already committed.
+        if (object1Value != checkpoint.PredecessorValue && object1Value != checkpoint.TargetValue)
+        {
+            return TransitionDisposition.Refused(
+                "The coordinate names neither the checkpointed predecessor nor the "
+                + "target; refuse rather than accept drift.",
+                RuleId.M5_R2, RuleId.M5_B4);
+        }
+
         return object1Value == checkpoint.PredecessorValue
             ? TransitionDisposition.Resumable(
                 "Checkpointed transition partially realized: completing forward to the "
