@@ -66,8 +66,8 @@ public static class Object6Adapter
         // being read as an absent port.
         string endpoint = endpoints.Length == 1 ? endpoints[0] : read.RawValue;
         // Only absolute URIs are accepted, so a bare "host:port" without a scheme either fails
-        // here or does not yield the intended host, and the read is reported as unparsable.
-        if (!Uri.TryCreate(endpoint, UriKind.Absolute, out Uri? uri))
+        // here or yields an empty host, and the read is reported as unparsable.
+        if (!Uri.TryCreate(endpoint, UriKind.Absolute, out Uri? uri) || uri.Host.Length == 0)
         {
             return Both(
                 ObservationOutcome.Malformed,
