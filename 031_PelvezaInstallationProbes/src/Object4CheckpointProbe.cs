@@ -122,11 +122,11 @@ public static class Object4CheckpointProbe
                 category, ObservationOutcome.Malformed, null, id, null, new[] { "unparsable" });
         }
 
-        // GetValue<string> throws if a field is present but not a string; this is not caught here.
-        var transactionId = node["transactionId"]?.GetValue<string>();
-        var predecessor = node["predecessor"]?.GetValue<string>();
-        var target = node["target"]?.GetValue<string>();
-        var status = node["status"]?.GetValue<string>();
+        // A field that is present but not a string is treated the same as a missing field.
+        var transactionId = AsString(node["transactionId"]);
+        var predecessor = AsString(node["predecessor"]);
+        var target = AsString(node["target"]);
+        var status = AsString(node["status"]);
         if (transactionId is null || predecessor is null || target is null || status is null)
         {
             // The transaction id is kept even when other fields are missing, so an incomplete file
@@ -145,9 +145,8 @@ public static class Object4CheckpointProbe
         {
             foreach (var item in array)
             {
-                // A null or unknown entry in affectedObjects is skipped; a non-string entry would
-                // throw.
-                var name = item?.GetValue<string>();
+                // A null, unknown or non-string entry in affectedObjects is skipped.
+                var name = AsString(item);
                 if (name is not null && Enum.TryParse<InstallationObjectId>(name, out var parsed))
                 {
                     affected.Add(parsed);
@@ -161,6 +160,11 @@ public static class Object4CheckpointProbe
             id,
             new TransitionCheckpoint(transactionId, predecessor, target, affected),
             new[] { "parse-valid", Object4Adapter.StatusEvidence(status) });
+    }
+
+    private static string? AsString(JsonNode? value)
+    {
+        return value is JsonValue scalar && scalar.TryGetValue<string>(out var text) ? text : null;
     }
 
     /// <summary>Decode hex filename stems back to OCH-001 identities;

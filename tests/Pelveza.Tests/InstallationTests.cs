@@ -1,7 +1,10 @@
 using System.Reflection;
 using Pelveza.Anchoring;
+using Pelveza.Establishment;
+using Pelveza.Establishment.MachineObservation;
 using Pelveza.InstallationContinuation;
 using Pelveza.InstallationModel;
+using Pelveza.InstallationProbes;
 using Pelveza.ProvenanceStore;
 using Xunit;
 
@@ -145,6 +148,12 @@ public sealed class InstallationTests : IDisposable
         Assert.Equal(CheckpointAdmissionKind.RefusedContradiction,
             store.Admit(checkpoint with { TargetValue = "Host=b;Database=three" }).Kind);
         Assert.Equal("Host=a;Database=two", store.Read("tx-7")!.TargetValue);
+
+        // The establishment reads it as in flight, also beside a checkpoint whose id is no text.
+        var root = Path.Combine(_root, "checkpoints");
+        File.WriteAllText(Path.Combine(root, "active", Convert.ToHexStringLower("tx-8"u8) + Object4CheckpointProbe.Extension),
+            """{"transactionId": 8}""");
+        Assert.Equal(TransitionInFlightFinding.InFlight, new CheckpointTransitionView(root).Observe());
     }
 
     [Fact]
