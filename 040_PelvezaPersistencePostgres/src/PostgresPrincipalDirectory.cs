@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Pelveza.PrincipalCore;
 
 namespace Pelveza.Persistence.Postgres;
@@ -17,9 +18,9 @@ public sealed class PostgresPrincipalDirectory : IPrincipalDirectory
 
     public Principal? Resolve(PrincipalId id)
     {
-        // This read is tracked, unlike the credential reads, so a row already loaded on this
-        // context is returned as first loaded.
-        var row = _db.Principals.FirstOrDefault(p => p.Id == id.Value);
+        // This read is untracked, like the credential reads, so the current stored row is
+        // returned even if it was loaded on this context before.
+        var row = _db.Principals.AsNoTracking().FirstOrDefault(p => p.Id == id.Value);
         if (row is null)
             return null;
         return new Principal(
