@@ -928,7 +928,7 @@ public partial class Program
                 .FindByIdAsync(request.Principal!.Value, ct);
             using var document = System.Text.Json.JsonDocument.Parse(request.Body);
             var policy = (IIssuancePolicy)System.Text.Json.JsonSerializer
-                .Deserialize(document.RootElement[nameof(request.Policy)].GetRawText(),
+                .Deserialize(document.RootElement.GetProperty(nameof(request.Policy)).GetRawText(),
                     CredentialContracts.IssuancePolicyType)!;
             var result = await context.RequestServices.GetRequiredService<IKeyHandling>().EnactRevocationAsync(
                 new RevocationRequest(
