@@ -109,9 +109,10 @@ public static class Object9Queries
             return ReachabilityConsistency.NotEstablished;
         }
 
-        // A relative or unparsable value cannot be compared, so it is reported as not established
-        // rather than divergent.
-        if (!Uri.TryCreate(value, UriKind.Absolute, out var uri))
+        // A relative or unparsable value cannot be compared, nor can a bare "host:port", which
+        // parses with the host as its scheme and an empty host, so each is reported as not
+        // established rather than divergent.
+        if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || uri.Host.Length == 0)
         {
             return ReachabilityConsistency.NotEstablished;
         }
