@@ -1,4 +1,4 @@
-// Stand-in (Linux) for 033's WindowsMachineCertStore, the IMachineCertStore over LocalMachine\My and
+// Stand-in (Linux) for MachineTrustGeneration's WindowsMachineCertStore, the IMachineCertStore over LocalMachine\My and
 // CNG machine keys. On Linux, .NET opens LocalMachine only for Root and CA (read-only) and has no CNG, so
 // this keeps the serving certificate in the CurrentUser\My store of the account that runs it
 // (~/.dotnet/corefx/cryptography/x509stores/my), with WindowsMachineCertStore's profile (RSA 2048,
@@ -6,7 +6,7 @@
 // What differs here, and is not pretended:
 // - No key is non-exportable: the key lives in a PKCS#12 file its owner can read. A key without a CNG
 //   export policy reads as exportable, as in WindowsMachineCertStore, so a second ceremony is refused
-//   by 033's own rule (RefusedConflicting) and the first run's material stands.
+//   by MachineTrustGeneration's own rule (RefusedConflicting) and the first run's material stands.
 // - NT SERVICE\Pelveza does not exist and no key grant is made. The host runs here as the account that
 //   owns this store, so ServingPrincipalHasKeyRead answers whether this account's key signs, and
 //   GrantServingPrincipalKeyRead refuses.
@@ -72,8 +72,8 @@ public sealed class CurrentUserMachineCertStore : IMachineCertStore
 }
 
 /// <summary>
-/// 033's selector carrier, naming the store the stand-in holds the material in: the selector it writes
-/// says CurrentUser, and a CurrentUser selector reads back as the policy's LocalMachine, so 033's
+/// MachineTrustGeneration's selector carrier, naming the store the stand-in holds the material in: the selector it writes
+/// says CurrentUser, and a CurrentUser selector reads back as the policy's LocalMachine, so MachineTrustGeneration's
 /// agreement check sees its governed material named.
 /// </summary>
 public sealed class CurrentUserSelectorCarrier(ISelectorCarrier inner) : ISelectorCarrier

@@ -21,7 +21,7 @@ public class BackupTests
 }
 
 /// <summary>
-/// A database on the test server (PELVEZA_TEST_POSTGRES), provisioned as 041 provisions <c>pelveza</c>: the
+/// A database on the test server (PELVEZA_TEST_POSTGRES), provisioned as Pelveza.PostgresBootstrap provisions <c>pelveza</c>: the
 /// same roles and the same in-database statements, for this database's name. Dropped on dispose.
 /// </summary>
 internal sealed class ProvisionedDatabase : IDisposable
@@ -75,7 +75,7 @@ internal sealed class ProvisionedDatabase : IDisposable
             Execute(Name, string.Format(sql, Name));
         }
 
-        // The binding, system-key and credential switches, each granting its authority to one actor, as 041 makes them.
+        // The binding, system-key and credential switches, each granting its authority to one actor, as Pelveza.PostgresBootstrap makes them.
         foreach (var (route, authority, actor, activation) in new[]
         {
             ("binding", "pelveza_binding_authority", "pelveza_binding_establishment", "pelveza_binding_activation"),
@@ -116,7 +116,7 @@ internal sealed class ProvisionedDatabase : IDisposable
 
     public int Port => _server.Port;
 
-    /// <summary>A database with the schema applied by the migrator, activated and relinquished as 041 allows.</summary>
+    /// <summary>A database with the schema applied by the migrator, activated and relinquished as Pelveza.PostgresBootstrap allows.</summary>
     public static ProvisionedDatabase Migrated(string area)
     {
         var database = new ProvisionedDatabase(area);

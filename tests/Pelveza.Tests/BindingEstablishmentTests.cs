@@ -1,4 +1,4 @@
-// 013's start is a Program of its own beside the host's; its types are reached through the alias.
+// Pelveza.BindingEstablishment's start is a Program of its own beside the host's; its types are reached through the alias.
 extern alias BindingActor;
 
 using Microsoft.EntityFrameworkCore;

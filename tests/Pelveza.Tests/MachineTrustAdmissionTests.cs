@@ -15,7 +15,7 @@ public sealed class MachineTrustAdmissionTests
     [Fact]
     public void Admission_is_required_of_the_selected_material_as_the_ceremony_records_it()
     {
-        // 029 admits Pelveza-created material: self-signed under a governed subject. The Server
+        // InstallationContinuation admits Pelveza-created material: self-signed under a governed subject. The Server
         // posture's (CN=<host name>), so a ceremony's CN=localhost in this store is not met.
         var subject = MachineTrustGenerationPolicy.IdentityFor(ServingPosture.Server).SubjectDistinguishedName;
         var root = Path.Combine(Path.GetTempPath(), "mt-locus-" + Guid.NewGuid().ToString("N"));
@@ -28,7 +28,7 @@ public sealed class MachineTrustAdmissionTests
         store.Add(certificate);
         try
         {
-            // The selector as 033's carrier writes it, read as the host reads appsettings.Local.json.
+            // The selector as MachineTrustGeneration's carrier writes it, read as the host reads appsettings.Local.json.
             new FileSelectorCarrier(carrier).Write(subject, "My", nameof(StoreLocation.CurrentUser));
             var configuration = new ConfigurationBuilder().AddJsonFile(carrier).Build();
             // Required in Development too.

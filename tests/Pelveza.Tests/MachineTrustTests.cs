@@ -33,7 +33,7 @@ public class MachineTrustTests
 
         stop.Cancel();
         await serving;
-        // No host answering is no report (026 reads it as not observed), within the timeout.
+        // No host answering is no report (Establishment.MachineObservation reads it as not observed), within the timeout.
         Assert.Null(await client.ReadAsync(TimeSpan.FromMilliseconds(300)));
     }
 

@@ -62,8 +62,8 @@ public class ServiceAceTests
     [Fact]
     public void Interactive_users_ordinary_start_is_granted_and_removed_leaving_other_entries()
     {
-        // 037 grants it on PelvezaOperator, 027 on PelvezaEstablishment after converging the grantee,
-        // and 027 removes it from every other governed service.
+        // Pelveza.OperatorAce grants it on PelvezaOperator, EstablishmentAce on PelvezaEstablishment after converging the grantee,
+        // and EstablishmentAce removes it from every other governed service.
         var current = $"D:(A;;LCRPRC;;;{Grantee})(A;;RPWP;;;IU){Rest}";
         Assert.False(ServiceAce.HasOrdinaryStart(current));
         var granted = ServiceAce.GrantOrdinaryStart(current);

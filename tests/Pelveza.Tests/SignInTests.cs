@@ -31,7 +31,7 @@ namespace Pelveza.Tests;
 
 /// <summary>
 /// The host as Program.3.cs starts it outside Development (Production), over a database provisioned with
-/// 041's roles and migrated by 018, connected as pelveza_app, with this run's serving certificate admitted as
+/// Pelveza.PostgresBootstrap's roles and migrated by Pelveza.DatabaseMigrator, connected as pelveza_app, with this run's serving certificate admitted as
 /// <see cref="HostUnderTest"/> admits it. The test inserts no principal: the schema records the bootstrap and
 /// the Recovery System Principal, and everyone else comes from the first run and its administrator. The
 /// licensing write gate refuses every write here; what lies behind it is reached through the host's own
@@ -74,7 +74,7 @@ public sealed class ProductionHost : IAsyncLifetime
     public Task InitializeAsync() => EnrolCustodianKeyAsync();
 
     /// <summary>
-    /// The custodian's verification key, recorded as the establishment's EnrolRecoveryKey records it (024's
+    /// The custodian's verification key, recorded as the establishment's EnrolRecoveryKey records it (Establishment's
     /// RecoveryKeyConvergence, after the Windows-only key generation) over this deployment's descriptor.
     /// </summary>
     async Task EnrolCustodianKeyAsync()
