@@ -1,4 +1,4 @@
-// The global Program that Program.3.cs's top-level statements build (its own empty
+// The global Program that the host's Program.cs top-level statements build (its own empty
 // `public partial class Program` stands at its end).
 public partial class Program
 {

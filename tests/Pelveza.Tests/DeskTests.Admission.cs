@@ -41,7 +41,7 @@ public sealed partial class DeskTests : IAsyncLifetime
         if (_database is not null) await _database.DisposeAsync();
     }
 
-    // The desk parts as Program.3.cs registers and joins them, in Development, every request from loopback.
+    // The desk parts as the host's Program.cs registers and joins them, in Development, every request from loopback.
     async Task<WebApplication> HostAsync(bool enterprise)
     {
         Assert.False(_database is null, "PELVEZA_TEST_POSTGRES is not set; the desk tests need a PostgreSQL server.");

@@ -19,7 +19,7 @@ using Xunit;
 namespace Pelveza.Tests;
 
 /// <summary>
-/// The host's jobs through Program.3.cs as it starts in Development, acting as the Development
+/// The host's jobs through its Program.cs as it starts in Development, acting as the Development
 /// fixture's Librarian (a loopback request that names nobody).
 /// </summary>
 [Collection(ProvisionedDatabase.Collection)]
@@ -319,7 +319,7 @@ public sealed class HostTests(HostUnderTest host) : IClassFixture<HostUnderTest>
 }
 
 /// <summary>
-/// One host over a migrated database of its own, started as Program.3.cs starts: connected as
+/// One host over a migrated database of its own, started as the host's Program.cs starts: connected as
 /// pelveza_app, monitoring and the backup schedule in a temporary folder, and this run's serving
 /// certificate (CurrentUser\My) admitted in the machine-trust admission locus, as the ceremony records it.
 /// </summary>

@@ -31,7 +31,7 @@ public sealed class LicensingTests : IDisposable
         enterprise,
         fingerprintProvider: BinaryFingerprint.ComputeSha256Hex);
 
-    // The gate as Program.3.cs joins it, around one write and one read of the operations surface.
+    // The gate as the host's Program.cs joins it, around one write and one read of the operations surface.
     async Task<WebApplication> HostAsync(string environment, IPAddress remote)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = environment });

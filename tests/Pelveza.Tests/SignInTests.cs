@@ -30,7 +30,7 @@ using Xunit;
 namespace Pelveza.Tests;
 
 /// <summary>
-/// The host as Program.3.cs starts it outside Development (Production), over a database provisioned with
+/// The host as its Program.cs starts it outside Development (Production), over a database provisioned with
 /// Pelveza.PostgresBootstrap's roles and migrated by Pelveza.DatabaseMigrator, connected as pelveza_app, with this run's serving certificate admitted as
 /// <see cref="HostUnderTest"/> admits it. The test inserts no principal: the schema records the bootstrap and
 /// the Recovery System Principal, and everyone else comes from the first run and its administrator. The
@@ -98,7 +98,7 @@ public sealed class ProductionHost : IAsyncLifetime
     }
 
     /// <summary>
-    /// Runs a POST route's own handler, as Program.3.cs mapped it, in a scope of the host's services; over
+    /// Runs a POST route's own handler, as the host's Program.cs mapped it, in a scope of the host's services; over
     /// HTTP the licensing write gate refuses it before the handler runs.
     /// </summary>
     public async Task<T> BehindTheGateAsync<T>(string route, object body)
