@@ -62,7 +62,7 @@ public sealed record AuthenticationContextEnvelope(
 
     // ATS-26: a payload that does not read back as an established composition establishes nothing. A well-signed
     // document asserting zero evidence is exactly the anonymous authentication the rejected zero-minimum rule would
-    // have admitted (PR #30 review, finding 1). The composition is re-established at this door, not trusted from the
+    // have admitted. The composition is re-established at this door, not trusted from the
     // wire.
     internal static AuthenticationContextEnvelope? FromCanonical(string canonical)
     {

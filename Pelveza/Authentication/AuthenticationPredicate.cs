@@ -6,9 +6,9 @@ namespace Pelveza.Authentication;
 // over the closed evidence-class union, combined by conjunction and disjunction. A conjunction holds when every
 // operand holds, a disjunction when any does, and each leaf is an existential count over the presented composition
 // (ADR-016 ATS-26). An empty conjunction would be vacuously true - empty operand lists, empty leaves, and minimums
-// exceeding their leaf are refused at construction, structurally (ADR-016 ATS-26; PR #30 review).
+// exceeding their leaf are refused at construction, structurally (ADR-016 ATS-26).
 //
-// What this gains over an atom-list (finding 9): composition above a leaf becomes expressible. The diagnosability
+// What this gains over an atom-list: composition above a leaf becomes expressible. The diagnosability
 // prohibition is unchanged: no resolution is offered for an unsatisfied predicate (ADR-016 ATS-27; the design's
 // SS9.7).
 public abstract record AuthenticationPredicate
@@ -38,7 +38,7 @@ public abstract record AuthenticationPredicate
 
     // SS9.11's signature form: the predicate presupposes the Principal and Authentication per the design's SS9.6, so a
     // declared Authentication can reject a claimed evidential predicate that mentions a class its own category has not
-    // registered, before Deduction begins, as a parse concern outside MAXIM doctrine (PR #30 review, finding 5). Every
+    // registered, before Deduction begins, as a parse concern outside MAXIM doctrine. Every
     // mentioned class must be recognized by the covering category; otherwise the predicate is refused with the offending
     // classes named. Returns this predicate on success so the call composes.
     public AuthenticationPredicate ScopedTo(PrincipalCategory category)
