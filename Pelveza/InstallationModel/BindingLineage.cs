@@ -59,14 +59,12 @@ public static class BindingLineageEvaluation
             return TransitionDisposition.Refused(
                 "The predecessor relation cannot be established; a cross-binding supersession is not admitted by assertion.",
                 RuleId.ISM_R10, RuleId.ISM_R5);
-        // Despite the names, successor holds the superseded binding's index and inSuccessor holds
-        // the superseding binding's index.
-        var successor = IndexOf(lineage, supersededBindingReference);
-        var inSuccessor = IndexOf(lineage, supersedingBindingReference);
+        var supersededIndex = IndexOf(lineage, supersededBindingReference);
+        var supersedingIndex = IndexOf(lineage, supersedingBindingReference);
         // The chain runs oldest first, so the superseded index must be less than the
         // superseding one. For example, chain [a, b, c] admits a superseded by c (0 < 2) and
         // refuses c superseded by a. Equal indices refuse, and any missing reference (-1) refuses.
-        if (successor < 0 || inSuccessor < 0 || successor >= inSuccessor)
+        if (supersededIndex < 0 || supersedingIndex < 0 || supersededIndex >= supersedingIndex)
             return TransitionDisposition.Refused(
                 "The bindings do not stand in the required predecessor relation within the authoritative chain.",
                 RuleId.ISM_R10);
