@@ -88,8 +88,8 @@ public static class Object2Adapter
         // The three branches are mutually exclusive: a parsed stage before relinquishment, an
         // unusable record, or a stage at or past relinquishment with no completed entry. Each case
         // yields at most one contradiction.
-        if (hasCompleteRelinquishment && stage is { } atOrAfterRelinquish
-            && atOrAfterRelinquish < CeremonyStage.CustodyRelinquished)
+        if (hasCompleteRelinquishment && stage is { } beforeRelinquish
+            && beforeRelinquish < CeremonyStage.CustodyRelinquished)
         {
             contradictions.Add(new ObservationContradiction(
                 InstallationObjectId.CeremonyRecord,
