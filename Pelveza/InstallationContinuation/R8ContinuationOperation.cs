@@ -125,8 +125,8 @@ public sealed class R8ContinuationOperation
 
         // The counts reported come from a fresh observation, not from the initial set plus
         // appends, so entries that other passes adopted concurrently are included.
-        var (finalRequired, finalObservation) = RequiredSet(Observe("final"), finalProof);
-        if (finalObservation is not null) return finalObservation;
+        var (finalRequired, finalObservationRefusal) = RequiredSet(Observe("final"), finalProof);
+        if (finalObservationRefusal is not null) return finalObservationRefusal;
 
         // An empty required set reports Complete with zero adopted entries rather than refusing.
         return finalRequired!.Outstanding.Count == 0
