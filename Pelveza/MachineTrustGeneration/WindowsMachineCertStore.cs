@@ -28,19 +28,19 @@ public sealed class WindowsMachineCertStore
                     continue;
                 }
 
-                (bool hasPrivateKey, bool managedByDaemon) = InspectKey(certificate);
+                (bool hasPrivateKey, bool keyIsExportable) = InspectKey(certificate);
                 candidates.Add(new(
                     certificate.Thumbprint,
                     new(certificate.NotAfter.ToUniversalTime(), TimeSpan.Zero),
                     hasPrivateKey,
-                    managedByDaemon));
+                    keyIsExportable));
             }
         }
 
         return candidates;
     }
 
-    private static (bool HasPrivateKey, bool ManagedByDaemon) InspectKey(X509Certificate2 certificate) {
+    private static (bool HasPrivateKey, bool KeyIsExportable) InspectKey(X509Certificate2 certificate) {
         using RSA? rsa = certificate.GetRSAPrivateKey();
         using ECDsa? ecdsa = certificate.GetECDsaPrivateKey();
         // Only CNG-backed keys expose an export policy; keys from other providers leave this null
