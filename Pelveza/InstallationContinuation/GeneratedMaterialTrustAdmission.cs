@@ -180,13 +180,13 @@ public static class MachineTrustAdmissionOperation
         string keyFile = PrivateKeyFile(imported)
             ?? throw new InvalidOperationException("the private key file backing the imported certificate could not be located");
 
-        FileInfo keyDacl = new(keyFile);
-        FileSecurity security = keyDacl.GetAccessControl();
+        FileInfo keyFileInfo = new(keyFile);
+        FileSecurity security = keyFileInfo.GetAccessControl();
         // The existing rules are kept; one allow rule for read is added, with no write or full
         // control.
         security.AddAccessRule(new FileSystemAccessRule(
             new NTAccount(servingPrincipal), FileSystemRights.Read, AccessControlType.Allow));
-        keyDacl.SetAccessControl(security);
+        keyFileInfo.SetAccessControl(security);
     }
 
     /// <summary>
