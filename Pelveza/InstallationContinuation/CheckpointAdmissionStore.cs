@@ -76,8 +76,8 @@ public sealed class CheckpointAdmissionStore
     /// File names come from the encoded transaction identity, never the raw string, for both
     /// attempt and active paths.
     /// </summary>
-    string AttemptPath(string t) => Path.Combine(AttemptsDirectory, CheckpointFileIdentity.Encode(t));
-    string ActivePath(string t) => Path.Combine(ActiveDirectory, CheckpointFileIdentity.Encode(t));
+    string AttemptPath(string transactionId) => Path.Combine(AttemptsDirectory, CheckpointFileIdentity.Encode(transactionId));
+    string ActivePath(string transactionId) => Path.Combine(ActiveDirectory, CheckpointFileIdentity.Encode(transactionId));
 
     /// <summary>
     /// Admit a transition checkpoint into the durable continuity surface.
