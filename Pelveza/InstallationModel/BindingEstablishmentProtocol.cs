@@ -93,14 +93,13 @@ public static class BindingEstablishmentProtocol
         }
         // The foreign-binding check runs before the outstanding-work check, so a lineage
         // disagreement wins over remaining adoptions and leads to recovery, not resumption.
-        var accepted0 = accepted;
         // Any one entry re-anchored to a different binding reference is enough; the comparison is
         // ordinal and exact.
-        if (AdoptedElsewhere(context.Object8History, accepted0.BindingReference).Count > 0)
+        if (AdoptedElsewhere(context.Object8History, accepted.BindingReference).Count > 0)
             return EstablishmentContinuationFinding.AdoptedIntoForeignBinding;
         // Outstanding work is keyed by the accepted occurrence's transaction id, which Verify has
         // already shown equals the checkpoint's.
-        return OutstandingAdoptions(context.Object8History, accepted0.TransactionId).Count > 0
+        return OutstandingAdoptions(context.Object8History, accepted.TransactionId).Count > 0
             ? EstablishmentContinuationFinding.AdoptionOutstanding
             : EstablishmentContinuationFinding.ContinuationComplete;
     }
