@@ -151,8 +151,7 @@ public static class MachineTrustSelfAdmissionOperation
         var present = false;
         if (thumbprint is not null)
         {
-            var read = ReadPublicCertificate(location, storeName, thumbprint);
-            (present, subject, issuer) = read;
+            (present, subject, issuer) = ReadPublicCertificate(location, storeName, thumbprint);
         }
 
         return new SelectedGeneratedMaterial(
