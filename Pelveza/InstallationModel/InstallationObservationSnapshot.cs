@@ -146,7 +146,7 @@ public static class SnapshotQueries
         // Only an entry in the Completed state counts; an entry for the relinquishment ref in any
         // other state leaves this false. The ref is matched ignoring case.
         return snapshot.ProvenanceEntries.Any(p =>
-            string.Equals(p.ArtifactRef, "ceremony/custody-relinquished", StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(p.ArtifactRef, ProvenanceFacts.CustodyRelinquished, StringComparison.OrdinalIgnoreCase) &&
             p.State == ProvenanceEntryState.Completed);
     }
 }

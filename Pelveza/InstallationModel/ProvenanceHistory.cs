@@ -61,7 +61,7 @@ public sealed record HistoryParseResult(
     /// the relinquishment ceremony artifact.
     /// </summary>
     public bool RelinquishmentCommitted() => Entries.Any(e =>
-        string.Equals(e.ArtifactRef, "ceremony/custody-relinquished", System.StringComparison.OrdinalIgnoreCase)
+        string.Equals(e.ArtifactRef, ProvenanceFacts.CustodyRelinquished, System.StringComparison.OrdinalIgnoreCase)
         && e.State is DerivedEntryState.Completed or DerivedEntryState.Superseded);
 
     /// <summary>
