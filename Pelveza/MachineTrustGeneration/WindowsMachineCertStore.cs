@@ -63,7 +63,7 @@ public sealed class WindowsMachineCertStore
             Provider = CngProvider.MicrosoftSoftwareKeyStorageProvider,
         };
         // The CNG "Length" property takes the bit count as little-endian int bytes, here 2048.
-        parameters.Parameters.Add(new("Length", BitConverter.GetBytes(2048), CngPropertyOptions.None));
+        parameters.Parameters.Add(new("Length", BitConverter.GetBytes(MachineTrustGenerationPolicy.RsaKeySizeBits), CngPropertyOptions.None));
         // A fresh GUID per call keeps key container names unique, so repeated creation never opens
         // or overwrites an earlier key.
         string keyName = "Pelveza-MachineTrust-" + Guid.NewGuid().ToString("N");
