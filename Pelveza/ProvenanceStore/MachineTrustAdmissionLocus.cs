@@ -3,10 +3,10 @@ using Pelveza.InstallationModel;
 namespace Pelveza.ProvenanceStore;
 
 // The accepted machine-trust admission locus and its reader for the
-// Installation Model's machine-trust provenance admission (#gea.dtt). A thin composition over
+// Installation Model's machine-trust provenance admission. A thin composition over
 // the Object-8 engine with scoped categories (entry immutability + transition-only
 // supersession) and a narrow admission vocabulary; it does not broaden the general
-// provenance-store surface (#gea.static.violet.sealed.nexis: no revocation/GC here).
+// provenance-store surface (no revocation/GC here).
 public sealed class MachineTrustAdmissionLocus
 {
     private readonly Object8Store _store;
