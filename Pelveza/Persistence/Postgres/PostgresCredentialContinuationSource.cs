@@ -28,14 +28,14 @@ public sealed class PostgresCredentialContinuationSource : ICredentialContinuati
         var fromPassphrase = _db.PassphraseVerifiers
             .AsNoTracking()
             .Where(v => v.PrincipalId == principal.Value)
-            .Select(v => (DateTimeOffset?)v.ContinuationCutoff)
+            .Select(v => v.ContinuationCutoff)
             .SingleOrDefault();
         // Read separately from the passphrase, so a principal holding only a system key still
         // yields that key's cutoff.
         var fromSystemKey = _db.SystemVerificationKeys
             .AsNoTracking()
             .Where(k => k.PrincipalId == principal.Value)
-            .Select(k => (DateTimeOffset?)k.ContinuationCutoff)
+            .Select(k => k.ContinuationCutoff)
             .SingleOrDefault();
         // Either side may be null; the later of the two wins, so revoking either credential is
         // enough to move the cutoff forward.
