@@ -81,8 +81,7 @@ public sealed class EvidenceStewardship : IRecognisedObservationSink
 
                 using (var stream = new FileStream(ActivePath, FileMode.Append, FileAccess.Write, FileShare.Read))
                 {
-                    var written = Encoding.UTF8.GetBytes(line + "\n");
-                    stream.Write(written);
+                    stream.Write(Encoding.UTF8.GetBytes(line + "\n"));
                     stream.Flush(flushToDisk: true);
                 }
                 _activeRecords++;

@@ -68,11 +68,10 @@ public sealed class PrincipalAdministrationOrchestrator : IPrincipalAdministrati
     public async Task<QualifiedOccurrencesView> GetPrincipalHistoryAsync(EstablishedActor establishedActor, Guid principalId, CancellationToken ct = default)
     {
         RequireAuthorized(establishedActor, PrincipalAdministrationActs.History);
-        var boundaries = _boundaries;
         var raw = await _store.GetHistoryAsync(new Pelveza.PrincipalCore.PrincipalId(principalId), ct);
         // Raw history is shown only through the boundary qualification, so entries appear
         // alongside any disclosed reconstitution boundary.
-        return await HistoryQualification.PresentAsync(boundaries, raw, ct);
+        return await HistoryQualification.PresentAsync(_boundaries, raw, ct);
     }
 
     /// <summary>

@@ -100,9 +100,8 @@ public sealed class ReconstitutionAccountabilityOrchestrator : IReconstitutionAc
     public async Task<QualifiedOccurrencesView> GetBoundaryHistoryAsync(EstablishedActor establishedActor, CancellationToken ct = default)
     {
         RequireAuthorized(establishedActor, ReconstitutionAccountabilityActs.BoundaryHistory);
-        var store = _boundaries;
         var boundaries = await _boundaries.GetHistoryAsync(ct);
-        return await HistoryQualification.PresentAsync(store, boundaries, ct);
+        return await HistoryQualification.PresentAsync(_boundaries, boundaries, ct);
     }
 
     /// <summary>

@@ -200,9 +200,6 @@ public sealed class ReportingOrchestrator : IReportingOrchestrator
         // Qualification is presentation: the oldest occurrence, scoped to this report's bounds,
         // may be QualifiedByBoundary while the same occurrence on an unscoped view may still be
         // Observed. Nothing about the occurrence itself changed.
-        var occurrences =
-            await HistoryQualification.PresentAsync(_boundaries, await _store.ListOccurrencesAsync(filter, ct), ct);
-
-        return occurrences;
+        return await HistoryQualification.PresentAsync(_boundaries, await _store.ListOccurrencesAsync(filter, ct), ct);
     }
 }
