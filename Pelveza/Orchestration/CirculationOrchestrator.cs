@@ -214,9 +214,9 @@ public sealed class CirculationOrchestrator : ICirculationOrchestrator
         // Both the outstanding-charge and item-on-loan checks run before Loan.Issue; the current
         // loan id is passed so the loan being issued does not count against its own item.
         var memberHasCharge = await _charges.HasOutstandingAsync(new MemberId(request.MemberId), ct);
-        var itemHeldForAnotherMember = await _loans.IsOnLoanAsync(
+        var itemAlreadyOnLoan = await _loans.IsOnLoanAsync(
             new ItemId(request.ItemId), new LoanId(request.SubjectLoanId), ct);
-        var eligible = CirculationEligibility.ForIssue(memberHasCharge, itemHeldForAnotherMember);
+        var eligible = CirculationEligibility.ForIssue(memberHasCharge, itemAlreadyOnLoan);
         if (eligible.IsFailure)
         {
             return IssueLoanResponse.Invalid(eligible.Error.Message);
