@@ -152,8 +152,11 @@ public sealed class CredentialIssuance
             accountableActor, subject, CredentialClass.Human, authorizationBasis, effectiveInstant,
             () =>
             {
-                PassphraseVerifier verifier =
-                    PassphraseVerification.Enrol(passphrase, memoryKib: 65_536, iterations: 3, parallelism: 4);
+                PassphraseVerifier verifier = PassphraseVerification.Enrol(
+                    passphrase,
+                    memoryKib: PassphraseVerification.DefaultMemoryKib,
+                    iterations: PassphraseVerification.DefaultIterations,
+                    parallelism: PassphraseVerification.DefaultParallelism);
 
                 return new EstablishInitialCredentialEffect(
                     subject.Value,

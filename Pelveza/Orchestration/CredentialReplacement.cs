@@ -81,7 +81,8 @@ public sealed class CredentialReplacement
                 // eligibility check has passed, so no work is spent deriving a verifier for a
                 // refused act. The arguments are fixed at 65536 KiB memory, 3 iterations and
                 // parallelism 4.
-                PassphraseVerifier v = PassphraseVerification.Enrol(newPassphrase, 65536, 3, 4);
+                PassphraseVerifier v = PassphraseVerification.Enrol(newPassphrase, PassphraseVerification.DefaultMemoryKib,
+                    PassphraseVerification.DefaultIterations, PassphraseVerification.DefaultParallelism);
                 return new SubstituteHumanCredentialEffect(
                     subject.Value, v.Algorithm, v.MemoryKib, v.Iterations, v.Parallelism,
                     v.Salt, v.Verifier, effectiveInstant, new VersionToken(slot.Version));

@@ -102,7 +102,8 @@ public sealed class CredentialReset
                 // The verifier, with a fresh salt, is derived inside the callback, so an early
                 // refusal in ResetAsync never pays the memory-hard cost; the numbers here fix the
                 // cost parameters recorded with the new verifier.
-                var verifier = PassphraseVerification.Enrol(newPassphrase, 65536, 3, 4);
+                var verifier = PassphraseVerification.Enrol(newPassphrase, PassphraseVerification.DefaultMemoryKib,
+                    PassphraseVerification.DefaultIterations, PassphraseVerification.DefaultParallelism);
 
                 // The effect carries the slot version read at decision time, so a concurrent act
                 // that moved the slot makes the store reject this substitution rather than

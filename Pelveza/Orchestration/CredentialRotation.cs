@@ -77,7 +77,8 @@ public sealed class CredentialRotation
                 // The verifier is built inside the factory rather than up front, so the costly
                 // enrolment (65536 KiB memory, 3 iterations, parallelism 4) runs only once the act
                 // has passed all checks.
-                var verifier = PassphraseVerification.Enrol(newPassphrase, 65536, 3, 4);
+                var verifier = PassphraseVerification.Enrol(newPassphrase, PassphraseVerification.DefaultMemoryKib,
+                    PassphraseVerification.DefaultIterations, PassphraseVerification.DefaultParallelism);
                 return new SubstituteHumanCredentialEffect(
                     subject.Value, verifier.Algorithm, verifier.MemoryKib, verifier.Iterations,
                     verifier.Parallelism, verifier.Salt, verifier.Verifier,

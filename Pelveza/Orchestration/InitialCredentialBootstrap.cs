@@ -130,8 +130,9 @@ public sealed class InitialCredentialBootstrap
         }
 
         // The cost parameters are fixed here and copied into the effect from the verifier, so the
-        // stored record carries what was actually used rather than these literals.
-        var verifier = PassphraseVerification.Enrol(passphrase, 65536, 3, 4);
+        // stored record carries what was actually used rather than these constants.
+        var verifier = PassphraseVerification.Enrol(passphrase, PassphraseVerification.DefaultMemoryKib,
+            PassphraseVerification.DefaultIterations, PassphraseVerification.DefaultParallelism);
         // The occurrence is built before the commit so its Id can be returned on acceptance; the
         // subject id is its target so history can be queried per Principal.
         var occurrence = Occurrence.Create(
