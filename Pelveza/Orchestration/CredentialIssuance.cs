@@ -139,11 +139,11 @@ public sealed class CredentialIssuance
     {
         // At least 12 UTF-16 code units, with no upper bound. This runs before the actor and
         // subject checks, so bad material is reported first, even to an ineligible actor.
-        if (string.IsNullOrWhiteSpace(passphrase) || passphrase.Length < 12)
+        if (string.IsNullOrWhiteSpace(passphrase) || passphrase.Length < CredentialReplacement.MinimumPassphraseLength)
         {
             return Task.FromResult(CredentialIssuanceOutcome.Refused(
                 CredentialIssuanceOutcomeKind.InvalidMaterial,
-                $"A passphrase of at least {12} characters is required."));
+                $"A passphrase of at least {CredentialReplacement.MinimumPassphraseLength} characters is required."));
         }
 
         // The effect is built lazily. Enrolment is only paid for after every eligibility and slot

@@ -85,7 +85,7 @@ public sealed class CredentialReset
     {
         // Whitespace-only input is refused before any verifier is derived; the twelve-character
         // floor counts UTF-16 chars, not user-perceived characters.
-        if (string.IsNullOrWhiteSpace(newPassphrase) || newPassphrase.Length < 12)
+        if (string.IsNullOrWhiteSpace(newPassphrase) || newPassphrase.Length < CredentialReplacement.MinimumPassphraseLength)
         {
             return Task.FromResult(CredentialResetOutcome.Refused(
                 CredentialResetOutcomeKind.InvalidMaterial,

@@ -61,7 +61,7 @@ public sealed class CredentialRotation
         // pass with fewer visible characters; whitespace-only input is refused before the length
         // test.
         if (string.IsNullOrWhiteSpace(newPassphrase) ||
-            newPassphrase.Length < 12)
+            newPassphrase.Length < CredentialReplacement.MinimumPassphraseLength)
         {
             return Task.FromResult(CredentialRotationOutcome.Refused(
                 CredentialRotationOutcomeKind.InvalidMaterial,
