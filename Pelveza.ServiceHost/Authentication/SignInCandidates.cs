@@ -49,7 +49,7 @@ internal static class SignInCandidates
         // Category and Recognition are matched as enum names, so the match relies on ToString.
         // Renaming an enum member stops rows from matching.
         var human = Pelveza.PrincipalCore.PrincipalCategory.Human.ToString();
-        var dayToDay = Pelveza.PrincipalCore.PrincipalRecognition.Active.ToString();
+        var active = Pelveza.PrincipalCore.PrincipalRecognition.Active.ToString();
 
         // This query does not run on its own. Contains folds it into the Principals query as one
         // SQL statement, and several Active verifiers for one Principal still yield a single
@@ -60,7 +60,7 @@ internal static class SignInCandidates
         // When no Principal is eligible, the list is empty and the route returns 200 with an empty
         // array.
         return await db.Principals.AsNoTracking()
-            .Where(p => p.Category == human && p.Recognition == dayToDay && !p.IsConstitutiveRecovery && credentialed.Contains(p.Id))
+            .Where(p => p.Category == human && p.Recognition == active && !p.IsConstitutiveRecovery && credentialed.Contains(p.Id))
             .OrderBy(p => p.DisplayName)
             .Select(p => new Candidate(p.Id, p.DisplayName))
             .ToListAsync(ct);
