@@ -14,7 +14,7 @@ internal class Program
         // Index 0 of GetCommandLineArgs is the executable path, so the verb is at index 1. With no
         // arguments the verb is empty and falls to the help text.
         string verb = Environment.GetCommandLineArgs().Length > 1 ? Environment.GetCommandLineArgs()[1] : string.Empty;
-        string as_ = Arg("--as") ?? "pelveza_migrator";
+        string role = Arg("--as") ?? "pelveza_migrator";
 
         // Exit codes: 0 means verified, rebound or restored, 1 means usage error or no readable record,
         // and 2 means the resolver, rebind or restore refused.
@@ -24,19 +24,19 @@ internal class Program
                 {
                     // Shows what this machine has recorded and whether the
                     // answering cluster verifies, or why it is refused.
-                    var (d, reason) = DeploymentResolver.ReadRecorded();
+                    var (descriptor, reason) = DeploymentResolver.ReadRecorded();
                     // This relies on a reason being set whenever no descriptor comes back.
-                    if (d == null)
+                    if (descriptor == null)
                     {
                         Console.WriteLine(reason!);
                         return 1;
                     }
                     Console.WriteLine($"DESCRIPTOR\t{DeploymentLocus.DescriptorPath}");
-                    Console.WriteLine($"HOST\t{d.Host}");
-                    Console.WriteLine($"PORT\t{d.Port}");
-                    Console.WriteLine($"DATABASE\t{d.Database}");
-                    Console.WriteLine($"RECORDED-CLUSTER\t{d.ClusterSystemIdentifier}");
-                    var answer = DeploymentResolver.ResolveVerified(as_);
+                    Console.WriteLine($"HOST\t{descriptor.Host}");
+                    Console.WriteLine($"PORT\t{descriptor.Port}");
+                    Console.WriteLine($"DATABASE\t{descriptor.Database}");
+                    Console.WriteLine($"RECORDED-CLUSTER\t{descriptor.ClusterSystemIdentifier}");
+                    var answer = DeploymentResolver.ResolveVerified(role);
                     if (answer.Deployment is { } verified)
                     {
                         Console.WriteLine($"ANSWERING-CLUSTER\t{verified.AnsweringClusterIdentifier}");
@@ -64,7 +64,7 @@ internal class Program
                         Console.WriteLine("REFUSED. 'rebind' requires --database <name>.");
                         return 1;
                     }
-                    var (ok, message) = DeploymentRebind.ToDatabase(db, as_);
+                    var (ok, message) = DeploymentRebind.ToDatabase(db, role);
                     Console.WriteLine(message);
                     Console.WriteLine("AUTHORITY-END");
                     return ok ? 0 : 2;
@@ -81,7 +81,7 @@ internal class Program
                         Console.WriteLine("REFUSED. 'restore' requires --artifact <file> and --database <empty target>.");
                         return 1;
                     }
-                    var answer = DeploymentResolver.ResolveVerified(as_);
+                    var answer = DeploymentResolver.ResolveVerified(role);
                     if (answer.Deployment is not { } verified)
                     {
                         Console.WriteLine(answer.Refusal!);
@@ -115,11 +115,11 @@ internal class Program
     /// </summary>
     internal static string? Arg(string name)
     {
-        var a = Environment.GetCommandLineArgs();
+        var commandLine = Environment.GetCommandLineArgs();
         // The loop stops one short of the end, so a flag given last has no value and yields null
         // instead of reading past the array.
-        for (int i = 0; i < a.Length - 1; i++)
-            if (string.Equals(a[i], name, StringComparison.Ordinal)) return a[i + 1];
+        for (int i = 0; i < commandLine.Length - 1; i++)
+            if (string.Equals(commandLine[i], name, StringComparison.Ordinal)) return commandLine[i + 1];
         return null;
     }
 }
