@@ -67,17 +67,17 @@ class Program
             }
 
             string proposed = ServiceAce.Converge(current, sid);
-            var (wexit, wout) = ServiceAce.Sc("sdset", "PelvezaCredentialActivation", proposed);
-            if (wexit != 0)
+            var (setExit, setOutput) = ServiceAce.Sc("sdset", "PelvezaCredentialActivation", proposed);
+            if (setExit != 0)
             {
                 Console.WriteLine("CREDENTIAL-ACE-FAILED\tthe descriptor for '"
-                    + "PelvezaCredentialActivation" + "' could not be set: " + wout);
+                    + "PelvezaCredentialActivation" + "' could not be set: " + setOutput);
                 return 3;
             }
-            var (rexit, rshow) = ServiceAce.Sc("sdshow", "PelvezaCredentialActivation");
+            var (readBackExit, readBack) = ServiceAce.Sc("sdshow", "PelvezaCredentialActivation");
             // The write is read back and checked again, because a zero exit from sdset alone does
             // not show that the stored descriptor holds the grant.
-            if (rexit != 0 || !ServiceAce.IsConverged(rshow.Trim(), sid))
+            if (readBackExit != 0 || !ServiceAce.IsConverged(readBack.Trim(), sid))
             {
                 Console.WriteLine("CREDENTIAL-ACE-FAILED\tthe descriptor for '"
                     + "PelvezaCredentialActivation" + "' was set and does not read back as intended.");
