@@ -45,8 +45,8 @@ internal class Program
                 System.Console.WriteLine("CREDENTIAL-ISSUANCE-ACTIVATION-ACE-ALREADY" + "\t" + "PelvezaCredentialActivation" + "\t" + issuanceSid + "\t" + "LCRPRC");
                 return 0;
             }
-            string descriptorPatch = ServiceAce.Converge(descriptor, issuanceSid);
-            var set = ServiceAce.Sc(["sdset", "PelvezaCredentialActivation", descriptorPatch]);
+            string converged = ServiceAce.Converge(descriptor, issuanceSid);
+            var set = ServiceAce.Sc(["sdset", "PelvezaCredentialActivation", converged]);
             if (set.ExitCode != 0)
             {
                 System.Console.WriteLine("CREDENTIAL-ISSUANCE-ACTIVATION-ACE-FAILED\tthe descriptor for 'PelvezaCredentialActivation' could not be set: " + set.Output);
