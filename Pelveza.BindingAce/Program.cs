@@ -45,8 +45,8 @@ static class Program
                 return 0;
             }
             string wanted = ServiceAce.Converge(current, sid);
-            var (set, setOut) = ServiceAce.Sc("sdset", ServiceName, wanted);
-            if (set != 0)
+            var (setExit, setOut) = ServiceAce.Sc("sdset", ServiceName, wanted);
+            if (setExit != 0)
             {
                 System.Console.WriteLine($"BINDING-ACE-FAILED\tthe descriptor for '{ServiceName}' could not be set: {setOut}");
                 return 3;
