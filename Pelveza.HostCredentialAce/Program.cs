@@ -32,12 +32,12 @@ class Program
     {
         try
         {
-            string account;
+            string sid;
             try
             {
                 // The virtual account maps to a SID only once its service exists, so a failed
                 // lookup means the install is not ready for this step.
-                account = new NTAccount(ActorAccount)
+                sid = new NTAccount(ActorAccount)
                     .Translate(typeof(SecurityIdentifier)).Value;
             }
             catch (IdentityNotMappedException)
@@ -74,14 +74,14 @@ class Program
             var current = shown.Output.Trim();
 
             // Skipping the write keeps the step idempotent.
-            if (ServiceAce.IsConverged(current, account))
+            if (ServiceAce.IsConverged(current, sid))
             {
                 Console.WriteLine($"HOST-CREDENTIAL-ACE-ALREADY\t"
-                    + $"{ServiceName}\t{account}\t{AceRights}");
+                    + $"{ServiceName}\t{sid}\t{AceRights}");
                 return 0;
             }
 
-            var converged = ServiceAce.Converge(current, account);
+            var converged = ServiceAce.Converge(current, sid);
             (int Code, string Output) set = ServiceAce.Sc(ReplaceVerb, ServiceName, converged);
             if (set.Code != 0)
             {
@@ -94,7 +94,7 @@ class Program
             (int Code, string Output) after = ServiceAce.Sc(ShowVerb, ServiceName);
             // The descriptor is read again so a write that succeeded but did not hold is still
             // reported as a failure.
-            if (after.Code != 0 || !ServiceAce.IsConverged(after.Output.Trim(), account))
+            if (after.Code != 0 || !ServiceAce.IsConverged(after.Output.Trim(), sid))
             {
                 Console.WriteLine($"HOST-CREDENTIAL-ACE-FAILED\t"
                     + $"the descriptor for '{ServiceName}' was set "
@@ -103,7 +103,7 @@ class Program
             }
 
             Console.WriteLine($"HOST-CREDENTIAL-ACE-APPLIED\t{ServiceName}\t"
-                + $"{account}\t{AceRights}");
+                + $"{sid}\t{AceRights}");
             return 0;
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException
