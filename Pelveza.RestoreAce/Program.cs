@@ -17,12 +17,12 @@ class Program
     {
         try
         {
-            string account;
+            string sid;
             try
             {
                 // Translation fails with IdentityNotMappedException until the restore service is
                 // registered, because its virtual account exists only then.
-                account =
+                sid =
                     ((SecurityIdentifier)
                         new NTAccount("NT SERVICE\\PelvezaRestore")
                             .Translate(
@@ -86,11 +86,11 @@ class Program
             // affect it; an already converged descriptor exits 0 without calling sdset.
             if (ServiceAce.IsConverged(
                 descriptor,
-                account))
+                sid))
             {
                 Console.WriteLine(
                     $"{"RESTORE-ACE-ALREADY"}\t" +
-                    $"{"PelvezaMigrationAuthority"}\t{account}\t{"LCRPRC"}");
+                    $"{"PelvezaMigrationAuthority"}\t{sid}\t{"LCRPRC"}");
 
                 return 0;
             }
@@ -100,7 +100,7 @@ class Program
             string converged =
                 ServiceAce.Converge(
                     descriptor,
-                    account);
+                    sid);
 
             (int applyResult, string applyOutput) =
                 ServiceAce.Sc(
@@ -131,7 +131,7 @@ class Program
             if (verifyResult != 0 ||
                 ServiceAce.IsConverged(
                     reread,
-                    account) == false)
+                    sid) == false)
             {
                 Console.WriteLine(
                     $"{"RESTORE-ACE-FAILED"}\t" +
@@ -143,7 +143,7 @@ class Program
 
             Console.WriteLine(
                 $"{"RESTORE-ACE-APPLIED"}\t" +
-                $"{"PelvezaMigrationAuthority"}\t{account}\t{"LCRPRC"}");
+                $"{"PelvezaMigrationAuthority"}\t{sid}\t{"LCRPRC"}");
 
             return 0;
         }
