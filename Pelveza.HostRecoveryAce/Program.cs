@@ -40,10 +40,10 @@ internal class Program
             }
 
             // Refuse unless the recovery service is registered.
-            var got = ServiceAce.Sc(new[] { "qc", "PelvezaRecovery" });
+            var queried = ServiceAce.Sc(new[] { "qc", "PelvezaRecovery" });
             // The exit code alone is not enough; the SERVICE_NAME field must also appear in the
             // query output.
-            if (got.ExitCode != 0 || !got.Output.Contains("SERVICE_NAME", StringComparison.Ordinal))
+            if (queried.ExitCode != 0 || !queried.Output.Contains("SERVICE_NAME", StringComparison.Ordinal))
             {
                 Console.WriteLine($"HOST-RECOVERY-ACE-REFUSED\t" +
                     $"the recovery service '{"PelvezaRecovery"}' is not registered.");
