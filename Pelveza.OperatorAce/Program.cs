@@ -65,10 +65,10 @@ internal static class Program
 
             // The daemon's own service account gets read access to the broker service: it can query
             // and start it, but not stop, reconfigure or delete it.
-            string operatorSid;
+            string daemonSid;
             try
             {
-                operatorSid = ((SecurityIdentifier)new NTAccount("NT SERVICE\\Pelveza").Translate(typeof(SecurityIdentifier))).Value;
+                daemonSid = ((SecurityIdentifier)new NTAccount("NT SERVICE\\Pelveza").Translate(typeof(SecurityIdentifier))).Value;
             }
             catch (IdentityNotMappedException)
             {
@@ -77,7 +77,7 @@ internal static class Program
                 return 2;
             }
 
-            var operatorStatus = ApplyRights("PelvezaOperator", operatorSid, "LCRPRC");
+            var operatorStatus = ApplyRights("PelvezaOperator", daemonSid, "LCRPRC");
             if (operatorStatus != 0)
             {
                 return operatorStatus;
@@ -96,7 +96,7 @@ internal static class Program
     /// Add the given rights for the SID onto the target's existing descriptor and read the result back.
     /// Checking first is what lets an already-converged host say so honestly instead of guessing.
     /// </summary>
-    internal static int ApplyRights(string target, string brokerSid, string rights)
+    internal static int ApplyRights(string target, string sid, string rights)
     {
         var query = ServiceAce.Sc(new[] { "qc", target });
         // A "qc" that succeeds but lacks SERVICE_NAME is treated as not registered, giving exit
@@ -120,13 +120,13 @@ internal static class Program
 
         // Leaving a converged descriptor untouched makes reruns idempotent: the host reports
         // ALREADY and no sdset is issued.
-        if (ServiceAce.IsConvergedRights(description, brokerSid, rights))
+        if (ServiceAce.IsConvergedRights(description, sid, rights))
         {
-            Console.WriteLine($"OPERATOR-ACE-ALREADY\t{target}\t{brokerSid}\t{rights}");
+            Console.WriteLine($"OPERATOR-ACE-ALREADY\t{target}\t{sid}\t{rights}");
             return 0;
         }
 
-        var result = ServiceAce.ConvergeRights(description, brokerSid, rights);
+        var result = ServiceAce.ConvergeRights(description, sid, rights);
         var applied = ServiceAce.Sc(new[] { "sdset", target, result });
         if (applied.ExitCode != 0)
         {
@@ -138,13 +138,13 @@ internal static class Program
         var converged = after.Output.Trim();
         // The read-back runs even after sdset reports success, so a descriptor the service manager
         // accepted but rewrote still fails with 3 rather than being reported as applied.
-        if (after.ExitCode != 0 || !ServiceAce.IsConvergedRights(converged, brokerSid, rights))
+        if (after.ExitCode != 0 || !ServiceAce.IsConvergedRights(converged, sid, rights))
         {
             Console.WriteLine($"OPERATOR-ACE-FAILED\tthe descriptor for '{target}' was set and does not read back as intended.");
             return 3;
         }
 
-        Console.WriteLine($"OPERATOR-ACE-APPLIED\t{target}\t{brokerSid}\t{rights}");
+        Console.WriteLine($"OPERATOR-ACE-APPLIED\t{target}\t{sid}\t{rights}");
         return 0;
     }
 
