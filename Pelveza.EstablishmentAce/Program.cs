@@ -34,33 +34,33 @@ partial class Program
             // Runs over every governed service, so bystanders lose the grant too; the first
             // refusal or failure stops the run, and services already handled keep their new
             // descriptor.
-            foreach (var target in GovernedServices.All)
+            foreach (var service in GovernedServices.All)
             {
                 var isTarget = GovernedServices.Targets.Contains(
-                    target, StringComparer.OrdinalIgnoreCase);
-                var queried = ServiceAce.Sc("qc", target);
+                    service, StringComparer.OrdinalIgnoreCase);
+                var queried = ServiceAce.Sc("qc", service);
                 // A zero exit alone is not treated as proof that the service exists; the query
                 // output must also name SERVICE_NAME.
                 if (queried.ExitCode != 0 ||
                     !queried.Output.Contains("SERVICE_NAME", StringComparison.Ordinal))
                 {
                     Console.WriteLine(
-                        $"ACE-REFUSED\tthe governed service '{target}' is not registered.");
+                        $"ACE-REFUSED\tthe governed service '{service}' is not registered.");
                     return ExitRefused;
                 }
 
-                var shown = ServiceAce.Sc("sdshow", target);
+                var shown = ServiceAce.Sc("sdshow", service);
                 if (shown.ExitCode != 0 ||
                     !shown.Output.Contains("D:", StringComparison.Ordinal))
                 {
                     Console.WriteLine(
-                        $"ACE-FAILED\tthe descriptor for '{target}' could not be read.");
+                        $"ACE-FAILED\tthe descriptor for '{service}' could not be read.");
                     return ExitFailed;
                 }
 
                 var sddl = shown.Output.Trim();
                 var isAvailability =
-                    target.Equals(GovernedServices.AvailabilityTarget,
+                    service.Equals(GovernedServices.AvailabilityTarget,
                         StringComparison.OrdinalIgnoreCase);
                 var ordinaryConverged = isAvailability
                     ? ServiceAce.HasOrdinaryStart(sddl)
@@ -76,9 +76,9 @@ partial class Program
                 {
                     Console.WriteLine(
                         isTarget
-                            ? $"ACE-ALREADY\t{target}\t{granteeSid}\t" +
+                            ? $"ACE-ALREADY\t{service}\t{granteeSid}\t" +
                               $"{ServiceAce.PermittedRights}"
-                            : $"ACE-ABSENT-ALREADY\t{target}\t{granteeSid}");
+                            : $"ACE-ABSENT-ALREADY\t{service}\t{granteeSid}");
                     continue;
                 }
 
@@ -90,18 +90,18 @@ partial class Program
                 var final = isAvailability
                     ? ServiceAce.GrantOrdinaryStart(converged)
                     : ServiceAce.RemoveOrdinaryStart(converged);
-                var set = ServiceAce.Sc("sdset", target, final);
+                var set = ServiceAce.Sc("sdset", service, final);
                 if (set.ExitCode != 0)
                 {
                     Console.WriteLine(
-                        $"ACE-FAILED\tthe descriptor for '{target}' could not be set: " +
+                        $"ACE-FAILED\tthe descriptor for '{service}' could not be set: " +
                         $"{set.Output}");
                     return ExitFailed;
                 }
 
                 // The descriptor is read again after sdset, because sdset can succeed while the
                 // service manager stores a descriptor that differs from the one written.
-                var read = ServiceAce.Sc("sdshow", target);
+                var read = ServiceAce.Sc("sdshow", service);
                 var after = read.Output.Trim();
                 var startApplied = read.ExitCode == 0 &&
                     (isTarget
@@ -113,16 +113,16 @@ partial class Program
                 if (!startApplied)
                 {
                     Console.WriteLine(
-                        $"ACE-FAILED\tthe descriptor for '{target}' was set and does not " +
+                        $"ACE-FAILED\tthe descriptor for '{service}' was set and does not " +
                         "read back as intended.");
                     return ExitFailed;
                 }
 
                 Console.WriteLine(
                     isTarget
-                        ? $"ACE-APPLIED\t{target}\t{granteeSid}\t" +
+                        ? $"ACE-APPLIED\t{service}\t{granteeSid}\t" +
                           $"{ServiceAce.PermittedRights}"
-                        : $"ACE-REMOVED\t{target}\t{granteeSid}");
+                        : $"ACE-REMOVED\t{service}\t{granteeSid}");
             }
 
             return ExitSucceeded;
