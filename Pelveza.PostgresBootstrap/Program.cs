@@ -289,11 +289,11 @@ internal class Program
             return 0;
         }
 
-        string org = RunProcess("sc.exe", "qc \"" + adapterState.topology.ServiceName + "\"").Detail;
+        string registration = RunProcess("sc.exe", "qc \"" + adapterState.topology.ServiceName + "\"").Detail;
         // Both checks are substring matches on the text printed by "sc qc". The registration must
         // mention this installation's service account and its data directory before it is removed.
-        bool asExpected = org.Contains(adapterState.topology.ServicePrincipal, StringComparison.OrdinalIgnoreCase);
-        bool onExpectedData = org.Contains(adapterState.topology.DataDirectory, StringComparison.OrdinalIgnoreCase);
+        bool asExpected = registration.Contains(adapterState.topology.ServicePrincipal, StringComparison.OrdinalIgnoreCase);
+        bool onExpectedData = registration.Contains(adapterState.topology.DataDirectory, StringComparison.OrdinalIgnoreCase);
 
         // If either value is missing from the registration, the service is left registered and
         // exit code 2 separates this refusal from a failure.
@@ -312,11 +312,11 @@ internal class Program
         bool stopped = false;
         for (int i = 0; i < 120 && !stopped; i++)
         {
-            string q = RunProcess("sc.exe", "query \"" + adapterState.topology.ServiceName + "\"").Detail;
+            string queried = RunProcess("sc.exe", "query \"" + adapterState.topology.ServiceName + "\"").Detail;
             // The service counts as stopped when it reports STOPPED, or when the query output no
             // longer names it at all. The loop makes up to 120 queries half a second apart, about
             // 60 seconds in total.
-            stopped = !q.Contains("SERVICE_NAME", StringComparison.Ordinal) || q.Contains("STOPPED", StringComparison.Ordinal);
+            stopped = !queried.Contains("SERVICE_NAME", StringComparison.Ordinal) || queried.Contains("STOPPED", StringComparison.Ordinal);
             if (!stopped) { Thread.Sleep(500); }
         }
 
@@ -389,14 +389,14 @@ internal class Program
     {
         for (int i = 0; i < 60; i++)
         {
-            var (c, detail) = RunProcess(
+            var (code, detail) = RunProcess(
                 adapterState.topology.Executable("psql.exe"),
                 $"-h 127.0.0.1 -p {adapterState.topology.Port} -d postgres -U " + adapterState.topology.BootstrapSuperuser + " -w -A -t -c \"SELECT 1\"");
             // Any FATAL message counts as an answer, because even a refused login proves the
             // listener is up and serving. Whether the setup identity is actually accepted is
             // checked separately afterwards. The loop makes 60 attempts half a second apart, which
             // gives the server about 30 seconds before this throws.
-            if (c == 0 || detail.Contains("FATAL", StringComparison.Ordinal)) { return; }
+            if (code == 0 || detail.Contains("FATAL", StringComparison.Ordinal)) { return; }
 
             Thread.Sleep(500);
         }
@@ -408,12 +408,12 @@ internal class Program
     {
         for (int i = 0; i < 60; i++)
         {
-            var (c, _) = RunProcess(adapterState.topology.Executable("psql.exe"),
+            var (code, _) = RunProcess(adapterState.topology.Executable("psql.exe"),
                 $"-h 127.0.0.1 -p {adapterState.topology.Port} -d postgres -U " + adapterState.topology.BootstrapSuperuser + " -w -A -t -c \"SELECT 1\"");
             // Unlike the readiness probe, only a successful SELECT counts here. A FATAL refusal is
             // retried, because the mapping may not be in effect yet. The limit is the same: 60
             // attempts, about 30 seconds.
-            if (c == 0) { return; }
+            if (code == 0) { return; }
 
             Thread.Sleep(500);
         }
