@@ -45,7 +45,7 @@ namespace Pelveza.DatabaseMigrator
             var connectionRefused = false;
             var migrated = false;
             var appliedBefore = 0;
-            var appliedByEstablishedSource = 0;
+            var appliedAfter = 0;
             try
             {
                 var builder = new DbContextOptionsBuilder<PelvezaDbContext>();
@@ -118,7 +118,7 @@ namespace Pelveza.DatabaseMigrator
                         // every grant are in place.
                         RecordInstalledEdition(connection);
                         var after = IdentityOf(connection);
-                        appliedByEstablishedSource = AppliedCount(connection);
+                        appliedAfter = AppliedCount(connection);
                         migrated = true;
                         migratedEvidence = new MigrationInvocationEvidence(
                             invocationId,
@@ -133,7 +133,7 @@ namespace Pelveza.DatabaseMigrator
                             after.BackendPid == BackendPidOf(connection) && after.BackendPid != 0,
                             string.Equals(after.CurrentUser, OwnershipRole, StringComparison.Ordinal),
                             appliedBefore,
-                            appliedByEstablishedSource,
+                            appliedAfter,
                             "Migrated");
                         return new MigrationSessionEvidence(
                             before.CurrentUser,
@@ -170,7 +170,7 @@ namespace Pelveza.DatabaseMigrator
                         false,
                         false,
                         appliedBefore,
-                        appliedByEstablishedSource,
+                        appliedAfter,
                         connectionRefused ? "RefusedBeforeDdl" : "Unreached"));
             }
         }
