@@ -39,7 +39,7 @@ internal sealed class BindingActorChannel : IDisposable
         var security = new PipeSecurity();
         var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
         var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-        var softwareWorkerAccount =
+        var admittedCaller =
             (SecurityIdentifier)new NTAccount(AdmittedCaller).Translate(typeof(SecurityIdentifier));
         security.AddAccessRule(new PipeAccessRule(
             system, PipeAccessRights.FullControl, AccessControlType.Allow));
@@ -48,7 +48,7 @@ internal sealed class BindingActorChannel : IDisposable
         // The admitted account gets data and attribute access but not FullControl, so it cannot
         // change permissions or take ownership of the pipe.
         security.AddAccessRule(new PipeAccessRule(
-            softwareWorkerAccount,
+            admittedCaller,
             PipeAccessRights.ReadData | PipeAccessRights.WriteData
             | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes
             | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes
