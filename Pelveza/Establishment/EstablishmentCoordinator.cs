@@ -97,34 +97,34 @@ public sealed class EstablishmentCoordinator
 
         // The world is observed again after the act, so the outcome carries what durable
         // state authorizes next rather than what it authorized before.
-        var conclusion = await _observations.ObserveAsync(ct);
+        var observationAfter = await _observations.ObserveAsync(ct);
         // Both failure and success carry this fresh judgment, so the caller always sees the next
         // act rather than the one just tried.
-        var observed = Authorize(conclusion);
+        var authorizedAfter = Authorize(observationAfter);
 
         // Attempted is tested before Succeeded, because NotInstalled also has Succeeded false and
         // must not read as a refusal.
         if (!result.Attempted)
         {
-            return new EstablishmentOutcome(EstablishmentOutcomeKind.Unavailable, result.Detail, observed);
+            return new EstablishmentOutcome(EstablishmentOutcomeKind.Unavailable, result.Detail, authorizedAfter);
         }
         if (!result.Succeeded)
         {
-            return new EstablishmentOutcome(EstablishmentOutcomeKind.Refused, result.Detail, observed);
+            return new EstablishmentOutcome(EstablishmentOutcomeKind.Refused, result.Detail, authorizedAfter);
         }
 
         // Succeeded. Durable state alone now says whether that act still needs to be resumed
         // or whether the world has moved on.
-        if (observed.Act == requested)
+        if (authorizedAfter.Act == requested)
         {
             // A successful act that durable state still names, for example a partly prepared
             // store, is Resumable so the same act can be requested again.
             return new EstablishmentOutcome(
                 EstablishmentOutcomeKind.Resumable,
                 $"{result.Detail} Durable state still authorizes '{requested}'.",
-                observed);
+                authorizedAfter);
         }
-        return new EstablishmentOutcome(EstablishmentOutcomeKind.Performed, result.Detail, observed);
+        return new EstablishmentOutcome(EstablishmentOutcomeKind.Performed, result.Detail, authorizedAfter);
     }
 
     /// <summary>
