@@ -98,7 +98,7 @@ public sealed class EstablishmentEndpoint : IEstablishmentChannel
             }
 
             // The coordinator's own act is passed, never the request's, so the coordinator
-            // observes again and can still refuse if state moved since line 465.
+            // observes again and can still refuse if state moved since.
             var outcome = await _coordinator.PerformAsync(now.Act, ct);
             return new EstablishmentReply(
                 Translate(outcome.Kind), outcome.Detail, Describe(outcome.Authorized));
