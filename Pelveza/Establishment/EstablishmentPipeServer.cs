@@ -81,7 +81,7 @@ public sealed class EstablishmentPipeServer
     private static readonly SecurityIdentifier OperatorServiceSid =
         VirtualServiceAccountSid("PelvezaOperator");
 
-    public EstablishmentPipeServer(EstablishmentEndpoint endpoint, string pipeName = "pelveza-establishment")
+    public EstablishmentPipeServer(EstablishmentEndpoint endpoint, string pipeName = EstablishmentPipe.Name)
     {
         this.endpoint = endpoint;
         this.pipeName = pipeName;
@@ -182,7 +182,7 @@ public sealed class EstablishmentPipeServer
         {
             switch (envelope.Verb)
             {
-                case "observe":
+                case EstablishmentPipe.ObserveVerb:
                 {
                     var request = JsonSerializer.Deserialize<ObserveRequest>(envelope.Payload, EstablishmentPipe.Json);
                     if (request is null)
@@ -195,7 +195,7 @@ public sealed class EstablishmentPipeServer
                     var disposition = await endpoint.ObserveAsync(request, ct);
                     return JsonSerializer.Serialize(disposition, EstablishmentPipe.Json);
                 }
-                case "proceed":
+                case EstablishmentPipe.ProceedVerb:
                 {
                     var request = JsonSerializer.Deserialize<ProceedRequest>(envelope.Payload, EstablishmentPipe.Json);
                     if (request is null)
