@@ -62,7 +62,7 @@ class Program
             // already holds the grant is left untouched and the run reports ALREADY with exit 0.
             if (ServiceAce.IsConverged(current, sid))
             {
-                Console.WriteLine($"CREDENTIAL-ACE-ALREADY\t{"PelvezaCredentialActivation"}\t{sid}\t{"LCRPRC"}");
+                Console.WriteLine($"CREDENTIAL-ACE-ALREADY\t{"PelvezaCredentialActivation"}\t{sid}\t{ServiceAce.PermittedRights}");
                 return 0;
             }
 
@@ -83,7 +83,7 @@ class Program
                     + "PelvezaCredentialActivation" + "' was set and does not read back as intended.");
                 return 3;
             }
-            Console.WriteLine($"CREDENTIAL-ACE-APPLIED\t{"PelvezaCredentialActivation"}\t{sid}\t{"LCRPRC"}");
+            Console.WriteLine($"CREDENTIAL-ACE-APPLIED\t{"PelvezaCredentialActivation"}\t{sid}\t{ServiceAce.PermittedRights}");
             return 0;
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)

@@ -42,7 +42,7 @@ internal class Program
             // descriptor; both paths exit 0.
             if (ServiceAce.IsConverged(descriptor, issuanceSid))
             {
-                System.Console.WriteLine("CREDENTIAL-ISSUANCE-ACTIVATION-ACE-ALREADY" + "\t" + "PelvezaCredentialActivation" + "\t" + issuanceSid + "\t" + "LCRPRC");
+                System.Console.WriteLine("CREDENTIAL-ISSUANCE-ACTIVATION-ACE-ALREADY" + "\t" + "PelvezaCredentialActivation" + "\t" + issuanceSid + "\t" + ServiceAce.PermittedRights);
                 return 0;
             }
             string converged = ServiceAce.Converge(descriptor, issuanceSid);
@@ -61,7 +61,7 @@ internal class Program
                 System.Console.WriteLine("CREDENTIAL-ISSUANCE-ACTIVATION-ACE-FAILED\tthe descriptor for 'PelvezaCredentialActivation' was set and does not read back as intended.");
                 return 3;
             }
-            System.Console.WriteLine("CREDENTIAL-ISSUANCE-ACTIVATION-ACE-APPLIED" + "\t" + "PelvezaCredentialActivation" + "\t" + issuanceSid + "\t" + "LCRPRC");
+            System.Console.WriteLine("CREDENTIAL-ISSUANCE-ACTIVATION-ACE-APPLIED" + "\t" + "PelvezaCredentialActivation" + "\t" + issuanceSid + "\t" + ServiceAce.PermittedRights);
             return 0;
         }
         catch (System.Exception problem) when (problem is System.InvalidOperationException or System.IO.IOException or System.UnauthorizedAccessException)

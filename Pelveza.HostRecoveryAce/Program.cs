@@ -67,7 +67,7 @@ internal class Program
             {
                 Console.WriteLine(string.Format(
                     "HOST-RECOVERY-ACE-ALREADY\t{0}\t{1}\t{2}",
-                    "PelvezaRecovery", sid, "LCRPRC"));
+                    "PelvezaRecovery", sid, ServiceAce.PermittedRights));
                 return 0;
             }
 
@@ -101,7 +101,7 @@ internal class Program
 
             Console.WriteLine(string.Format(
                 "HOST-RECOVERY-ACE-APPLIED\t{0}\t{1}\t{2}",
-                "PelvezaRecovery", sid, "LCRPRC"));
+                "PelvezaRecovery", sid, ServiceAce.PermittedRights));
             return 0;
         }
         catch (Exception ex) when (ex is InvalidOperationException

@@ -90,7 +90,7 @@ class Program
             {
                 Console.WriteLine(
                     $"{"RESTORE-ACE-ALREADY"}\t" +
-                    $"{"PelvezaMigrationAuthority"}\t{sid}\t{"LCRPRC"}");
+                    $"{"PelvezaMigrationAuthority"}\t{sid}\t{ServiceAce.PermittedRights}");
 
                 return 0;
             }
@@ -143,7 +143,7 @@ class Program
 
             Console.WriteLine(
                 $"{"RESTORE-ACE-APPLIED"}\t" +
-                $"{"PelvezaMigrationAuthority"}\t{sid}\t{"LCRPRC"}");
+                $"{"PelvezaMigrationAuthority"}\t{sid}\t{ServiceAce.PermittedRights}");
 
             return 0;
         }
