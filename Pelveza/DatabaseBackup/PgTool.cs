@@ -144,8 +144,7 @@ public sealed class PgTool
     {
         // The role is fixed to pelveza_backup, and --no-password makes pg_dump fail rather than
         // prompt when PGPASSWORD is absent.
-        var args = DumpArguments(host, port, database, artifactPath);
-        return Run("pg_dump", args, password);
+        return Run("pg_dump", DumpArguments(host, port, database, artifactPath), password);
     }
 
     /// <summary>
@@ -195,8 +194,7 @@ public sealed class PgTool
     {
         // The listing is expected to come from ListToc on the same artifact, since pg_restore
         // matches list entries by their dump IDs.
-        var args = RestoreWithListArguments(host, port, targetDatabase, artifactPath, listFile);
-        return Run("pg_restore", args, password);
+        return Run("pg_restore", RestoreWithListArguments(host, port, targetDatabase, artifactPath, listFile), password);
     }
 
     /// <summary>Run pg_restore against <paramref name="targetDatabase"/>.</summary>
@@ -204,8 +202,7 @@ public sealed class PgTool
     {
         // Without --exit-on-error this restore keeps going past object errors, so a zero exit does
         // not mean every object restored.
-        var args = RestoreArguments(host, port, targetDatabase, artifactPath);
-        return Run("pg_restore", args, password);
+        return Run("pg_restore", RestoreArguments(host, port, targetDatabase, artifactPath), password);
     }
 
     /// <summary>Run an arbitrary client tool and keep stderr for the failure report.</summary>
