@@ -184,11 +184,11 @@ internal class Program
             Write(adapterState.topology.DataDirectory);
 
         // The SETUP STATE is written BEFORE the service is registered and started, because any access must be
-        // authorized from the first connection (central-auth Plan §B).
+        // authorized from the first connection.
         WriteSetupState(ref adapterState);
 
         // Local connections are refused; the one host access path is SSPI with an explicit map, and only on the
-        // loopback addresses (PO Open Questions Q3).
+        // loopback addresses.
         string hba = Path.Combine(adapterState.topology.DataDirectory, "pg_hba.conf");
         // This replaces the whole pg_hba.conf that initdb generated. Map "pelveza" must match the
         // MAPNAME used in pg_ident.conf. include_realm=0 means the map sees bare user names
@@ -345,7 +345,7 @@ internal class Program
     }
 
     /// <summary>
-    /// The SETUP STATE, standing on disk (central-auth Plan §9.2): the transient controlled setup identity opens the
+    /// The SETUP STATE, standing on disk: the transient controlled setup identity opens the
     /// connections that complete setup, so it must be mapped during setup. Provisioning rewrites this file without it.
     /// </summary>
     private static void WriteSetupState(ref RunState adapterState)
@@ -368,10 +368,10 @@ internal class Program
 
     private static void CompleteRegistration(ref RunState adapterState)
     {
-        // The setup state must stand on disk BEFORE the listener opens (central-auth Plan §9.5, Q2).
+        // The setup state must stand on disk BEFORE the listener opens.
         WriteSetupState(ref adapterState);
 
-        // NO FIXED SLEEP AFTER THE SERVICE REPORTS RUNNING (Q2): hold off until a single probe connection is answered.
+        // NO FIXED SLEEP AFTER THE SERVICE REPORTS RUNNING: hold off until a single probe connection is answered.
         RunProcess("sc.exe", "start \"" + adapterState.topology.ServiceName + "\"");
         ProbeAccepted(ref adapterState);
 
@@ -383,7 +383,7 @@ internal class Program
 
     /// <summary>
     /// A single superuser connection, retried every half second until the server answers - even with a refusal -
-    /// or sixty attempts pass. Used to wait out the server's start-up without storming it (Q2).
+    /// or sixty attempts pass. Used to wait out the server's start-up without storming it.
     /// </summary>
     private static void ProbeAccepted(ref RunState adapterState)
     {
