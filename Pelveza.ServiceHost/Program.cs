@@ -66,7 +66,7 @@ var sources = builder.Configuration.Sources;
 // Insert directly after the last JSON source, so the local file outranks the
 // shared defaults and stays ahead of environment variables, which are
 // registered last. With no JSON source at all it is appended.
-var lastAppSettingsSource = sources
+var lastJsonSourceIndex = sources
     .Select((source, index) => (source, index))
     .Where(x => x.source is JsonConfigurationSource)
     .Select(x => (int?)x.index)
@@ -76,7 +76,7 @@ var lastAppSettingsSource = sources
 // local file goes in at 3 and the environment variables move to 4. Later sources override earlier
 // ones, so the local file outranks both shared JSON files and is still outranked by environment
 // variables. With no JSON source, LastOrDefault yields null and the file is appended at the end.
-sources.Insert(lastAppSettingsSource is { } position ? position + 1 : sources.Count, localConfiguration);
+sources.Insert(lastJsonSourceIndex is { } position ? position + 1 : sources.Count, localConfiguration);
 
 // A configured Authoritative connection string wins; otherwise the governed
 // deployment descriptor supplies one.
