@@ -34,6 +34,9 @@ public static class EdgeAuthentication
         throw new InvalidOperationException("This route requires an edge-established actor.");
     }
 
+    /// <summary>Whether the edge established an actor for this request.</summary>
+    public static bool HasEstablishedActor(HttpContext http) => http.Items.ContainsKey(ActorItemKey);
+
     /// <summary>
     /// Whether the request comes from this machine's loopback. A request with no known client
     /// address (an in-process server) is not loopback. Every gate that treats loopback apart reads it here.

@@ -133,8 +133,12 @@ public partial class Program
                 survivesLossOfThisComputer = BackupSchedule.SurvivesLossOfThisComputer(s.Destination),
             });
         });
-        app.MapPost("/backup/schedule", (SetBackupScheduleRequest request, BackupScheduleStore store) =>
+        app.MapPost("/backup/schedule", (SetBackupScheduleRequest request, BackupScheduleStore store, HttpContext context) =>
         {
+            if (!EdgeAuthentication.HasEstablishedActor(context))
+            {
+                return Unauthorized();
+            }
             var cadence = Enum.TryParse<BackupCadence>(request.Cadence, true, out var c) ? c : default;
             var day = Enum.TryParse<DayOfWeek>(request.DayOfWeek, true, out var d) ? d : DayOfWeek.Sunday;
             var hour = Math.Clamp(request.HourLocal ?? 2, 0, 23);

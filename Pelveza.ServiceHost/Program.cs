@@ -546,7 +546,8 @@ Pelveza.ServiceHost.Licensing.LicensingWriteGate.MapLicensing(app);
 
 // Backup schedule (machine setting — non-authoritative, not a Protected Act). Read
 // reports the cadence and whether an unattended password is configured, never the
-// password; Write persists the schedule and stores the password protected.
+// password; Write, for an established actor only, persists the schedule and stores
+// the password protected.
 ProtectedActEndpoints.DeclareNotAuthoritative(app.MapGet(
     "/backup/schedule",
     (Pelveza.ServiceHost.Backup.BackupScheduleStore store) =>
@@ -570,8 +571,13 @@ ProtectedActEndpoints.DeclareNotAuthoritative(app.MapGet(
 
 ProtectedActEndpoints.DeclareNotAuthoritative(app.MapPost(
     "/backup/schedule",
-    (Pelveza.ServiceHost.Backup.SetBackupScheduleRequest request, Pelveza.ServiceHost.Backup.BackupScheduleStore store) =>
+    (Pelveza.ServiceHost.Backup.SetBackupScheduleRequest request, Pelveza.ServiceHost.Backup.BackupScheduleStore store, HttpContext http) =>
     {
+        if (!EdgeAuthentication.HasEstablishedActor(http))
+        {
+            return Results.Unauthorized();
+        }
+
         // Unknown or missing text falls back to safe defaults: cadence becomes Off, so a malformed
         // request disables the schedule rather than failing, and the day becomes Sunday.
         var cadence = Enum.TryParse<Pelveza.ServiceHost.Backup.BackupCadence>(request.Cadence, ignoreCase: true, out var c)
@@ -620,7 +626,7 @@ ProtectedActEndpoints.DeclareNotAuthoritative(app.MapPost(
             survivesLossOfThisComputer = Pelveza.ServiceHost.Backup.BackupSchedule.SurvivesLossOfThisComputer(current.Destination),
         });
     }),
-    "Set the automatic-backup schedule and, optionally, the unattended backup password (stored DPAPI-protected, never returned). A machine setting; binds no Protected Act.");
+    "Set the automatic-backup schedule and, optionally, the unattended backup password (stored DPAPI-protected, never returned). A machine setting; binds no Protected Act, and is refused 401 without an established actor.");
 
 // Readiness is distinct from liveness. A supervisor uses it to decide whether this
 // process can usefully receive work now — not whether it is alive, which is

@@ -227,6 +227,13 @@ public sealed class SignInTests(ProductionHost host) : IClassFixture<ProductionH
         Assert.Equal(HttpStatusCode.Unauthorized, refused);
         Assert.Null(none);
         Assert.Equal(ReevaluationRefusal.ContextNotAuthentic, host.Evaluate(cookie + "x").Refusal);
+
+        // The backup schedule is set only by a signed-in actor.
+        var schedule = new { cadence = "Off" };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client.PostAsJsonAsync("/backup/schedule", schedule)).StatusCode);
+        var signedIn = new HttpRequestMessage(HttpMethod.Post, "/backup/schedule") { Content = JsonContent.Create(schedule) };
+        signedIn.Headers.Add("Cookie", $"{EdgeAuthentication.ContextCookie}={cookie}");
+        Assert.Equal(HttpStatusCode.OK, (await host.Client.SendAsync(signedIn)).StatusCode);
     }
 
     [Fact]
